@@ -1,0 +1,10 @@
+namespace FenroMex.ViewModels
+{
+    public class MowerRuntimeSettingsViewModel : BaseViewModel
+    {
+        public MowerRuntimeSettingsViewModel()
+        {
+            Title = "Mower Settings";
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace FenroMex.ViewModels
+{
+    public class MowerSettingsViewModel : BaseViewModel
+    {
+        public MowerSettingsViewModel()
+        {
+            Title = "General Settings";
+        }
+    }
+}
