@@ -1,10 +1,8 @@
-using MowerDefinition;
 using Xamarin.Forms.Maps;
 using System.Collections.Generic;
 using Xamarin.Forms;
 using System.Timers;
 using Clipper2Lib;
-using RCMGeometry.Module;
 
 namespace FenroMex
 {

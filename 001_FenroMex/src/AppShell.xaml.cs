@@ -1,5 +1,4 @@
 using System.Text.Json;
-using FenroMex.Edit;
 using FenroMex.Services;
 using FenroMex.Views;
 using Xamarin.Essentials;
@@ -8,7 +7,6 @@ using Xamarin.Forms.Xaml;
 using System.Net.Http;
 using System.Security.Cryptography;
 using Plugin.FirebasePushNotification;
-using MIDERIX;
 
 namespace FenroMex
 {
@@ -23,6 +21,12 @@ namespace FenroMex
         {
             // Builds the XAML shell, so routes and flyout items exist only after this call.
             InitializeComponent();
+            Routing.RegisterRoute("MowConnectPage", typeof(Views.MowConnectPage));
+        }
+
+        async void OnMenuItemLogout_Clicked(object sender, System.EventArgs e)
+        {
+            await App.Logout("Logged out.");
         }
     }
 }

@@ -114,7 +114,7 @@ namespace FenroMex
             var ms = new MemoryStream(20);
             BinaryWriter writer = new BinaryWriter(ms);
             writer.Write((uint)ms.Capacity);
-            writer.Write((ushort)ControllerMessageType.CompanyJoin);
+            writer.Write((ushort)ControllerMessageType.ChangeUserCompany);
             writer.Write((byte)1);
             writer.Write((byte)0);
             writer.Write((uint)0);
@@ -130,7 +130,7 @@ namespace FenroMex
             var ms = new MemoryStream(20 + (int)phone_token.Length);
             BinaryWriter writer = new BinaryWriter(ms);
             writer.Write((uint)ms.Capacity);
-            writer.Write((ushort)ControllerMessageType.PushNotificationToken);
+            writer.Write((ushort)ControllerMessageType.PhoneInfo);
             writer.Write((byte)1);
             writer.Write((byte)0);
             writer.Write((uint)0);
@@ -499,7 +499,7 @@ namespace FenroMex
                 MemoryStream ms = new MemoryStream(20);
                 BinaryWriter writer = new BinaryWriter(ms);
                 writer.Write((uint)ms.Capacity);
-                writer.Write((ushort)(ControllerMessageType.RecordedPerimeterReceived));
+                writer.Write((ushort)(ControllerMessageType.RecordedPerimeterAck));
                 writer.Write((byte)1);
                 writer.Write((byte)0);
                 writer.Write((uint)0);
@@ -948,7 +948,7 @@ namespace FenroMex
                     var ms = new MemoryStream(20 + config.Length);
                     BinaryWriter writer = new BinaryWriter(ms);
                     writer.Write((uint)ms.Capacity);
-                    writer.Write((ushort)ControllerMessageType.UserConfiguration);
+                    writer.Write((ushort)ControllerMessageType.SetMowerUserPreferences);
                     writer.Write((byte)1);
                     writer.Write((byte)0);
                     writer.Write((uint)0);
@@ -999,7 +999,7 @@ namespace FenroMex
             var ms = new MemoryStream(16);
             BinaryWriter writer = new BinaryWriter(ms);
             writer.Write((uint)ms.Capacity);
-            writer.Write((ushort)ControllerMessageType.DisconnectFromMower);
+            writer.Write((ushort)ControllerMessageType.UserDisconnect);
             writer.Write((byte)1);
             writer.Write((byte)0);
             writer.Write((uint)0);
@@ -1038,7 +1038,7 @@ namespace FenroMex
             var ms = new MemoryStream(32);
             BinaryWriter writer = new BinaryWriter(ms);
             writer.Write((uint)ms.Capacity);
-            writer.Write((ushort)ControllerMessageType.CommandGoLocation);
+            writer.Write((ushort)ControllerMessageType.CommandGoTo);
             writer.Write((byte)1);
             writer.Write((byte)0);
             writer.Write((uint)0);
@@ -1057,7 +1057,7 @@ namespace FenroMex
             var ms = new MemoryStream(32);
             BinaryWriter writer = new BinaryWriter(ms);
             writer.Write((uint)ms.Capacity);
-            writer.Write((ushort)ControllerMessageType.CommandSetHome);
+            writer.Write((ushort)ControllerMessageType.SetHomePosition);
             writer.Write((byte)1);
             writer.Write((byte)0);
             writer.Write((uint)0);
@@ -1151,7 +1151,7 @@ namespace FenroMex
             MemoryStream ms = new MemoryStream(21 + new_str.Length);
             BinaryWriter writer = new BinaryWriter(ms);
             writer.Write((uint)ms.Capacity);
-            writer.Write((ushort)(ControllerMessageType.CommandGoPlan));
+            writer.Write((ushort)(ControllerMessageType.LoadPlan));
             writer.Write((byte)1);
             writer.Write((byte)0);
             writer.Write((uint)0);
@@ -1184,7 +1184,7 @@ namespace FenroMex
             MemoryStream ms = new MemoryStream(16 + bounds.Count * 8 * 2 + 4 + 4 +1+4+ sizeOfExclusions + properties.Length);
             BinaryWriter writer = new BinaryWriter(ms);
             writer.Write((uint)ms.Capacity);
-            writer.Write((ushort)(ControllerMessageType.CommandGoPlan));
+            writer.Write((ushort)(ControllerMessageType.LoadPlan));
             writer.Write((byte)1);
             writer.Write((byte)0);
             writer.Write((uint)0);
@@ -1224,7 +1224,7 @@ namespace FenroMex
             MemoryStream ms = new MemoryStream(20 + config.Length);
             BinaryWriter writer = new BinaryWriter(ms);
             writer.Write((uint)ms.Capacity);
-            writer.Write((ushort)(ControllerMessageType.MowerApplyConfiguration));
+            writer.Write((ushort)(ControllerMessageType.SetMowerConfiguration));
             writer.Write((byte)1);
             writer.Write((byte)0);
             writer.Write((uint)0);
@@ -1243,7 +1243,7 @@ namespace FenroMex
             MemoryStream ms = new MemoryStream(20 + settings.Length);
             BinaryWriter writer = new BinaryWriter(ms);
             writer.Write((uint)ms.Capacity);
-            writer.Write((ushort)(ControllerMessageType.MowerRuntimeSettingsWrite));
+            writer.Write((ushort)(ControllerMessageType.SetMowerRuntimeSettings));
             writer.Write((byte)1);
             writer.Write((byte)0);
             writer.Write((uint)0);
@@ -1325,7 +1325,7 @@ namespace FenroMex
                             var ms = new MemoryStream(24 + name.Length + 4 + user_config.Length);
                             BinaryWriter writer = new BinaryWriter(ms);
                             writer.Write((uint)ms.Capacity);
-                            writer.Write((ushort)ControllerMessageType.ConnectToMower);
+                            writer.Write((ushort)ControllerMessageType.UserConnect);
                             writer.Write((byte)1);
                             writer.Write((byte)0);
                             writer.Write((uint)0);
@@ -1372,7 +1372,7 @@ namespace FenroMex
                         var ms = new MemoryStream(16);
                         BinaryWriter writer = new BinaryWriter(ms);
                         writer.Write((uint)ms.Capacity);
-                        writer.Write((ushort)(ControllerMessageType.NoOp));
+                        writer.Write((ushort)(ControllerMessageType.Heartbeat));
                         writer.Write((byte)1);
                         writer.Write((byte)0);
                         writer.Write((uint)0);
@@ -1487,7 +1487,7 @@ namespace FenroMex
                     var login_data = new MemoryStream(token_to_send.Length + 16);
                     BinaryWriter writer = new BinaryWriter(login_data);
                     writer.Write((uint)login_data.Capacity);
-                    writer.Write((ushort)ControllerMessageType.Identify);
+                    writer.Write((ushort)ControllerMessageType.UserInfo);
                     writer.Write((byte)0);
                     writer.Write((byte)0);
                     writer.Write((uint)0);

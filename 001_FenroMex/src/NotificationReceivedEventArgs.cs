@@ -1,4 +1,3 @@
-using RCMGeometry;
 using System;
 
 namespace FenroMex

@@ -27,6 +27,8 @@ namespace FenroMex
             }
 
 
+            // 180 and 0 are the same direction; the stripe-angle slider offers both.
+            angle = (angle % 180 + 180) % 180;
             bool slice_line_found = false;
             bool slicing_found = false;
             // The perpendicular is folded into 0–180. Example: 30 gives 120, and 120 gives 30,
@@ -42,7 +44,7 @@ namespace FenroMex
             }
             // The outline and each exclusion are filtered the same way before splitting, so
             // sections are cut from the filtered shapes.
-            List<Position> new_outer_positions = MowingPlan.FilterPerimeter(outer_positions);
+            List<Position> new_outer_positions = MowingPlan.FilterPerimeter(outer_positions, false, 0);
             List<PointLatLng> new_outer_points = new List<PointLatLng>();
             foreach(Position point in new_outer_positions)
             {
@@ -58,7 +60,7 @@ namespace FenroMex
                 {
                     outer_positions.Add(new Position(point.Lat, point.Lng));
                 }
-                List<Position> new_outer_positions2 = MowingPlan.FilterPerimeter(outer_positions);
+                List<Position> new_outer_positions2 = MowingPlan.FilterPerimeter(outer_positions, false, 0);
                 List<PointLatLng> new_outer_points2 = new List<PointLatLng>();
                 foreach (Position point in new_outer_positions2)
                 {
@@ -71,7 +73,7 @@ namespace FenroMex
             // The local planar frame has its origin at the first outline vertex. All slicing and
             // clipping uses this frame, and results are converted back with the same `lxy`.
             LocalXYUtil lxy = new LocalXYUtil(outline.lines[0].Start.Lat, outline.lines[0].Start.Lng);
-            List<PointD> outer_perimeter = new List<PointD>();
+            PathD outer_perimeter = new PathD();
             foreach (Geoline l in outline.lines)
             {
                 lxy.FromLatLon(l.Start.Lat, l.Start.Lng, out double x, out double y);
@@ -83,18 +85,18 @@ namespace FenroMex
             double length = maxdist;
 
             //Get two lines which bisect parallel to main axes
-            List<PointD> area_slice = GetSliceLine(outer_perimeter, angle_p, maxdist);
-            List<PointD> area_slice_n = GetSliceLine(outer_perimeter, angle_n, maxdist);
+            PathD area_slice = GetSliceLine(outer_perimeter, angle_p, maxdist);
+            PathD area_slice_n = GetSliceLine(outer_perimeter, angle_n, maxdist);
             var area_new = area_slice_n;
 
             //Get geometric center of polygon
             PointD poly_center = GetPolyCenter(outer_perimeter);
-            List<PointD> slice_splitters = new List<PointD>();
-            List<List<PointD>> slice_polygons = new List<List<PointD>>();
+            PathD slice_splitters = new PathD();
+            PathsD slice_polygons = new PathsD();
             List<List<PointLatLng>> polygons_latlng_buffer = new List<List<PointLatLng>>();
-            List<List<PointD>> polygons_buffer = new List<List<PointD>>();
+            PathsD polygons_buffer = new PathsD();
             List<double> Areas = new List<double>();
-            List<PointD> first_order = new List<PointD>();
+            PathD first_order = new PathD();
             double center_offset = 0;
             int step = 0;
             bool adding = false;
@@ -105,7 +107,7 @@ namespace FenroMex
             // The perpendicular centre line is cut against the outline to measure the lawn's
             // actual span across the mowing direction. When it crosses at least two edges, that
             // span replaces `maxdist` as the length split into sections.
-            List<PointD> intersection = GetPolyIntersection(outer_perimeter, area_slice_n, angle_p);
+            PathD intersection = GetPolyIntersection(outer_perimeter, area_slice_n, angle_p);
             if (intersection.Count > 1)
             {
                 // The two intersection points are put in a fixed end order so that `area_new[0]`
@@ -148,7 +150,7 @@ namespace FenroMex
                     // A section is accepted once its area is within 10 area units of the target.
                     // Areas are rounded to three decimals, so that rounding never decides
                     // acceptance on its own.
-                    if (Math.Abs(Areas[curr_index] - target_area) < 10 && slicing_found)
+                    if (slicing_found && Math.Abs(Areas[curr_index] - target_area) < 10)
                     {
 
                         curr_index += 1;
@@ -169,6 +171,8 @@ namespace FenroMex
                     {
                         if (slicing_found)
                         {
+                            // sub_step keeps the last measured ratio, which steers the moves
+                            // below when the latest layout lost a piece.
                             sub_step = (Areas[curr_index] / target_area);
                             // The nudge is half the relative area error spread over one section's
                             // share of the span, capped at 35% of the span. Example: length 100,
@@ -211,7 +215,7 @@ namespace FenroMex
 
                             }
 
-                            if (Areas[curr_index] < target_area)
+                            if (sub_step < 1)
                             {
                                 double newval = slice_splitters[curr_index].y - adjustment;
                                 if (IsBetween(newval, upper, lower))
@@ -224,7 +228,7 @@ namespace FenroMex
                                         // the same way so the slicers do not merge into one gap.
                                         if ((slice_splitters[i].y - slice_splitters[i + 1].y) * (slice_splitters[i].y - slice_splitters[i + 1].y) < width * width)
                                         {
-                                            slice_splitters[curr_index + 1] = new PointD(slice_splitters[curr_index + 1].x, slice_splitters[curr_index + 1].y - adjustment);
+                                            slice_splitters[i + 1] = new PointD(slice_splitters[i + 1].x, slice_splitters[i + 1].y - adjustment);
                                         }
                                     }
                                 }
@@ -268,7 +272,7 @@ namespace FenroMex
 
                             }
 
-                            if (Areas[curr_index] < target_area)
+                            if (sub_step < 1)
                             {
                                 var newval = slice_splitters[curr_index].x + adjustment;
                                 if (IsBetween(newval, lower, upper))
@@ -279,7 +283,7 @@ namespace FenroMex
                                     {
                                         if ((slice_splitters[i].x - slice_splitters[i + 1].x) * (slice_splitters[i].x - slice_splitters[i + 1].x) < width * width)
                                         {
-                                            slice_splitters[curr_index + 1] = new PointD(slice_splitters[curr_index + 1].x + adjustment, slice_splitters[curr_index + 1].y);
+                                            slice_splitters[i + 1] = new PointD(slice_splitters[i + 1].x + adjustment, slice_splitters[i + 1].y);
                                         }
                                     }
                                 }
@@ -353,7 +357,7 @@ namespace FenroMex
                                 double slicer_b = area_new[0].y - slicer_slope * area_new[0].x;
                                 double newx = 0;
                                 double newy = 0;
-                                if (Areas[curr_index] > target_area)
+                                if (sub_step > 1)
                                 {
                                     if (angle < 90)
                                     {
@@ -392,11 +396,11 @@ namespace FenroMex
                                     {
                                         if ((slice_splitters[i].x - slice_splitters[i + 1].x) * (slice_splitters[i].x - slice_splitters[i + 1].x) + (slice_splitters[i].y - slice_splitters[i + 1].y) * (slice_splitters[i].y - slice_splitters[i + 1].y) < width * width)
                                         {
-                                            var plus = slice_splitters[curr_index + 1].x + adjustment * Math.Sin(angle * Math.PI / 180);
+                                            var plus = slice_splitters[i + 1].x + adjustment * Math.Sin(angle * Math.PI / 180);
                                             // The neighbour's x is advanced, and y is recomputed
                                             // on the perpendicular line so the point does not
                                             // leave the span.
-                                            slice_splitters[curr_index + 1] =
+                                            slice_splitters[i + 1] =
                                                 new PointD(plus, plus * slicer_slope + slicer_b);
                                         }
                                     }
@@ -409,7 +413,7 @@ namespace FenroMex
                                 double slicer_b = area_new[0].y - slicer_slope * area_new[0].x;
                                 double newx;
                                 double newy;
-                                if (Areas[curr_index] > target_area)
+                                if (sub_step > 1)
                                 {
 
                                     newx =  slice_splitters[curr_index].x - adjustment * Math.Sin(angle * Math.PI / 180);
@@ -428,8 +432,8 @@ namespace FenroMex
                                     {
                                         if ((slice_splitters[i].x - slice_splitters[i + 1].x) * (slice_splitters[i].x - slice_splitters[i + 1].x) + (slice_splitters[i].y - slice_splitters[i + 1].y) * (slice_splitters[i].y - slice_splitters[i + 1].y) < width * width)
                                         {
-                                            var plus = slice_splitters[curr_index + 1].x + adjustment * Math.Sin((180-angle) * Math.PI / 180);
-                                            slice_splitters[curr_index + 1] =
+                                            var plus = slice_splitters[i + 1].x + adjustment * Math.Sin((180-angle) * Math.PI / 180);
+                                            slice_splitters[i + 1] =
                                                 new PointD(plus, plus * slicer_slope + slicer_b);
                                         }
                                     }
@@ -443,7 +447,7 @@ namespace FenroMex
                 else
                 {
                     //Slice at equal intervals on steps. If unable to find a match, move the slicer parallel until one is found
-                    slice_splitters = new List<PointD>();
+                    slice_splitters = new PathD();
                     // Coarse search for a layout that yields `splits` pieces. Step 0 uses equal
                     // intervals. Steps 1–5 shift every splitter 5% of the span further forward, up
                     // to +25%. Step 6 restarts at −5%, and later steps keep moving back. Example:
@@ -494,13 +498,13 @@ namespace FenroMex
 
            
 
-                List<List<PointD>> slice_rectangles = new List<List<PointD>>();
+                PathsD slice_rectangles = new PathsD();
                 foreach (PointD point in slice_splitters)
                 {
                     // Each splitter becomes a rectangle `width` wide and `maxdist` long along the
                     // mowing angle. Subtracting these rectangles leaves a gap of `width` between
                     // adjacent sections.
-                    List<PointD> x = GetSliceRectangle(point, angle, maxdist, width);
+                    PathD x = GetSliceRectangle(point, angle, maxdist, width);
                         slice_rectangles.Add(x);
                 }
                 slice_polygons = SplitPolygons(outer_perimeter, slice_rectangles);
@@ -517,14 +521,14 @@ namespace FenroMex
                         // yet placed. `ordered_list` starts filled with −1, so no real index is
                         // taken to be already placed.
                         var ordered_list = Enumerable.Repeat(-1, slice_polygons.Count).ToArray();
-                        List<List<PointD>> ordered_poly = new List<List<PointD>>();
+                        PathsD ordered_poly = new PathsD();
                         double ymin = Double.MinValue;
                         int ymin_index = -1;
 
                         for (int k = 0; k < slice_polygons.Count; k++)
                         {
                             int i = 0;
-                            foreach (List<PointD> a in slice_polygons)
+                            foreach (PathD a in slice_polygons)
                             {
                                 double y = GetPolyCenter(a).y;
                                 if (y > ymin)
@@ -551,13 +555,13 @@ namespace FenroMex
                     else
                     {
                         var ordered_list = Enumerable.Repeat(-1, slice_polygons.Count).ToArray<int>();
-                        List<List<PointD>> ordered_poly = new List<List<PointD>>();
+                        PathsD ordered_poly = new PathsD();
                         double ymin = Double.MaxValue;
                         int ymin_index = -1;
                         for (int k = 0; k < slice_polygons.Count; k++)
                         {
                             int i = 0;
-                            foreach (List<PointD> a in slice_polygons)
+                            foreach (PathD a in slice_polygons)
                             {
                                 double x = GetPolyCenter(a).x;
                                 if (x < ymin)
@@ -582,8 +586,8 @@ namespace FenroMex
                         }
                     }
 
-                    first_order = new List<PointD>();
-                    foreach (List<PointD> poly in slice_polygons)
+                    first_order = new PathD();
+                    foreach (PathD poly in slice_polygons)
                     {
                         first_order.Add(GetPolyCenter(poly));
                     }
@@ -735,16 +739,16 @@ namespace FenroMex
         /// scaled by 10000 before clipping and by 0.0001 after, so the output is back in the input
         /// units.
         /// </summary>
-        public static List<List<PointD>> SplitPolygons(List<PointD> outer_perimeter, List<List<PointD>> Slicers)
+        public static PathsD SplitPolygons(PathD outer_perimeter, PathsD Slicers)
         {
-            var subject = new List<List<PointD>> { outer_perimeter };
+            var subject = new PathsD { outer_perimeter };
             subject = Clipper.ScalePaths(subject, 10000);
             Slicers = Clipper.ScalePaths(Slicers, 10000);
             // The check reads `Slicers[0]`, so at least one slicer is required. If the first
             // slicer has no points, the result is an empty list.
             if (Slicers[0].Count <= 0)
             {
-                return new List<List<PointD>>();
+                return new PathsD();
             }
             var output = Clipper.Difference(subject, Slicers, FillRule.NonZero);
 
@@ -764,10 +768,10 @@ namespace FenroMex
                 return new List<List<PointLatLng>>() ;
             }
             LocalXYUtil lxy = new LocalXYUtil(outer_perimeter[0].Lat, outer_perimeter[0].Lng);
-            List<PointD> outer_perimeter2 = GeopointsToPoints(outer_perimeter, lxy);
-            var outer_perimeter3 = new List<List<PointD>> { outer_perimeter2 };
-            List<PointD> exclusion2 = GeopointsToPoints(exclusion, lxy);
-            var exclusion3 = new List<List<PointD>> { exclusion2 };
+            PathD outer_perimeter2 = GeopointsToPoints(outer_perimeter, lxy);
+            var outer_perimeter3 = new PathsD { outer_perimeter2 };
+            PathD exclusion2 = GeopointsToPoints(exclusion, lxy);
+            var exclusion3 = new PathsD { exclusion2 };
             outer_perimeter3 = Clipper.ScalePaths(outer_perimeter3, 10000);
             exclusion3 = Clipper.ScalePaths(exclusion3, 10000);
             var output = Clipper.Intersect(outer_perimeter3, exclusion3, FillRule.NonZero);
@@ -776,7 +780,7 @@ namespace FenroMex
             output = Clipper.RamerDouglasPeucker(output, 0.05);
             output = Clipper.ScalePaths(output, .0001);
             List<List<PointLatLng>> outp = new List<List<PointLatLng>>();
-            foreach (List<PointD> p in output)
+            foreach (PathD p in output)
             {
                 outp.Add(PointsToGeopoints(p, lxy));
             }
@@ -847,11 +851,11 @@ namespace FenroMex
         /// for angles below 45 or above 135, x ascending otherwise. If the ordering does not cover
         /// every polygon, the input order is returned.
         /// </summary>
-        public static List<List<PointD>> ReorderPolys(List<List<PointD>> outer_splits, List<PointD> first_order, PointD center, double mow_angle)
+        public static PathsD ReorderPolys(PathsD outer_splits, PathD first_order, PointD center, double mow_angle)
         {
 
             var ordered_list = Enumerable.Repeat(-1, outer_splits.Count).ToArray<int>();
-            List<List<PointD>> ordered_poly = new List<List<PointD>>();
+            PathsD ordered_poly = new PathsD();
             if (mow_angle < 45 || mow_angle > 135)
             {
                 double ymin = Double.MinValue;
@@ -861,7 +865,7 @@ namespace FenroMex
                 for (int k = 0; k < outer_splits.Count; k++)
                 {
                     int i = 0;
-                    foreach (List<PointD> a in outer_splits)
+                    foreach (PathD a in outer_splits)
                     {
 
                         double y = GetPolyCenter(a).y;
@@ -895,7 +899,7 @@ namespace FenroMex
                 for (int k = 0; k < outer_splits.Count; k++)
                 {
                     int i = 0;
-                    foreach (List<PointD> a in outer_splits)
+                    foreach (PathD a in outer_splits)
                     {
 
                         double x = GetPolyCenter(a).x;
@@ -928,11 +932,12 @@ namespace FenroMex
         }
 
         /// <summary>
-        /// Returns the two extreme points of `line`. For angles below 45 or above 135 the result is
-        /// [smallest x, largest x]; otherwise [largest y, smallest y]. Despite their names,
+        /// Returns the two extreme points of `line`. For angles up to 45 or above 135 the result is
+        /// [smallest x, largest x]; otherwise [largest y, smallest y]. 45 (a mowing angle of 135)
+        /// goes with x, as the sections at 135 are ordered by x. Despite their names,
         /// `xminval` holds the running maximum and `xmaxval` the running minimum.
         /// </summary>
-        public static List<PointD> ReorderLine(List<PointD> line, double angle)
+        public static PathD ReorderLine(PathD line, double angle)
         {
             
             double xminval = double.MinValue;
@@ -941,7 +946,7 @@ namespace FenroMex
             PointD xmax = new PointD();
             foreach (PointD pt in line)
             {
-                if (angle < 45 || angle > 135)
+                if (angle <= 45 || angle > 135)
                 {
                     if (pt.x > xminval)
                     {
@@ -977,18 +982,18 @@ namespace FenroMex
                 }
                
             }
-            return new List<PointD>() { xmin, xmax };
+            return new PathD() { xmin, xmax };
         }
         /// <summary>
         /// Returns both points at distance d from `lineP1` along a line at `angle` degrees, first
         /// the forward one and then the backward one. Angles 0 and 90 are handled exactly to avoid
         /// tan at 90.
         /// </summary>
-        public static List<PointD> DistanceFromLine2(PointD lineP1, double angle, double d)
+        public static PathD DistanceFromLine2(PointD lineP1, double angle, double d)
         {
             double solutions_x;
             double solutions_y;
-            List<PointD> coordinates = new List<PointD>();
+            PathD coordinates = new PathD();
             if (angle == 0)
             {
                 coordinates.Add(new PointD(lineP1.x + d, lineP1.y));
@@ -1021,10 +1026,10 @@ namespace FenroMex
         /// Returns the two ends of a segment `length` long at `StripeAngle` degrees. The segment is
         /// centred on `center`, or on the vertex average when no centre is given.
         /// </summary>
-        public static List<PointD> GetSliceLine(List<PointD> outer_perimeter, double StripeAngle, double length, PointD? center =null)
+        public static PathD GetSliceLine(PathD outer_perimeter, double StripeAngle, double length, PointD? center =null)
         {
             double avgx, avgy;
-            List<PointD> points = new List<PointD>();
+            PathD points = new PathD();
             if (center.HasValue)
             {
                 avgx = (double) center?.x;
@@ -1084,10 +1089,10 @@ namespace FenroMex
         /// Builds a `width` × `length` rectangle centred on `center` and aligned with
         /// `StripeAngle`, with its corners in a consistent winding for clipping.
         /// </summary>
-        public static List<PointD> GetSliceRectangle(PointD center, double StripeAngle, double length, double width)
+        public static PathD GetSliceRectangle(PointD center, double StripeAngle, double length, double width)
         {
             
-            List<PointD> points = new List<PointD>();
+            PathD points = new PathD();
             if (StripeAngle == 0)
             {
                 points.Add(new PointD(center.x - (length * 0.5),
@@ -1116,15 +1121,15 @@ namespace FenroMex
             
             // Corners are found by stepping half the width across the stripe, then half the length
             // along it from each side.
-            List<PointD> width_points = DistanceFromLine2(center, (StripeAngle + 90) % 180, 0.5 * width);
-            List<PointD> final_points = DistanceFromLine2(width_points[0], StripeAngle, 0.5 * length);
+            PathD width_points = DistanceFromLine2(center, (StripeAngle + 90) % 180, 0.5 * width);
+            PathD final_points = DistanceFromLine2(width_points[0], StripeAngle, 0.5 * length);
 
             var temp = DistanceFromLine2(width_points[1], StripeAngle, 0.5 * length);
 
             final_points.Add(temp[0]);
             final_points.Add(temp[1]);
 
-            List<PointD> ordered_points = new List<PointD>();
+            PathD ordered_points = new PathD();
 
             // 9 is larger than any angle in [0, 2π), about 6.283, so it works as "no minimum yet".
             double min = 9;
@@ -1175,7 +1180,7 @@ namespace FenroMex
             return ordered_points;
         }
 
-        public static double GetPolySliceLength(List<PointD> outer_perimeter)
+        public static double GetPolySliceLength(PathD outer_perimeter)
         {
 
             PointD y_max = outer_perimeter[0];
@@ -1196,9 +1201,9 @@ namespace FenroMex
 
         }
 
-        public static List<PointD> GetPolyIntersection(List<PointD> outer_perimeter, List<PointD> line, double mow_angle)
+        public static PathD GetPolyIntersection(PathD outer_perimeter, PathD line, double mow_angle)
         {
-            List<PointD> points = new List<PointD>();
+            PathD points = new PathD();
             if (mow_angle == 0)
             {
                 for (int i = 0; i < outer_perimeter.Count; i++)
@@ -1245,7 +1250,7 @@ namespace FenroMex
                             double slope2 = (outer_perimeter[i].y - outer_perimeter[0].y) /
                                             (outer_perimeter[i].x - outer_perimeter[0].x);
                             double yInt2 = outer_perimeter[i].y - slope2 * outer_perimeter[i].x;
-                            points.Add(new PointD((line[0].y - yInt2) / slope2, line[0].y));
+                            points.Add(new PointD(double.IsInfinity(slope2) ? outer_perimeter[i].x : (line[0].y - yInt2) / slope2, line[0].y));
                         }
                     }
                     else if (IsBetween(line[0].y, outer_perimeter[i].y, outer_perimeter[i + 1].y))
@@ -1253,7 +1258,7 @@ namespace FenroMex
                         double slope2 = (outer_perimeter[i].y - outer_perimeter[i + 1].y) /
                                         (outer_perimeter[i].x - outer_perimeter[i + 1].x);
                         double yInt2 = outer_perimeter[i].y - slope2 * outer_perimeter[i].x;
-                        points.Add(new PointD((line[0].y - yInt2) / slope2, line[0].y));
+                        points.Add(new PointD(double.IsInfinity(slope2) ? outer_perimeter[i].x : (line[0].y - yInt2) / slope2, line[0].y));
                     }
                 }
             }
@@ -1271,8 +1276,10 @@ namespace FenroMex
                         double new_slope = (outer_perimeter[i].y - outer_perimeter[0].y) /
                                            (outer_perimeter[i].x - outer_perimeter[0].x);
                         double new_int = outer_perimeter[i].y - new_slope * outer_perimeter[i].x;
-                        double x_intersect = (new_int - slicer_yint) / (slicer_slope - new_slope);
-                        double y_intersect = (new_slope * slicer_yint - slicer_slope * new_int) / (new_slope - slicer_slope);
+                        // A north-south edge has an infinite slope; the slicer meets it at the
+                        // edge's x.
+                        double x_intersect = double.IsInfinity(new_slope) ? outer_perimeter[i].x : (new_int - slicer_yint) / (slicer_slope - new_slope);
+                        double y_intersect = double.IsInfinity(new_slope) ? slicer_slope * x_intersect + slicer_yint : (new_slope * slicer_yint - slicer_slope * new_int) / (new_slope - slicer_slope);
                         if (IsBetween(x_intersect, outer_perimeter[i].x, outer_perimeter[0].x) && IsBetween(y_intersect, outer_perimeter[i].y, outer_perimeter[0].y))
                         {
                             points.Add(new PointD(x_intersect, y_intersect));
@@ -1285,8 +1292,10 @@ namespace FenroMex
                                            (outer_perimeter[i].x - outer_perimeter[i + 1].x);
                         double new_int = outer_perimeter[i].y - new_slope * outer_perimeter[i].x;
 
-                        double x_intersect = (new_int - slicer_yint) / (slicer_slope - new_slope);
-                        double y_intersect = (new_slope * slicer_yint - slicer_slope * new_int) / (new_slope - slicer_slope);
+                        // A north-south edge has an infinite slope; the slicer meets it at the
+                        // edge's x.
+                        double x_intersect = double.IsInfinity(new_slope) ? outer_perimeter[i].x : (new_int - slicer_yint) / (slicer_slope - new_slope);
+                        double y_intersect = double.IsInfinity(new_slope) ? slicer_slope * x_intersect + slicer_yint : (new_slope * slicer_yint - slicer_slope * new_int) / (new_slope - slicer_slope);
                         if (IsBetween(x_intersect, outer_perimeter[i].x, outer_perimeter[i + 1].x) && IsBetween(y_intersect, outer_perimeter[i].y, outer_perimeter[i + 1].y))
                         {
                             points.Add(new PointD(x_intersect, y_intersect));
@@ -1320,7 +1329,7 @@ namespace FenroMex
         /// Vertex average, not the area centroid; vertices packed densely on one side pull it
         /// toward that side. An empty list gives NaN through 0.0/0.
         /// </summary>
-        public static PointD GetPolyCenter(List<PointD> outer_perimeter)
+        public static PointD GetPolyCenter(PathD outer_perimeter)
         {
             double avgx = 0;
             double avgy = 0;
@@ -1348,18 +1357,18 @@ namespace FenroMex
                 new_exterior = exterior;
             }
             LocalXYUtil lxy = new LocalXYUtil(exterior[0].Lat, exterior[0].Lng);
-            List<PointD> outline = GeopointsToPoints(exterior, lxy);
-            List<List<PointD>> outer_perimeter = new List<List<PointD>>();
+            PathD outline = GeopointsToPoints(exterior, lxy);
+            PathsD outer_perimeter = new PathsD();
             outer_perimeter.Add(outline);
-            List<List<PointD>> exclusions_ = GeopointsToPoints(exclusions, lxy);
+            PathsD exclusions_ = GeopointsToPoints(exclusions, lxy);
             outer_perimeter = Clipper.ScalePaths(outer_perimeter, 1000);
             var exclusions2 = Clipper.ScalePaths(exclusions_, 1000);
 
-            List<List<PointD>> output = outer_perimeter;
+            PathsD output = outer_perimeter;
 
-            foreach(List<PointD> p in exclusions2)
+            foreach(PathD p in exclusions2)
             {
-                List<List<PointD>> inputs = new List<List<PointD>>() { p };
+                PathsD inputs = new PathsD() { p };
                 output = Clipper.Difference(output, inputs, FillRule.NonZero);
             }
 
@@ -1386,9 +1395,9 @@ namespace FenroMex
         /// <summary>
         /// Same as the overload below, but multiplies every coordinate by `scale`.
         /// </summary>
-        private static List<PointD> GeopointsToPoints(List<PointLatLng> poly, LocalXYUtil xy, double scale)
+        private static PathD GeopointsToPoints(List<PointLatLng> poly, LocalXYUtil xy, double scale)
         {
-            List<PointD> output = new List<PointD>();
+            PathD output = new PathD();
             foreach (PointLatLng x in poly)
             {
                 xy.FromLatLon(x.Lat, x.Lng, out double _x, out double _y);
@@ -1397,9 +1406,9 @@ namespace FenroMex
             return output;
         }
 
-        private static List<PointD> GeopointsToPoints(List<PointLatLng> poly, LocalXYUtil xy)
+        private static PathD GeopointsToPoints(List<PointLatLng> poly, LocalXYUtil xy)
         {
-            List<PointD> output = new List<PointD>();
+            PathD output = new PathD();
             foreach (PointLatLng x in poly)
             {
                 xy.FromLatLon(x.Lat, x.Lng, out double _x, out double _y);
@@ -1409,7 +1418,7 @@ namespace FenroMex
         }
 
 
-        private static List<PointLatLng> PointsToGeopoints(List<PointD> poly, LocalXYUtil xy)
+        private static List<PointLatLng> PointsToGeopoints(PathD poly, LocalXYUtil xy)
         {
             List<PointLatLng> output = new List<PointLatLng>();
             foreach (PointD x in poly)
@@ -1420,9 +1429,9 @@ namespace FenroMex
             return output;
         }
 
-        private static List<List<PointD>> GeopointsToPoints(List<List<PointLatLng>> polygons, LocalXYUtil xy)
+        private static PathsD GeopointsToPoints(List<List<PointLatLng>> polygons, LocalXYUtil xy)
         {
-            List<List<PointD>> output = new List<List<PointD>>();
+            PathsD output = new PathsD();
             foreach(List<PointLatLng> p in polygons)
             {
                 output.Add(GeopointsToPoints(p, xy));

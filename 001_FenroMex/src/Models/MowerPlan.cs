@@ -1,14 +1,14 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using MIDERIXGeometry;
+using RCMGeometry;
 using FenroMex.Views;
 
 namespace FenroMex.Models
 {
     public class MowerPlan
     {
-        public List<MIDERIXGeometry.PointLatLng> exterior_bounds { get; set; }
-        public List<List<MIDERIXGeometry.PointLatLng>> keepout_bounds { get; set; }
+        public List<RCMGeometry.PointLatLng> exterior_bounds { get; set; }
+        public List<List<RCMGeometry.PointLatLng>> keepout_bounds { get; set; }
         // For use with Plans inside the PlanSelectPage view
         public MowingPlanJsonProperties props;
         public string Properties;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Plugin.FirebasePushNotification;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
-using MIDERIXGeometry;
+using RCMGeometry;
 using Clipper2Lib;
 using System.Linq;
 using System.IO;
@@ -133,7 +133,7 @@ namespace FenroMex.Models
         {
             return this.OriginalMowPlan.GetPoints();
         }
-        public List<MIDERIXGeometry.PointLatLng> GetPointsLatLng()
+        public List<RCMGeometry.PointLatLng> GetPointsLatLng()
         {
             return this.OriginalMowPlan.GetPointsLatLng();
         }
@@ -142,12 +142,12 @@ namespace FenroMex.Models
             return this.OriginalMowPlan.GetExclusionPoints();
         }
 
-        public List<MIDERIXGeometry.PointLatLng> GetPlanPointsLatLng()
+        public List<RCMGeometry.PointLatLng> GetPlanPointsLatLng()
         {
             // plan_points is packed as pairs of doubles (lat, then lon), 16 bytes per point; a
             // trailing remainder under 16 bytes is ignored. For example, 48 bytes give 3 points.
             var rdr = new BinaryReader(new MemoryStream(this.MowedPlan.plan_points));
-            var plan_points = new List<MIDERIXGeometry.PointLatLng>(this.MowedPlan.plan_points.Length / 16);
+            var plan_points = new List<RCMGeometry.PointLatLng>(this.MowedPlan.plan_points.Length / 16);
 
             // A List built with a given capacity has exactly that Capacity, so this loops once per
             // whole 16-byte point.
@@ -156,7 +156,7 @@ namespace FenroMex.Models
                 double lat = rdr.ReadDouble();
                 double lon = rdr.ReadDouble();
 
-                plan_points.Add(new MIDERIXGeometry.PointLatLng(lat, lon));
+                plan_points.Add(new RCMGeometry.PointLatLng(lat, lon));
             }
 
             return plan_points;
@@ -169,7 +169,7 @@ namespace FenroMex.Models
         {
             public int id;
             public int parent_id = -1;
-            public List<Clipper2Lib.PointD> points = new List<Clipper2Lib.PointD>();
+            public PathD points = new PathD();
             public int depth;
             public bool visited;
         }
@@ -177,11 +177,16 @@ namespace FenroMex.Models
         /// <summary>
         /// The result is keyed by parent id. r[-1] holds the boundary at depth 0, and each other
         /// key lists the rings shrunk from that polygon. One parent can have several children when
-        /// the shrink splits it. A parent that shrinks to nothing gets no key.
+        /// the shrink splits it. A parent that shrinks to nothing gets no key. Keepouts grow by one
+        /// step per depth and are cut out of each ring; the rings around them are not shrunk further.
         /// </summary>
-        public static Dictionary<int, List<Polygon>> GenerateSpiralPerimeters(MIDERIXGeometry.LocalXYUtil xy, MIDERIXGeometry.GeoPolygon polygon, bool clockwise, double cutWidth)
+        public static Dictionary<int, List<Polygon>> GenerateSpiralPerimeters(RCMGeometry.LocalXYUtil xy, RCMGeometry.GeoPolygon polygon, bool clockwise, double cutWidth, List<List<PointLatLng>> keepouts)
         {
-            var a = new List<Clipper2Lib.PointD>();
+            var holes = new PathsD();
+            foreach (var keepout in keepouts)
+                holes.Add(GeopointsToPoints(keepout, xy, 1));
+
+            var a = new PathD();
 
             foreach (var p in polygon.lines)
             {
@@ -214,7 +219,9 @@ namespace FenroMex.Models
                     {
                         // The offset is cutWidth * 1000 in local XY units, so the 1/1000 that
                         // callers pass gives a step of 1. Points here are not scaled.
-                        var result = Clipper.InflatePaths(new List<List<PointD>>() { poly.points }, -cutWidth * 1000, JoinType.Miter, EndType.Polygon, 2, 4);
+                        var result = Clipper.InflatePaths(new PathsD() { poly.points }, -cutWidth * 1000, JoinType.Miter, EndType.Polygon, 2, 4);
+                        if (holes.Count > 0)
+                            result = Clipper.Difference(result, Clipper.InflatePaths(holes, cutWidth * 1000 * depth, JoinType.Miter, EndType.Polygon, 2, 4), FillRule.NonZero);
 
                         if (result.Count == 0)
                             continue;
@@ -231,7 +238,8 @@ namespace FenroMex.Models
                             np.depth = depth;
                             r[poly.id].Add(np);
 
-                            newpolys.Add(np);
+                            if (Clipper.IsPositive(p))
+                                newpolys.Add(np);
                         }
                     }
 
@@ -313,7 +321,7 @@ namespace FenroMex.Models
                         // The section needs at least one point, because its first point is the
                         // local XY origin.
                         LocalXYUtil xyu = new LocalXYUtil(mp_geopoints[0].Lat, mp_geopoints[0].Lng);
-                        var result = GenerateSpiralPerimeters(xyu, new MIDERIXGeometry.GeoPolygon(mp_geopoints), true, 1 / 1000.0);
+                        var result = GenerateSpiralPerimeters(xyu, new RCMGeometry.GeoPolygon(mp_geopoints), true, 1 / 1000.0, mp.GetExclusionPointsLatLng());
 
                         foreach (var perims in result)
                         {
@@ -348,7 +356,7 @@ namespace FenroMex.Models
                     var mp_geopoints = this.GetPointsLatLng();
 
                     LocalXYUtil xyu = new LocalXYUtil(mp_geopoints[0].Lat, mp_geopoints[0].Lng);
-                    var result = GenerateSpiralPerimeters(xyu, new MIDERIXGeometry.GeoPolygon(mp_geopoints), true, 1 / 1000.0);
+                    var result = GenerateSpiralPerimeters(xyu, new RCMGeometry.GeoPolygon(mp_geopoints), true, 1 / 1000.0, OriginalMowPlan.GetExclusionPointsLatLng());
 
                     foreach (var perims in result)
                     {
@@ -399,9 +407,9 @@ namespace FenroMex.Models
             return x;
         }
 
-        private static List<Clipper2Lib.PointD> GeopointsToPoints(List<PointLatLng> poly, LocalXYUtil xy, double scale)
+        private static PathD GeopointsToPoints(List<PointLatLng> poly, LocalXYUtil xy, double scale)
         {
-            var points = new List<Clipper2Lib.PointD>();
+            var points = new PathD();
             foreach (var g in poly)
             {
                 double x, y;
@@ -440,7 +448,7 @@ namespace FenroMex.Models
             testpath.ZIndex = 200;
 
             var mow_plan_geopoints = mow_section.GetPointsLatLng();
-            var mow_plan_geoline = new MIDERIXGeometry.GeoPolygon(mow_plan_geopoints).lines;
+            var mow_plan_geoline = new RCMGeometry.GeoPolygon(mow_plan_geopoints).lines;
 
             // We first find the extreme points of the polygon in lat & lon
             PointLatLng top = mow_plan_geopoints[0], bottom = mow_plan_geopoints[0], left = mow_plan_geopoints[0], right = mow_plan_geopoints[0];
@@ -493,7 +501,7 @@ namespace FenroMex.Models
 
             // Points are scaled by 1000 because ClipperD below rounds to whole numbers (precision
             // 0). This keeps three decimals of local XY.
-            var mow_plan_clipper = new List<List<PointD>>();
+            var mow_plan_clipper = new PathsD();
             var mow_plan_points = GeopointsToPoints(mow_plan_geopoints, xy_util, 1000);
             // The boundary is forced positive and keep-outs negative, so with FillRule.Positive
             // any spot inside a keep-out, including where keep-outs overlap, has a winding count
@@ -529,8 +537,8 @@ namespace FenroMex.Models
                 clip.AddOpenSubject(GeopointsToPoints(cut_line_clipper, mow_plan_xy, 1000));
                 clip.AddClip(mow_plan_clipper);
 
-                List<List<PointD>> solution1 = new List<List<PointD>>();
-                List<List<PointD>> solution2 = new List<List<PointD>>();
+                PathsD solution1 = new PathsD();
+                PathsD solution2 = new PathsD();
                 clip.Execute(ClipType.Intersection, FillRule.Positive, solution1, solution2);
 
                 // Open-path results land in the second list. Each clipped piece of the two-point
@@ -649,7 +657,7 @@ namespace FenroMex.Models
             // same origin.
             LocalXYUtil xyu = new LocalXYUtil(polygon[0].Latitude, polygon[0].Longitude);
 
-            var clippie = new List<Clipper2Lib.PointD>();
+            var clippie = new PathD();
             foreach (var p in polygon)
             {
                 double x, y;
@@ -657,13 +665,13 @@ namespace FenroMex.Models
                 clippie.Add(new Clipper2Lib.PointD(x, y));
             }
 
-            var input = new List<List<Clipper2Lib.PointD>>();
+            var input = new PathsD();
             input.Add(clippie);
 
             // Scaling by 1000 makes the 0.05 simplify tolerance 0.00005 in local units.
             input = Clipper.ScalePaths(input, 1000);
 
-            List<List<Clipper2Lib.PointD>> result = null;
+            PathsD result = null;
             // For an outer perimeter, Union with NonZero merges self-overlapping loops; interior
             // rings skip this step.
             if (!interior)

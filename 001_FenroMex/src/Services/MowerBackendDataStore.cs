@@ -1,5 +1,4 @@
 using FenroMex.Models;
-using FenroMex.Pages;
 using FenroMex.Views;
 using System;
 using System.Collections.Generic;

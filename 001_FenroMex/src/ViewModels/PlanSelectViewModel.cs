@@ -1,8 +1,8 @@
 using RCMGeometry;
 using FenroMex.Models;
 using FenroMex.Services;
-using FenroMex.Views.MowPage;
-using FenroMex.Views.PlanSelectPage;
+using static FenroMex.Views.MowPage;
+using static FenroMex.Views.PlanSelectPage;
 using System;
 using System.Buffers;
 using System.Collections.Generic;

@@ -1,10 +1,4 @@
-using FenroMex.Utilities.Enums;
-using FenroMex.Models.Messages.Mower;
-using FenroMex.Models.Messages.Server;
-using FenroMex.Models.Messages.Global;
 using FenroMex.Services;
-using FenroMex.Utilities.Connection;
-using FenroMex.Utilities.Exceptions;
 using System;
 using System.Collections.Generic;
 using Xamarin.Forms;
@@ -17,9 +11,6 @@ using Rg.Plugins.Popup.Extensions;
 
 namespace FenroMex.Views
 {
-    [QueryProperty("select_mower", "select_mower")]
-    [QueryProperty("load_plan", "load_plan")]
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MowPage : ContentPage
     {
         /// <summary>

@@ -99,7 +99,7 @@ namespace FenroMex.Views
 
             // Rows with no action button ignore taps, so no command is sent and the row is not
             // dimmed.
-            if (item.actionButtonState == ActionButtonState.None) return;
+            if (item.actionButtonState == ActionButtonState.Nothing) return;
 
             int reset_delay = 500;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using MIDERIX.PacketTypes;
 using FenroMex.ViewModels;
 
 

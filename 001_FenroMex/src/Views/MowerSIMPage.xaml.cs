@@ -1,4 +1,4 @@
-using MIDERIXGeometry;
+using RCMGeometry;
 using FenroMex.ViewModels;
 using System;
 using System.Collections.Generic;

@@ -14,7 +14,7 @@ namespace FenroMex.Views
             // Must run before the lookups below, since the names exist only once the XAML tree is
             // built.
             this.LoadFromXaml(typeof (MowersPage));
-            MachinesPage = this.FindByName<ContentPage>("MachinesPage");
+            MachinesPage = this.FindByName<MowersPage>("MachinesPage");
             DisconnectedLabel = this.FindByName<Label>("DisconnectedLabel");
             searchBar = this.FindByName<SearchBar>("searchBar");
             noMowersFoundLabel = this.FindByName<Label>("noMowersFoundLabel");

@@ -21,6 +21,12 @@ namespace FenroMex.Views
         private string _cachedSearchText = string.Empty;
 
         /// <summary>
+        /// Set when technician mode or the supported branch changes; the list reloads when next
+        /// shown.
+        /// </summary>
+        public static bool NeedsReset = false;
+
+        /// <summary>
         /// Runs only when no modal page is on top, so returning from a modal does not re-save the
         /// connection or reset the search text; base.OnAppearing is skipped too.
         /// </summary>
@@ -30,6 +36,13 @@ namespace FenroMex.Views
                 return;
 
             base.OnAppearing();
+
+            viewModel.OnAppearing();
+            if (NeedsReset)
+            {
+                NeedsReset = false;
+                viewModel.IsBusy = true;
+            }
 
             // Sync function in parallel
             Task.Run(() =>
@@ -162,7 +175,7 @@ namespace FenroMex.Views
             ItemsListView = new CollectionView
             {
                 SelectionMode = SelectionMode.None,
-                ItemTemplate = new DataTemplate(LoadItemTemplate)
+                ItemTemplate = new DataTemplate(new du().LoadDataTemplate)
             };
             ItemsListView.SetAppThemeColor(VisualElement.BackgroundColorProperty, ResourceColor("Secondary"), ResourceColor("Accent"));
             ItemsListView.SetBinding(ItemsView.ItemsSourceProperty, new Binding("Items"));
@@ -179,21 +192,11 @@ namespace FenroMex.Views
         }
 
         /// <summary>
-        /// Runs on every keystroke; IsSearching is cleared in finally even when the search command
-        /// throws.
+        /// Runs on every keystroke and filters the list by the text.
         /// </summary>
-        async void SearchBar_TextChanged(System.Object sender, Xamarin.Forms.TextChangedEventArgs e)
+        void SearchBar_TextChanged(System.Object sender, Xamarin.Forms.TextChangedEventArgs e)
         {
-            viewModel.IsSearching = true;
-            try
-            {
-                viewModel.SearchText = e.NewTextValue ?? string.Empty;
-                await viewModel.SearchForMowerCommand.ExecuteAsync(null);
-            }
-            finally
-            {
-                viewModel.IsSearching = false;
-            }
+            viewModel.OnSearchCallback(e.NewTextValue ?? string.Empty);
         }
     }
 }

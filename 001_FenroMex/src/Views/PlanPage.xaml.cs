@@ -8,7 +8,7 @@ using Xamarin.Forms.Maps;
 using Microsoft.IdentityModel.Tokens;
 using FenroMex.Services;
 using FenroMex.Models;
-using MIDERIXGeometry;
+using RCMGeometry;
 using Clipper2Lib;
 
 namespace FenroMex.Views
@@ -521,7 +521,7 @@ namespace FenroMex.Views
 
                 string result = await DisplayPromptAsync("Enter name of plan.", "", "OK", "Cancel", null, 50, null, selected_plan_.PlanName);
                 // Cancel gives null and an empty entry gives "". Both leave the name unchanged.
-                if (result.IsNullOrEmpty())
+                if (string.IsNullOrEmpty(result))
                 {
                     return false;
                 }

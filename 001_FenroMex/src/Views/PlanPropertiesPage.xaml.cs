@@ -4,7 +4,7 @@ using FenroMex.Models;
 using FenroMex.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using MIDERIXGeometry;
+using RCMGeometry;
 
 namespace FenroMex.Views
 {

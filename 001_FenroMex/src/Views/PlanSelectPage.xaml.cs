@@ -1,5 +1,5 @@
 using FenroMex.Models;
-using FenroMex.Utilities;
+using static FenroMex.Utilities;
 using FenroMex.ViewModels;
 using System;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,3 @@
-using FenroMex.Internal;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -9,6 +8,11 @@ namespace FenroMex.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SettingsPage : ContentPage
     {
+        public static class Keys
+        {
+            public const string useTestServer = "useTestServer";
+        }
+
         public SettingsPage()
         {
             InitializeComponent();

@@ -94,7 +94,7 @@ namespace FenroMex.Views
                     // returns null.
                     view_model_.Companies.Clear();
 
-                    var all_results = await data_store_.GetItemsAsync(forceRefresh: true);
+                    var all_results = await data_store_.GetItemsAsync(force_refresh: true);
                     if (all_results != null) 
                     {
                         foreach (var store_data in all_results)
