@@ -3,7 +3,7 @@ using Xamarin.Forms.Platform.Android;
 using Android.Runtime;
 using Android.Widget;
 
-[assembly: ResolutionGroupName("Xamarin")]
+[assembly: ResolutionGroupName("FenroMex")]
 [assembly: ExportEffect(typeof(FenroMex.Droid.Effects.AutoFitFontSizeEffect), "AutoFitFontSizeEffect")]
 namespace FenroMex.Droid.Effects
 {

@@ -3,6 +3,7 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(FenroMex.CustomLabel), typeof(FenroMex.Droid.Renderers.AutoFitLabel))]
 namespace FenroMex.Droid.Renderers
 {
     /// <summary>
