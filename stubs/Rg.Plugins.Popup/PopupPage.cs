@@ -48,6 +48,9 @@ namespace Rg.Plugins.Popup.Pages
             set => SetValue(AnimationProperty, value);
         }
 
+        // Back closes the popup (the host pops it), not the page beneath.
+        protected override bool OnBackButtonPressed() => false;
+
         // Returning true lets the tap outside the popup close it.
         protected virtual bool OnBackgroundClicked() => true;
 
