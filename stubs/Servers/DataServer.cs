@@ -1,19 +1,12 @@
 // Stands in for the data server: the TLS link of the app's ControllerConnection (shared/notes/protocol.md §2), relaying between the users and the simulated mowers (Mowers.cs).
 global using Pt = (double Lat, double Lon);
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Security.Claims;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace Servers
 {
@@ -24,7 +17,7 @@ namespace Servers
     {
         UserInfo = 0, LoadPlan = 1, CommandPause = 2, CommandResume = 3, CommandGoHome = 4, CommandPlanAround = 5,
         CommandCancelPlan = 6, CommandUpdate = 7, CommandSoftRestart = 8, CommandHardRestart = 9, CommandCheckUpdates = 15,
-        NotifyUser = 20, PhoneInfo = 27, CurrentPlan = 69, ControllingUserChange = 70, MowerRuntimeSettings = 71,
+        NotifyUser = 20, CurrentPlan = 69, ControllingUserChange = 70, MowerRuntimeSettings = 71,
         SetMowerRuntimeSettings = 72, SetMowerUserPreferences = 73, MowerConfiguration = 75, SetMowerConfiguration = 76,
         CurrentFaults = 99, Heartbeat = 100, CurrentBounds = 169, ObstacleBounds = 170, MowerVersionInfo = 180,
         UserConnect = 200, UserDisconnect = 201, MowerDiagnostics = 220, CommandRequestMowerLogs = 222, MowerLogResponse = 223,
@@ -79,20 +72,12 @@ namespace Servers
         public static void Start(string dataFile, int port, int testPort)
         {
             data_file_ = dataFile;
-            string pfx = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(dataFile)), "data-server.pfx");
-            if (!File.Exists(pfx))
-            {
-                pfx = Path.Combine(SourceDir(), "data-server.pfx");
-            }
-            cert_ = X509CertificateLoader.LoadPkcs12FromFile(pfx, "");
+            cert_ = X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(AppContext.BaseDirectory, "data-server.pfx"), "");
             Console.WriteLine("data server thumbprint: " + cert_.Thumbprint);
-
             var rows = JsonNode.Parse(File.ReadAllText(dataFile))["mowers"].AsArray();
             Mower.Latest = rows.Max(m => Mower.Version((string)m["CurrentVersion"]));
             foreach (var row in rows.Where(m => (bool?)m["Online"] == true))
-            {
                 mowers_.Add(new Mower(row));
-            }
             foreach (int p in new[] { port, testPort })
             {
                 var listener = new TcpListener(IPAddress.Loopback, p);
@@ -102,8 +87,6 @@ namespace Servers
             new Thread(Simulate) { IsBackground = true }.Start();
             Console.WriteLine("data server on 127.0.0.1:{0} and :{1}, {2} mowers online", port, testPort, mowers_.Count);
         }
-
-        static string SourceDir([CallerFilePath] string path = "") => Path.GetDirectoryName(path);
 
         static async Task Accept(TcpListener listener)
         {
@@ -130,9 +113,7 @@ namespace Servers
                         {
                             m.Tick(0.25);
                             if (tick % 20 == 0)
-                            {
                                 m.Periodic(tick / 20);
-                            }
                         }
                         foreach (var s in tick % 4 == 0 ? Sessions(null) : new List<Session>())
                         {
@@ -208,9 +189,7 @@ namespace Servers
                     await s.Ssl.ReadExactlyAsync(head);
                     int length = BitConverter.ToInt32(head, 0);
                     if (length < 16 || length > 1 << 20)
-                    {
                         break;
-                    }
                     var body = new byte[length - 16];
                     await s.Ssl.ReadExactlyAsync(body);
                     try
@@ -242,9 +221,7 @@ namespace Servers
                 return;
             }
             if (s.UserId == 0 || type == M.Heartbeat)
-            {
                 return;
-            }
             lock (lock_)
             {
                 if (type == M.ChangeUserCompany)
@@ -272,17 +249,13 @@ namespace Servers
                         s.Send(Frame(M.NotifyUser, 0, w => { Str(w, error); w.Write((byte)2); }));
                     }
                     else
-                    {
                         found.Connect(s, prefs);
-                    }
                     return;
                 }
                 var mower = mowers_.Find(m => m.Serial == serial && m.Branch == s.Branch);
                 bool request = type == M.CommandRequestMowerLogs || type == M.CommandRequestPlanHistory || type == M.RecordedPerimeterAck;
                 if (mower != null && (request || mower.ControllerId == s.UserId))
-                {
                     mower.Command(s, type, r);
-                }
             }
         }
 
@@ -291,18 +264,8 @@ namespace Servers
         /// </summary>
         static void Identify(Session s, string token)
         {
-            ClaimsPrincipal user = null;
-            try
-            {
-                user = Tokens.Check(token);
-            }
-            catch (Exception e)
-            {
-                Console.WriteLine("data server: token check failed: " + e.Message);
-            }
-            uint id = 0;
-            uint.TryParse((user?.FindFirst("sub") ?? user?.FindFirst(ClaimTypes.NameIdentifier))?.Value, out id);
-            if (id == 0)
+            ClaimsPrincipal user = Tokens.Check(token);
+            if (!uint.TryParse(user?.FindFirst("sub")?.Value, out uint id) || id == 0)
             {
                 Console.WriteLine("data server: login token refused");
                 s.Send(Frame(M.KickReason, 0, w => w.Write(1)));
@@ -321,13 +284,7 @@ namespace Servers
 
         static void Snapshot(Session s)
         {
-            foreach (var m in mowers_.Where(m => m.Branch == s.Branch))
-            {
-                foreach (var frame in m.State())
-                {
-                    s.Send(frame);
-                }
-            }
+            mowers_.Where(m => m.Branch == s.Branch).SelectMany(m => m.State()).ToList().ForEach(s.Send);
         }
 
         static string UserName(uint id)
@@ -336,11 +293,9 @@ namespace Servers
             {
                 var user = JsonNode.Parse(File.ReadAllText(data_file_))["users"].AsArray().FirstOrDefault(u => (uint)u["Id"] == id);
                 if (user != null)
-                {
                     return (string)user["First"];
-                }
             }
-            catch (Exception e) when (e is IOException || e is System.Text.Json.JsonException)
+            catch (Exception)
             {
             }
             return "User " + id;

@@ -1,10 +1,6 @@
 // Stands in for the mowers behind the data server: each online mower of the data file, simulated plainly (drives, mows sent plans, answers the app's requests).
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -60,7 +56,8 @@ namespace Servers
         List<Pt> path_ = new List<Pt>(), bounds_ = new List<Pt>();
         List<List<Pt>> keepouts_ = new List<List<Pt>>();
         double[] cum_ = new double[1];
-        JsonNode props_ = new JsonObject(), prefs_ = new JsonObject(), actuators_ = new JsonObject();
+        JsonNode props_ = new JsonObject(), prefs_ = new JsonObject();
+        string actuators_ = "not run";
         JsonNode config_ = new JsonObject { ["corrections_source"] = 1, ["selected_ntrip_login"] = 0, ["ntrip_logins"] = new JsonArray(), ["low_fuel_return"] = true, ["display_contrast"] = 0.96, ["enhanced_pid"] = true };
         JsonNode settings_ = new JsonObject { ["mow_speed_percent"] = 80.0, ["transport_speed_percent"] = 100.0, ["enable_pto"] = true };
         JsonObject vehicle_, hours_;
@@ -93,13 +90,9 @@ namespace Servers
         }
 
         /// <summary>
-        /// "1.2.3" reads as 1.2; no version reads as 0.
+        /// A version such as "1.000"; none reads as 0.
         /// </summary>
-        public static double Version(string text)
-        {
-            double.TryParse(string.Join(".", (text ?? "").Split('.').Take(2)), NumberStyles.Float, CultureInfo.InvariantCulture, out double v);
-            return v;
-        }
+        public static double Version(string text) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
 
         bool Moving => state_ == St.Mowing || state_ == St.ReturningHome || state_ == St.Recording;
 
@@ -120,9 +113,7 @@ namespace Servers
         {
             log_.Add(DateTime.UtcNow.Ticks + "~" + value + "~" + description.Replace('~', '-'));
             if (log_.Count > 200)
-            {
                 log_.RemoveAt(0);
-            }
         }
 
         void Later(double seconds, Action act) => later_.Add((uptime_ + seconds, act));
@@ -150,13 +141,9 @@ namespace Servers
                 AddHours("Engine", dt);
             }
             if (Blades)
-            {
                 AddHours("Blade_Motors", dt);
-            }
             if (speed_ > 0)
-            {
                 AddHours("Drive_Wheels", dt);
-            }
             speed_ = 0;
             if (Moving && !engine_)
             {
@@ -164,9 +151,7 @@ namespace Servers
                 Set(St.Paused, "Engine Off");
             }
             if (Moving)
-            {
                 Drive(dt);
-            }
             if (state_ == St.Updating && (update_ += dt * 10) >= 100)
             {
                 installed_ = Latest;
@@ -174,13 +159,9 @@ namespace Servers
                 Out(VersionInfo());
             }
             if (job_ == Job.Plan && state_ == St.Mowing && !stuck_once_ && path_.Count >= 10 && Progress() >= 50)
-            {
                 Stick();
-            }
             if (job_ == Job.Plan && state_ == St.Mowing && fuel_ < 10 && Flag(config_, "low_fuel_return"))
-            {
                 GoHome("Low Fuel");
-            }
             var faults = state_ == St.Stuck ? new[] { "Obstacle Detected~Bumper pressed, mower stopped", "Drive Stalled~Wheels blocked while mowing" }
                 : fuel_ < 15 ? new[] { "Low Fuel~" + fuel_.ToString("0") + "% left" } : new string[0];
             if (!faults.SequenceEqual(faults_))
@@ -197,7 +178,7 @@ namespace Servers
         /// </summary>
         void Drive(double dt)
         {
-            double v = state_ == St.Recording ? Length(path_) / 8
+            double v = state_ == St.Recording ? Length(path_) / 15
                 : job_ == Job.Plan ? MowSpeed * Num(settings_, "mow_speed_percent", "", 80) / 100 * Num(props_, "percentspeed", "defaultmowspeed", 70) / 100
                 : TransportSpeed * Num(settings_, "transport_speed_percent", "", 100) / 100;
             double left = v * dt;
@@ -206,9 +187,7 @@ namespace Servers
                 var next = path_[idx_ + 1];
                 double d = Dist(pos_, next);
                 if (d > 0.01)
-                {
                     heading_ = (float)((Math.Atan2(East(pos_, next), North(pos_, next)) * 180 / Math.PI + 360) % 360);
-                }
                 if (d <= left)
                 {
                     pos_ = next;
@@ -222,15 +201,13 @@ namespace Servers
                 }
             }
             speed_ = (float)v;
-            if (hist_ != null)
+            if (hist_ != null && job_ == Job.Plan)
             {
                 hist_.progress = idx_;
                 hist_.progress_time = DateTime.UtcNow;
             }
             if (idx_ < path_.Count - 1)
-            {
                 return;
-            }
             if (job_ == Job.Plan)
             {
                 Set(St.Finished, "Plan Complete");
@@ -273,9 +250,7 @@ namespace Servers
             idx_ = start;
             cum_ = new double[path.Count + 1];
             for (int i = 1; i < path.Count; i++)
-            {
                 cum_[i] = cum_[i - 1] + Dist(path[i - 1], path[i]);
-            }
             Out(F(M.CurrentPlan, w => Points(w, path_)));
         }
 
@@ -334,9 +309,7 @@ namespace Servers
                     break;
                 case M.CommandResume:
                     if ((state_ == St.Paused || state_ == St.Stuck) && job_ != Job.None)
-                    {
                         Set(resume_, "");
-                    }
                     break;
                 case M.CommandPlanAround:
                     if (state_ == St.Stuck)
@@ -371,8 +344,8 @@ namespace Servers
                 case M.CommandRecordPerimeter:
                     if (!Moving)
                     {
-                        // A ring of 16 points 10 m around where the mower stands, driven once round.
-                        var ring = Enumerable.Range(0, 16).Select(i => Offset(pos_, 10 * Math.Sin(i * Math.PI / 8), 10 * Math.Cos(i * Math.PI / 8))).ToList();
+                        // A ring of 16 points 8 m round where the mower stands, driven once round in 15 s.
+                        var ring = Enumerable.Range(0, 16).Select(i => Offset(pos_, 8 * Math.Sin(i * Math.PI / 8), 8 * Math.Cos(i * Math.PI / 8))).ToList();
                         SetPath(ring.Prepend(pos_).Append(ring[0]).ToList(), Job.Record);
                         Set(St.Recording, "");
                     }
@@ -416,14 +389,11 @@ namespace Servers
                     Later(3, () => { uptime_ = 0; later_.Clear(); Set(St.Idle, "Restarted"); Out(VersionInfo()); });
                     break;
                 case M.CommandPairActuators:
-                    Notify("Actuators paired");
-                    break;
                 case M.CommandReloadCalibration:
-                    Notify("Calibration reloaded");
+                    Notify(type == M.CommandPairActuators ? "Actuators paired" : "Calibration reloaded");
                     break;
                 case M.CommandActuatorDiagnostics:
-                    string result = engine_ ? "OK" : "Not Tested (Engine Off)";
-                    actuators_ = new JsonObject { ["actuator_steering"] = result, ["actuator_throttle"] = result, ["actuator_deck"] = result, ["actuator_test_time"] = DateTime.UtcNow.ToString("u") };
+                    actuators_ = (engine_ ? "OK" : "not tested, engine off") + " at " + DateTime.UtcNow.ToString("u");
                     Out(Diagnostics());
                     break;
                 case M.CommandRestartModem:
@@ -457,9 +427,7 @@ namespace Servers
                 keepouts_ = new List<List<Pt>>();
                 var holes = new BinaryReader(new MemoryStream(plan.interior_points ?? new byte[0]));
                 while (holes.BaseStream.Position < holes.BaseStream.Length)
-                {
                     keepouts_.Add(Unpack(holes, holes.ReadInt32()));
-                }
                 path = Unpack(new BinaryReader(new MemoryStream(plan.plan_points)), plan.plan_points.Length / 16);
                 plan = history_.Find(h => h.execution_time == plan.execution_time) ?? plan;
             }
@@ -474,13 +442,11 @@ namespace Servers
                     interior_points = Pack(w => keepouts_.ForEach(k => Points(w, k))), plan_points = Pack(w => path.ForEach(p => { w.Write(p.Lat); w.Write(p.Lon); })) };
             }
             if (!history_.Contains(plan))
-            {
                 history_.Add(plan);
-            }
             props_ = JsonNode.Parse(plan.properties ?? "{}");
             SetPath(path, Job.Plan, Math.Max(0, Math.Min(plan.progress, path.Count - 1)));
             hist_ = plan;
-            stuck_once_ = false;
+            stuck_once_ = Progress() >= 50;
             Out(Bounds());
             // Busy while it plans, then Ready until the operator at the mower confirms.
             Set(St.Busy, "Loading Plan");
@@ -514,22 +480,16 @@ namespace Servers
                         var p = ring[i];
                         var q = ring[(i + 1) % ring.Count];
                         if ((p.y > y) != (q.y > y))
-                        {
                             xs.Add(p.x + (y - p.y) * (q.x - p.x) / (q.y - p.y));
-                        }
                     }
                 }
                 xs.Sort();
                 if (back = !back)
-                {
                     xs.Reverse();
-                }
                 path.AddRange(xs.Select(x => Offset(o, x * c + y * s, -x * s + y * c)));
             }
             if (Flag(props_, "returntostart"))
-            {
                 path.Add(pos_);
-            }
             return path;
         }
 
@@ -622,9 +582,7 @@ namespace Servers
             Out(Diagnostics());
             Out(EStop());
             if (state_ == St.Stuck || (state_ == St.Mowing && count % 6 == 0))
-            {
                 Out(ObstacleMap());
-            }
         }
 
         byte[] Controller() => F(M.ControllingUserChange, w => { w.Write(ControllerId); Str(w, ControllerName); });
@@ -644,9 +602,11 @@ namespace Servers
             }
         });
 
-        byte[] Config() => F(M.MowerConfiguration, w => Str(w, config_.ToJsonString()));
+        byte[] Json(M type, JsonNode node) => F(type, w => Str(w, node.ToJsonString()));
 
-        byte[] Settings() => F(M.MowerRuntimeSettings, w => Str(w, settings_.ToJsonString()));
+        byte[] Config() => Json(M.MowerConfiguration, config_);
+
+        byte[] Settings() => Json(M.MowerRuntimeSettings, settings_);
 
         byte[] EStop() => F(M.EStopStatus, w =>
         {
@@ -678,7 +638,7 @@ namespace Servers
         {
             var info = (JsonObject)vehicle_.DeepClone();
             info["Hours"] = new JsonObject(hours_.Select(h => KeyValuePair.Create(h.Key, (JsonNode)Math.Round((double)h.Value, 1)))).ToJsonString();
-            return F(M.MowerVehicleInfo, w => Str(w, info.ToJsonString()));
+            return Json(M.MowerVehicleInfo, info);
         }
 
         byte[] Diagnostics()
@@ -688,18 +648,14 @@ namespace Servers
                 ["state"] = state_.ToString(),
                 ["engine_running"] = engine_,
                 ["engine_rpm"] = engine_ ? 3100 + (int)(speed_ * 100) : 0,
-                ["blades_on"] = Blades,
                 ["fuel_percent"] = Math.Round(fuel_, 1),
                 ["gps_fix"] = (int?)config_?["corrections_source"] > 0 ? "RTK Fixed" : "3D Fix",
                 ["radio_bars"] = radio_,
                 ["plan_point"] = idx_ + " of " + path_.Count,
                 ["uptime_s"] = (int)uptime_,
+                ["actuator_test"] = actuators_,
             };
-            foreach (var a in actuators_.AsObject())
-            {
-                diag[a.Key] = a.Value.DeepClone();
-            }
-            return F(M.MowerDiagnostics, w => Str(w, diag.ToJsonString()));
+            return Json(M.MowerDiagnostics, diag);
         }
 
         /// <summary>
