@@ -1383,7 +1383,7 @@ namespace FenroMex
                         sw.Restart();
                     }
                 }
-                    catch (AggregateException ae)
+                    catch (Exception ae) when (ae is AggregateException || ae is ObjectDisposedException)
                     {
                         var ie = ae.InnerException;
 

@@ -98,6 +98,8 @@ public class Phone : SynchronizationContext, IPlatformServices, ISystemResources
         MessagingCenter.Subscribe<Page, AlertArguments>(this, "Xamarin.SendAlert", (p, a) => Open(a));
         MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, "Xamarin.ShowActionSheet", (p, a) => Open(a));
         MessagingCenter.Subscribe<Page, PromptArguments>(this, "Xamarin.SendPrompt", (p, a) => Open(a));
+        // A phone always has the personal folder (MyDocuments, where the app keeps rcm_crash.txt).
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify));
         var app = new App();
         app.DescendantAdded += (s, e) => Enable(e.Element);
         app.SendStart();

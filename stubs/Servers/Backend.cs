@@ -253,6 +253,11 @@ namespace Servers
                 new Claim("support", user.Support ? "true" : "false")
             };
             Console.WriteLine($"{user.First} ({phone}) signed in");
+            // A sign-in uses up the PINs asked for; only unused PIN requests count against the limit.
+            lock (pin_requests_)
+            {
+                pin_requests_.Remove(phone);
+            }
             return Results.Json(Tokens.Issue(claims, TimeSpan.FromMinutes(data_.token_minutes)));
         }
 

@@ -88,7 +88,8 @@ namespace Xamarin.Essentials
         {
             if (string.IsNullOrWhiteSpace(key))
                 throw new ArgumentNullException(nameof(key));
-            return Task.FromResult(EssentialsFile.Get("secure", key));
+            // Answered on a worker thread, as the phone does.
+            return Task.Run(() => EssentialsFile.Get("secure", key));
         }
 
         public static Task SetAsync(string key, string value)
