@@ -157,6 +157,7 @@ namespace FenroMex
             CurrentUser = null;
             SupportingBranchId = null;
             SupportingBranchName = null;
+            MowersPage.NeedsReset = true;
             SecureStorage.Remove(LoginKey);
             connection_.Logout();
 

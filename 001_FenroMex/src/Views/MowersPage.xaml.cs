@@ -19,6 +19,7 @@ namespace FenroMex.Views
         private CollectionView ItemsListView;
 
         private string _cachedSearchText = string.Empty;
+        private bool appeared_ = false;
 
         /// <summary>
         /// Set when technician mode or the supported branch changes; the list reloads when next
@@ -38,6 +39,12 @@ namespace FenroMex.Views
             base.OnAppearing();
 
             viewModel.OnAppearing();
+            // The banner follows the data server link while the page is shown.
+            if (!appeared_)
+            {
+                appeared_ = true;
+                Device.StartTimer(TimeSpan.FromSeconds(0.5), () => { DisconnectedLabel.IsVisible = !App.connection_.Connected(); return appeared_; });
+            }
             if (NeedsReset)
             {
                 NeedsReset = false;
@@ -96,6 +103,7 @@ namespace FenroMex.Views
                 return;
 
             base.OnDisappearing();
+            appeared_ = false;
 
             // Null is stored as empty so the comparison on appearing does not set the text to
             // null.
