@@ -371,7 +371,7 @@ namespace FenroMex.Views
 			}
 
 			// For technicians, the last item is "Add New Config" rather than a stored login.
-			if (NTRIPPicker.SelectedIndex == NTRIPPicker.Items.Count - 1)
+			if (App.ShowTechnicianOptions() && NTRIPPicker.SelectedIndex == NTRIPPicker.Items.Count - 1)
 			{
 				string name = await DisplayPromptAsync("Enter Name Of New Config", "", "Add", "", null, 50);
 
