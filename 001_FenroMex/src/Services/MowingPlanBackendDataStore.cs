@@ -85,14 +85,15 @@ namespace FenroMex.Services
         }
 
         /// <summary>
-        /// The plan with its outline and sections, alone in a list; null when it can't be had.
+        /// The plan with its outline and sections, alone in a list; an empty list when it can't be
+        /// had (the callers tell the user so).
         /// </summary>
         public async Task<List<MowingPlan>> GetCompanyMowingPlan(int id)
         {
             HttpResponseMessage response = await Send(HttpMethod.Get, $"api/MowingPlan/get/{id}");
             if (response == null)
             {
-                return null;
+                return new List<MowingPlan>();
             }
             return new List<MowingPlan> { JsonSerializer.Deserialize<MowingPlan>(await response.Content.ReadAsStringAsync(), options_) };
         }

@@ -648,6 +648,8 @@ namespace FenroMex.Views
             // The rounded angle is stored in the static field for the properties page to pick up.
             // Reopening the properties page passes control back to it.
             StripeAngle = Math.Round(StripeAngleSlider.Value);
+            // The plan's own preview comes back; Done redraws it at the new angle.
+            UpdatePlanPreview(false);
             ButtonEditPlan_Clicked(null, null);
         }
 
@@ -656,6 +658,7 @@ namespace FenroMex.Views
             StandardOptions.IsVisible = true;
             EditAngleOptions.IsVisible = false;
             // Cancel leaves StripeAngle at the value set when the slider opened.
+            UpdatePlanPreview(false);
             ButtonEditPlan_Clicked(null, null);
         }
     }
