@@ -49,7 +49,7 @@ public class Phone : SynchronizationContext, IPlatformServices, ISystemResources
   row <list> <index> | rowtap <list> <index> <name|text> | refresh <name>
   answer <button text | prompt text> | cancel    (the open dialog)
   touch <x> <y> [seconds] (pixels) | notify tap N
-  map [name] | longpress <lat> <lon> | polytap N | overlaytap N | pintap N|label | maptap <lat> <lon> | drag";
+  map [name] | longpress <lat> <lon> | polytap N | overlaytap N | pintap N|label | maptap <lat> <lon> | drag | zoom <factor> (pinch)";
     const double W = 400, H = 800, StatusBar = 24, NavBar = 56;
     static double Density => Xamarin.Essentials.DeviceDisplay.MainDisplayInfo.Density;
 
@@ -294,7 +294,7 @@ public class Phone : SynchronizationContext, IPlatformServices, ISystemResources
         string tail = w.Length > 0 ? rest.Substring(w[0].Length).Trim() : "";
         try
         {
-            if (dialogs_.Count > 0 && "tap type complete pick check slide row rowtap refresh touch outside tab longpress polytap overlaytap pintap maptap drag flyout".Split(' ').Contains(cmd) && !(cmd == "flyout" && rest.Length == 0))
+            if (dialogs_.Count > 0 && "tap type complete pick check slide row rowtap refresh touch outside tab longpress polytap overlaytap pintap maptap drag zoom flyout".Split(' ').Contains(cmd) && !(cmd == "flyout" && rest.Length == 0))
                 throw new HostError("a dialog is open: answer or cancel it");
             switch (cmd)
             {
@@ -327,6 +327,7 @@ public class Phone : SynchronizationContext, IPlatformServices, ISystemResources
                 case "longpress": Map().Map.CallOnLongTap(new Position(Num(Arg(w, 0)), Num(Arg(w, 1)))); break;
                 case "maptap": Map().Map.SendMapClicked(new Position(Num(Arg(w, 0)), Num(Arg(w, 1)))); break;
                 case "drag": Map().Map.CallOnDrag(1); break;
+                case "zoom": Zoom(Num(Arg(w, 0))); break;
                 case "polytap": PolyTap(Arg(w, 0)); break;
                 case "overlaytap": OverlayTap(Arg(w, 0)); break;
                 case "pintap": PinTap(rest); break;
@@ -364,18 +365,33 @@ public class Phone : SynchronizationContext, IPlatformServices, ISystemResources
 
     static string Text(Element e) => e is Label l ? (l.FormattedText != null ? string.Concat(l.FormattedText.Spans.Select(s => s.Text)) : l.Text) : e is Button b ? b.Text : e is Image i ? Icon(i.Source) : e is ImageButton ib ? Icon(ib.Source) : (e as InputView)?.Text;
 
-    // Finds a visible element by its name, else by its text.
+    // Finds a visible element by its name, else by its text, else an unnamed one by its kind (e.g. searchbar).
     T Find<T>(string key, Element root = null) where T : Element
     {
         var names = Names(Scope());
         var all = Visible(root ?? Scope()).ToList();
-        var found = all.FirstOrDefault(e => Name(e, names) == key) ?? all.FirstOrDefault(e => Same(Text(e), key)) ?? throw new HostError("nothing named or showing '" + key + "' here");
+        var found = all.FirstOrDefault(e => Name(e, names) == key) ?? all.FirstOrDefault(e => Same(Text(e), key)) ?? all.FirstOrDefault(e => Name(e, names) == null && Same(e.GetType().Name, key)) ?? throw new HostError("nothing named or showing '" + key + "' here");
         return found as T ?? throw new HostError($"'{key}' is a {found.GetType().Name}");
     }
 
     static TapGestureRecognizer[] Taps(Element e) => e is View v ? v.GestureRecognizers.OfType<TapGestureRecognizer>().ToArray() : new TapGestureRecognizer[0];
 
-    static string Icon(ImageSource source) => (source as FileImageSource)?.File;
+    static string Icon(ImageSource source) => source is StreamImageSource s ? Bitmap(s) : (source as FileImageSource)?.File;
+
+    // A drawn image (a BMP from a stream), as its size and how many of its pixels are not transparent.
+    static string Bitmap(StreamImageSource source)
+    {
+        using var stream = new MemoryStream();
+        // On a worker: the image's own awaits must not wait for this (UI) thread.
+        Task.Run(() => source.Stream(CancellationToken.None)).Result.CopyTo(stream);
+        byte[] bmp = stream.ToArray();
+        if (bmp.Length < 54 || bmp[0] != 'B' || bmp[1] != 'M')
+            return "image";
+        int drawn = 0;
+        for (int i = BitConverter.ToInt32(bmp, 10) + 3; i < bmp.Length; i += 4)
+            drawn += bmp[i] != 0 ? 1 : 0;
+        return $"{BitConverter.ToInt32(bmp, 18)}x{BitConverter.ToInt32(bmp, 22)} bitmap, {drawn} px drawn";
+    }
 
     // A button is pressed, released and clicked; anything else sends the tap gestures of itself or its nearest ancestor.
     void Tap(Element root, string key, bool toolbar)
@@ -551,6 +567,15 @@ public class Phone : SynchronizationContext, IPlatformServices, ISystemResources
         Map().Map.CallOnPolyClick((string)polygon.MapElementId);
     }
 
+    // A pinch: the span shrinks by the factor round its centre; like a drag, the camera move is the user's gesture.
+    void Zoom(double factor)
+    {
+        var map = Map().Map;
+        var r = map.VisibleRegion;
+        map.MoveToRegion(new MapSpan(r.Center, r.LatitudeDegrees / factor, r.LongitudeDegrees / factor));
+        map.CallOnDrag(1);
+    }
+
     void OverlayTap(string index)
     {
         var overlay = Map().Overlays[Index(index, Map().Overlays.Count)];
@@ -631,7 +656,7 @@ public class Phone : SynchronizationContext, IPlatformServices, ISystemResources
     {
         string name = Name(e, names);
         bool tap = Taps(e).Length > 0;
-        if (e is Page || e is ActivityIndicator a && !a.IsRunning || e is Image && name == null && !tap)
+        if (e is Page || e is ActivityIndicator a && !a.IsRunning || e is Image im && name == null && !tap && !(im.Source is StreamImageSource))
             return null;
         string Q(string s) => "\"" + s?.Replace("\n", "\\n") + "\"";
         string value = e switch
@@ -829,7 +854,7 @@ class HostMap : AddOverlay
         var lines = Map.MapElements.OfType<Polyline>();
         var circles = Map.MapElements.OfType<Circle>();
         sb.Append(string.Concat(Map.Pins.Select((p, i) => $"\n  pin [{i}] \"{p.Label}\" {p.GetType().Name} {P(p.Position)}" + (p is MowerPin m ? $" heading {m.Rotation:0}" : ""))));
-        sb.Append(string.Concat(polygons.Select((p, i) => $"\n  polygon [{i}] {p.MapElementId} {p.Geopath.Count} points from {P(p.Geopath.FirstOrDefault())}" + (p is AdvancedPolygon a && a.IsClickable ? " clickable" : ""))));
+        sb.Append(string.Concat(polygons.Select((p, i) => $"\n  polygon [{i}] {p.MapElementId} {p.Geopath.Count} points from {P(p.Geopath.FirstOrDefault())}" + (p is AdvancedPolygon a && a.Holes?.Count > 0 ? $" with {a.Holes.Count} holes" : "") + (p is AdvancedPolygon c && c.IsClickable ? " clickable" : ""))));
         sb.Append(string.Concat(lines.Select((p, i) => $"\n  polyline [{i}] {p.MapElementId} {p.Geopath.Count} points {P(p.Geopath.FirstOrDefault())} to {P(p.Geopath.LastOrDefault())}")));
         sb.Append(string.Concat(circles.Select((c, i) => $"\n  circle [{i}] {c.MapElementId} {P(c.Center)} radius {c.Radius.Meters:0.#} m")));
         sb.Append(string.Concat(Overlays.Select((o, i) => $"\n  overlay [{i}] {o.Id} {o.Image} at {P(o.Position)} bearing {o.Bearing:0} width {o.WidthM:0.##} m" + (o.Visible ? "" : " hidden") + (o.Clickable ? " clickable" : ""))));

@@ -204,7 +204,7 @@ namespace Servers
             api.MapPost("MowingPlan/outline/{id}", async (int id, HttpRequest request, ClaimsPrincipal user) =>
             {
                 byte[] outline = await ReadBody(request);
-                return Change(id, user, p => SetOutline(p, outline));
+                return Change(id, user, p => SetOutline(p, outline) && NewPlan(p));
             });
         }
 
@@ -367,6 +367,16 @@ namespace Servers
                 reader.BaseStream.Position += count * 16;
             }
             plan.OriginalMowPlan.ExclusionPoints = keepouts.Length == 0 ? null : keepouts;
+            return true;
+        }
+
+        /// <summary>
+        /// An outline saved anew (a perimeter recorded with a mower) makes a newly recorded plan: the
+        /// data server tells the users of the plan's branch (NewMowerPlan, the app's "plan N" notification).
+        /// </summary>
+        static bool NewPlan(Plan plan)
+        {
+            DataServer.Broadcast(plan.CompanyId, DataServer.Frame(M.NewMowerPlan, 0, w => w.Write(plan.Id)));
             return true;
         }
 

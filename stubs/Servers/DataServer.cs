@@ -17,7 +17,7 @@ namespace Servers
     {
         UserInfo = 0, LoadPlan = 1, CommandPause = 2, CommandResume = 3, CommandGoHome = 4, CommandPlanAround = 5,
         CommandCancelPlan = 6, CommandUpdate = 7, CommandSoftRestart = 8, CommandHardRestart = 9, CommandCheckUpdates = 15,
-        NotifyUser = 20, CurrentPlan = 69, ControllingUserChange = 70, MowerRuntimeSettings = 71,
+        NotifyUser = 20, NewMowerPlan = 50, CurrentPlan = 69, ControllingUserChange = 70, MowerRuntimeSettings = 71,
         SetMowerRuntimeSettings = 72, SetMowerUserPreferences = 73, MowerConfiguration = 75, SetMowerConfiguration = 76,
         CurrentFaults = 99, Heartbeat = 100, CurrentBounds = 169, ObstacleBounds = 170, MowerVersionInfo = 180,
         UserConnect = 200, UserDisconnect = 201, MowerDiagnostics = 220, CommandRequestMowerLogs = 222, MowerLogResponse = 223,

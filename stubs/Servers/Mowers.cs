@@ -34,6 +34,12 @@ namespace Servers
         const double MetresPerDegree = 111320, DeckWidth = 1.5, MowSpeed = 2.0, TransportSpeed = 3.0;
 
         /// <summary>
+        /// A plan is mowed in fast-forward, this many seconds of its path each second, so that a run
+        /// shows its progress, the obstacle half way and the finish in a minute or so, not hours.
+        /// </summary>
+        const double FastForward = 400;
+
+        /// <summary>
         /// The newest software version in the fleet: the one an older mower updates to.
         /// </summary>
         public static double Latest;
@@ -94,6 +100,8 @@ namespace Servers
         /// </summary>
         public static double Version(string text) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0;
 
+        double Pace => job_ == Job.Plan ? FastForward : 1;
+
         bool Moving => state_ == St.Mowing || state_ == St.ReturningHome || state_ == St.Recording;
 
         bool Blades => engine_ && job_ == Job.Plan && state_ == St.Mowing && Flag(settings_, "enable_pto") && Flag(props_, "enablepto");
@@ -152,6 +160,9 @@ namespace Servers
             }
             if (Moving)
                 Drive(dt);
+            // While stuck, the obstacle map once a second: the app drops a map not renewed for 2 s.
+            if (state_ == St.Stuck && Math.Floor(uptime_) != Math.Floor(uptime_ - dt))
+                Out(ObstacleMap());
             if (state_ == St.Updating && (update_ += dt * 10) >= 100)
             {
                 installed_ = Latest;
@@ -181,7 +192,7 @@ namespace Servers
             double v = state_ == St.Recording ? Length(path_) / 15
                 : job_ == Job.Plan ? MowSpeed * Num(settings_, "mow_speed_percent", "", 80) / 100 * Num(props_, "percentspeed", "defaultmowspeed", 70) / 100
                 : TransportSpeed * Num(settings_, "transport_speed_percent", "", 100) / 100;
-            double left = v * dt;
+            double left = v * dt * Pace;
             while (left > 0 && idx_ < path_.Count - 1)
             {
                 var next = path_[idx_ + 1];
@@ -352,6 +363,7 @@ namespace Servers
                     break;
                 case M.RecordedPerimeterAck:
                     Log("Perimeter", "Recorded perimeter " + r.ReadUInt32() + " received by the app");
+                    Console.WriteLine($"mower {Serial}: the app acknowledged its recorded perimeter");
                     break;
                 case M.SetMowerConfiguration:
                     config_ = JsonNode.Parse(r.ReadBytes(r.ReadInt32()));
@@ -363,6 +375,7 @@ namespace Servers
                     break;
                 case M.SetMowerUserPreferences:
                     prefs_ = JsonNode.Parse(r.ReadBytes(r.ReadInt32()));
+                    Log("Preferences", prefs_.ToJsonString());
                     break;
                 case M.CommandRequestMowerLogs:
                     s.Send(F(M.MowerLogResponse, w => Str(w, JsonSerializer.Serialize(log_))));
@@ -561,7 +574,7 @@ namespace Servers
             w.Write((byte)(engine_ ? 138 : 126));
             w.Write((byte)"pwb"[(int)(Serial % 3)]);
             w.Write((byte)((engine_ ? 1 : 0) | 2 | radio_ << 2 | (Blades ? 0x20 : 0)));
-            w.Write((ushort)Math.Min(ushort.MaxValue, speed_ > 0 ? (cum_[Math.Max(0, path_.Count - 1)] - cum_[idx_]) / speed_ : 0));
+            w.Write((ushort)Math.Min(ushort.MaxValue, speed_ > 0 ? (cum_[Math.Max(0, path_.Count - 1)] - cum_[idx_]) / speed_ / Pace : 0));
             var bytes = Encoding.ASCII.GetBytes(status);
             w.Write((byte)Math.Min(255, bytes.Length));
             w.Write(bytes, 0, Math.Min(255, bytes.Length));
@@ -574,14 +587,14 @@ namespace Servers
             F(M.CurrentFaults, w => { w.Write((uint)faults_.Length); Array.ForEach(faults_, f => Str(w, f)); }), Vehicle(), Diagnostics() };
 
         /// <summary>
-        /// Every five seconds the readings that drift; an obstacle map every half minute while mowing, and while stuck.
+        /// Every five seconds the readings that drift; an obstacle map every half minute while mowing.
         /// </summary>
         public void Periodic(int count)
         {
             Out(Vehicle());
             Out(Diagnostics());
             Out(EStop());
-            if (state_ == St.Stuck || (state_ == St.Mowing && count % 6 == 0))
+            if (state_ == St.Mowing && count % 6 == 0)
                 Out(ObstacleMap());
         }
 

@@ -221,9 +221,8 @@ namespace FenroMex.Views
                 // center map on selected mower
                 foreach (Pin p in map.Pins)
                 {
-                    // This also runs over pins whose label is not a serial number, such as "Home
-                    // Location", which will not parse as a number.
-                    if(Int32.Parse(p.Label) == selected_serial_number_)
+                    // Home pins ("Home Location") share map.Pins; only mower pins carry a serial.
+                    if(p is MowerPin && Int32.Parse(p.Label) == selected_serial_number_)
                     {
                         // Unlike tracking, this resets the zoom to a 0.1 mile radius around the
                         // mower.

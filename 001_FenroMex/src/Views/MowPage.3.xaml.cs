@@ -442,7 +442,7 @@ namespace FenroMex.Views
                 foreach (Pin pin in map.Pins)
                 {
                     //tracking mower
-                    if (Int32.Parse(pin.Label) == selected_serial_number_)
+                    if (pin is MowerPin && Int32.Parse(pin.Label) == selected_serial_number_)
                     {
                         // A 0,0 position is taken to mean the mower has no fix yet, so the map is
                         // not moved.
@@ -612,7 +612,7 @@ namespace FenroMex.Views
         async void ButtonSplitPlan_Clicked(object sender, EventArgs e)
         {
             string action = await DisplayActionSheet("Select Number of Mow Sections?", "Cancel", null, "2", "3");
-            if(action.Equals("Cancel") || loaded_plan_ == null)
+            if(action == null || action.Equals("Cancel") || loaded_plan_ == null)
             {
                 return;
             }

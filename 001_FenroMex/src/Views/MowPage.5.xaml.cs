@@ -35,6 +35,7 @@ namespace FenroMex.Views
             // Selection check mark
             var selected_image = new Image
             {
+                StyleId = "selected_image",
                 Source = ImageSource.FromFile("checkmark.png"),
                 WidthRequest = 25.0,
                 HeightRequest = 25.0,

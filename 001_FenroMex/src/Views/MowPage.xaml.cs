@@ -180,7 +180,7 @@ namespace FenroMex.Views
             MowerActionButtonTapped = new Command<MowerDetailStruct>(OnMowerActionTapped);
 
             InitializeComponent();
-
+            BindableLayout.SetItemTemplate(MowerInfoListView, CreateMowerItemTemplate());
 
             map.OnMapDrag += Map_OnMapDrag;
             map.OnPolyClick += Map_OnPolyClick;
