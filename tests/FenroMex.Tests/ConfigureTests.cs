@@ -1,51 +1,21 @@
 using System;
-using System.Diagnostics;
-using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace FenroMex.Tests
 {
     public class ConfigureTests
     {
-        const string Caster = "22148", Gear = "rowtap ItemsListView 0 gear_white.png", Take1001 = "flyout Machines; wait 2; tap Connect; answer 2468; wait 3; " + Gear;
+        const string Caster = "27002", Gear = "rowtap ItemsListView 0 gear_white.png", Take1001 = "flyout Machines; wait 2; tap Connect; answer 2468; wait 3; " + Gear;
         const string Alice = Phone.LogInAlice + "; ", Ben = "type PhoneNumber 5550100002; tap ButtonSendCode; wait 1; type PinNumber 7350; tap ButtonSignIn; wait 2; ";
 
         /// <summary>Runs each script on a phone of its own against servers of this test's own (mowers keep what they are sent).</summary>
         static string Run(params string[] scripts)
         {
-            Process Start(string program)
-            {
-                var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, program)) { RedirectStandardInput = true, RedirectStandardOutput = true };
-                foreach (string pair in ("FENROMEX_BACKEND_PORT=28480 FENROMEX_DATA_SERVER_PORT=28400 FENROMEX_TEST_DATA_SERVER_PORT=28401 FENROMEX_CASTER_PORT=" + Caster
-                    + " FENROMEX_BACKEND=http://127.0.0.1:28480/ FENROMEX_DATA_SERVER=127.0.0.1").Split(' '))
-                    info.Environment[pair.Split('=')[0]] = pair.Split('=')[1];
-                info.Environment["FENROMEX_DATA_SERVER_THUMBPRINT"] = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data-server.thumbprint")).Trim();
-                info.Environment["HOME"] = info.Environment["FENROMEX_DATA_DIR"] = Phone.NewDataDir();
-                return Process.Start(info);
-            }
-            using Process servers = Start("Servers");
-            try
-            {
-                while (servers.StandardOutput.ReadLine()?.StartsWith("data server on") == false)
-                {
-                }
-                new Thread(() => servers.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
-                string output = "";
-                foreach (string script in scripts)
-                {
-                    using Process app = Start("FenroMexHost");
-                    app.StandardInput.Write(script.Replace("; ", "\n") + "\nquit\n");
-                    app.StandardInput.Close();
-                    output += app.StandardOutput.ReadToEnd();
-                    Assert.True(app.WaitForExit(60000));
-                }
-                return output;
-            }
-            finally
-            {
-                servers.Kill();
-            }
+            using var servers = new Servers();
+            string output = "";
+            foreach (string script in scripts)
+                output += servers.Run(script);
+            return output;
         }
 
         static string After(string output, string command) => output.Substring(output.LastIndexOf("> " + command));

@@ -1,9 +1,5 @@
 using System;
-using System.Diagnostics;
-using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace FenroMex.Tests
@@ -15,43 +11,14 @@ namespace FenroMex.Tests
 
         /// <summary>
         /// Runs the script after Alice's sign-in against servers of the test's own (the mowers keep what a
-        /// test does to them) on ports of this class; the servers stop when the command kill_at starts.
+        /// test does to them); the servers stop when the command kill_at starts.
         /// </summary>
         static string Run(string script, string kill_at = null)
         {
-            Process Start(string program)
-            {
-                var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, program)) { RedirectStandardInput = true, RedirectStandardOutput = true };
-                string dir = Phone.NewDataDir(), thumbprint = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data-server.thumbprint")).Trim();
-                foreach (string pair in ("FENROMEX_BACKEND_PORT=26580 FENROMEX_DATA_SERVER_PORT=26500 FENROMEX_TEST_DATA_SERVER_PORT=26501 FENROMEX_CASTER_PORT=22165 "
-                    + $"FENROMEX_BACKEND=http://127.0.0.1:26580/ FENROMEX_TEST_BACKEND=http://127.0.0.1:26580/ FENROMEX_DATA_SERVER=127.0.0.1 "
-                    + $"FENROMEX_DATA_SERVER_THUMBPRINT={thumbprint} HOME={dir} FENROMEX_DATA_DIR={dir}").Split(' '))
-                    info.Environment[pair.Remove(pair.IndexOf('='))] = pair.Substring(pair.IndexOf('=') + 1);
-                return Process.Start(info);
-            }
-            using Process servers = Start("Servers");
-            try
-            {
-                while (servers.StandardOutput.ReadLine()?.StartsWith("data server on") == false)
-                {
-                }
-                new Thread(() => servers.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
-                using Process app = Start("FenroMexHost");
-                app.StandardInput.Write((Phone.LogInAlice + "; " + script + "; quit").Replace("; ", "\n") + "\n");
-                app.StandardInput.Close();
-                var output = new StringBuilder();
-                for (string line; (line = app.StandardOutput.ReadLine()) != null; output.Append(line + "\n"))
-                    if (line == "> " + kill_at)
-                        servers.Kill();
-                Assert.True(app.WaitForExit(60000), "the app did not end");
-                Assert.DoesNotContain("app crashed", output.ToString());
-                return output.ToString();
-            }
-            finally
-            {
-                if (!servers.HasExited)
-                    servers.Kill();
-            }
+            using var servers = new Servers();
+            string output = servers.Run(Phone.LogInAlice + "; " + script, null, line => { if (line == "> " + kill_at) servers.Kill(); });
+            Assert.DoesNotContain("app crashed", output);
+            return output;
         }
 
         static string After(string output, string command) => output.Substring(output.LastIndexOf("> " + command));

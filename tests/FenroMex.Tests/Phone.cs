@@ -1,7 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -11,72 +11,94 @@ using Xunit;
 namespace FenroMex.Tests
 {
     /// <summary>
-    /// Runs the app as the start command does: the stand-in servers once for the test run, on ports
-    /// of their own, and for each script the app under the phone stand-in as its own process.
+    /// The stand-in servers as the start command starts them, on ports of the tests' own: a shared
+    /// set for the whole test run, or a fresh set for one test whose mowers keep what it does to them.
     /// </summary>
-    public static class Phone
+    public sealed class Servers : IDisposable
     {
-        public const int BackendPort = 25080, DataServerPort = 25000, TestDataServerPort = 25001, CasterPort = 22101;
+        public static readonly Servers Shared = new Servers(25000);
 
-        static readonly Lazy<Process> servers_ = new Lazy<Process>(StartServers);
+        public readonly int BackendPort, DataServerPort;
+        readonly int base_;
+        readonly string data_dir_ = Phone.NewDataDir();
+        Process process_;
 
-        public static string NewDataDir() => Directory.CreateTempSubdirectory("fenromex-").FullName;
-
-        static Process Start(string program, string data_dir)
+        /// <summary>Fresh servers, on the ports that follow 27000.</summary>
+        public Servers() : this(27000)
         {
-            var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, program))
+        }
+
+        Servers(int base_port)
+        {
+            base_ = base_port;
+            BackendPort = base_port + 80;
+            DataServerPort = base_port;
+            Start();
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Kill();
+        }
+
+        public Process Program(string program, string data_dir)
+        {
+            var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, program)) { RedirectStandardInput = true, RedirectStandardOutput = true };
+            string backend = $"http://127.0.0.1:{BackendPort}/";
+            foreach (var (name, value) in new[] { ("FENROMEX_DATA_DIR", data_dir), ("HOME", data_dir),
+                ("FENROMEX_BACKEND_PORT", BackendPort.ToString()), ("FENROMEX_DATA_SERVER_PORT", DataServerPort.ToString()),
+                ("FENROMEX_TEST_DATA_SERVER_PORT", (base_ + 1).ToString()), ("FENROMEX_CASTER_PORT", (base_ + 2).ToString()),
+                ("FENROMEX_BACKEND", backend), ("FENROMEX_TEST_BACKEND", backend), ("FENROMEX_DATA_SERVER", "127.0.0.1"),
+                ("FENROMEX_DATA_SERVER_THUMBPRINT", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data-server.thumbprint")).Trim()) })
             {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            var env = new Dictionary<string, string>
-            {
-                ["FENROMEX_DATA_DIR"] = data_dir,
-                ["HOME"] = data_dir,
-                ["FENROMEX_BACKEND_PORT"] = BackendPort.ToString(),
-                ["FENROMEX_DATA_SERVER_PORT"] = DataServerPort.ToString(),
-                ["FENROMEX_TEST_DATA_SERVER_PORT"] = TestDataServerPort.ToString(),
-                ["FENROMEX_CASTER_PORT"] = CasterPort.ToString(),
-                ["FENROMEX_BACKEND"] = $"http://127.0.0.1:{BackendPort}/",
-                ["FENROMEX_TEST_BACKEND"] = $"http://127.0.0.1:{BackendPort}/",
-                ["FENROMEX_DATA_SERVER"] = "127.0.0.1",
-                ["FENROMEX_DATA_SERVER_THUMBPRINT"] = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data-server.thumbprint")).Trim(),
-            };
-            foreach (var pair in env)
-            {
-                info.Environment[pair.Key] = pair.Value;
+                info.Environment[name] = value;
             }
             return Process.Start(info);
         }
 
-        static Process StartServers()
+        /// <summary>Starts the servers again on the same data; ready once the data server, the last to start, says so.</summary>
+        public void Start()
         {
-            Process servers = Start("Servers", NewDataDir());
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => servers.Kill();
-            // Ready once the data server, the last to start, has said so.
-            string line;
-            while ((line = servers.StandardOutput.ReadLine()) != null && !line.StartsWith("data server on"))
+            process_ = Program("Servers", data_dir_);
+            while (process_.StandardOutput.ReadLine()?.StartsWith("data server on") == false)
             {
             }
-            new Thread(() => servers.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
-            return servers;
+            Process process = process_;
+            new Thread(() => process.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
         }
 
-        /// <summary>
-        /// Runs the app with one command a line and gives back what it showed. A run that
-        /// quits or crashes ends the process.
-        /// </summary>
-        public static string Run(string script, string data_dir = null)
+        public void Kill()
         {
-            _ = servers_.Value;
-            using Process app = Start("FenroMexHost", data_dir ?? NewDataDir());
+            if (!process_.HasExited)
+            {
+                process_.Kill();
+                process_.WaitForExit();
+            }
+        }
+
+        public void Dispose() => Kill();
+
+        /// <summary>
+        /// Runs the app with one command a line (commands separated by "; ") and gives back what
+        /// it showed; on_line sees each line as it comes. A run that quits or crashes ends it.
+        /// </summary>
+        public string Run(string script, string data_dir = null, Action<string> on_line = null)
+        {
+            using Process app = Program("FenroMexHost", data_dir ?? Phone.NewDataDir());
             app.StandardInput.Write(script.Replace("; ", "\n") + "\nquit\n");
             app.StandardInput.Close();
-            string output = app.StandardOutput.ReadToEnd() + app.StandardError.ReadToEnd();
+            var output = new StringBuilder();
+            for (string line; (line = app.StandardOutput.ReadLine()) != null; output.Append(line + "\n"))
+            {
+                on_line?.Invoke(line);
+            }
             Assert.True(app.WaitForExit(120000), "the app did not end");
-            return output;
+            return output.ToString();
         }
+    }
+
+    public static class Phone
+    {
+        public static string NewDataDir() => Directory.CreateTempSubdirectory("fenromex-").FullName;
+
+        /// <summary>Runs the app against the shared servers.</summary>
+        public static string Run(string script, string data_dir = null) => Servers.Shared.Run(script, data_dir);
 
         /// <summary>Signs Alice (operator, branch North) in, as the login page asks.</summary>
         public const string LogInAlice = "type PhoneNumber 5550100001; tap ButtonSendCode; wait 1; type PinNumber 4821; tap ButtonSignIn; wait 2";
