@@ -8,20 +8,6 @@ namespace FenroMex.Tests
 {
     public class LoginTests
     {
-        /// <summary>Runs app code in this process on the preferences and login kept in data_dir.</summary>
-        static T InDataDir<T>(string data_dir, Func<T> run)
-        {
-            Environment.SetEnvironmentVariable("FENROMEX_DATA_DIR", data_dir);
-            try
-            {
-                return run();
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("FENROMEX_DATA_DIR", null);
-            }
-        }
-
         [Fact]
         public void LogInShowsTheUserOnHome()
         {
@@ -51,7 +37,7 @@ namespace FenroMex.Tests
 
             var expired = new JwtSecurityToken(claims: new[] { new Claim("first", "Alice") },
                 notBefore: DateTime.UtcNow.AddHours(-2), expires: DateTime.UtcNow.AddHours(-1));
-            InDataDir(dir, () => SecureStorage.SetAsync("login", new JwtSecurityTokenHandler().WriteToken(expired)).Wait(1000));
+            Phone.InDataDir(dir, () => SecureStorage.SetAsync("login", new JwtSecurityTokenHandler().WriteToken(expired)).Wait(1000));
             string output = Phone.Run("wait 1", dir);
             Assert.Contains("dialog alert \"Logged Out\": \"Login expired. Please log in again.\"", output);
             Assert.DoesNotContain("HomePage", output);
@@ -71,9 +57,9 @@ namespace FenroMex.Tests
             string dir = Phone.NewDataDir();
             Assert.Contains("label TestServerLabel: \"Using test server. Tap to switch back.\"",
                 Phone.Run("tap ImageLogo; tap ImageLogo; tap ImageLogo; tap ImageLogo; tap ImageLogo", dir));
-            Assert.Equal(Constants.TestDataServerPort, InDataDir(dir, () => App.GetMachinesConnectionInfo().Port));
+            Assert.Equal(Constants.TestDataServerPort, Phone.InDataDir(dir, () => App.GetMachinesConnectionInfo().Port));
             Assert.Contains("- label TestServerLabel", Phone.Run("page; tap TestServerLabel", dir));
-            Assert.Equal(Constants.DataServerPort, InDataDir(dir, () => App.GetMachinesConnectionInfo().Port));
+            Assert.Equal(Constants.DataServerPort, Phone.InDataDir(dir, () => App.GetMachinesConnectionInfo().Port));
         }
     }
 }

@@ -97,6 +97,20 @@ namespace FenroMex.Tests
     {
         public static string NewDataDir() => Directory.CreateTempSubdirectory("fenromex-").FullName;
 
+        /// <summary>Runs app code in this process on the preferences and login kept in data_dir.</summary>
+        public static T InDataDir<T>(string data_dir, Func<T> run)
+        {
+            Environment.SetEnvironmentVariable("FENROMEX_DATA_DIR", data_dir);
+            try
+            {
+                return run();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("FENROMEX_DATA_DIR", null);
+            }
+        }
+
         /// <summary>Runs the app against the shared servers.</summary>
         public static string Run(string script, string data_dir = null) => Servers.Shared.Run(script, data_dir);
 
