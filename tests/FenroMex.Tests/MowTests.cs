@@ -46,14 +46,16 @@ namespace FenroMex.Tests
         [Fact]
         public void APickedPlanIsMowedGetsStuckHalfWayIsPlannedAroundAndIsSentAgainFromTheMowersHistory()
         {
-            string output = Run(Connect1001 + "; touch 200 120; tap ButtonSelectPlan; wait 1; tap Sort By: Name; type SearchBar Soccer; row PlanListView 0; wait 1; "
+            // Machines' row selects 1002; a touch on 1001's row then picks the mower that the plan goes to.
+            string output = Run(Connect1001.Replace("back", "tap Connect; answer 1357; wait 1; back") + "; flyout Machines; wait 2; row ItemsListView 1; wait 1; "
+                + "touch 200 120; tap ButtonSelectPlan; wait 1; tap Sort By: Name; type SearchBar Soccer; row PlanListView 0; wait 1; "
                 + "tap ButtonLoadPlan; wait 8; wait 10; map; touch 200 120 1; answer Done; tap RevisePlan_Button; wait 1; wait 1.5; "
                 + "tap ButtonSelectPlan; wait 1; tap Recently Mowed Plans; wait 1; row PlanListView 0; wait 0.5; tap ButtonLoadPlan; answer Yes; wait 6");
             Assert.Matches(@"> wait 8\n[^>]*""1001: Mowing \d+% 2.5 mph"" \| ""\d+ seconds left""", output);
             Assert.Contains("\"1001: Stuck On Obstacle (Obstacle)\" | \"(Long Tap For Faults)\"", output);
             Assert.Contains("frame StuckBar\n      label StuckAlert: \"Mower 1001 is stuck. Plan around obstacle?\"", output);
             // The obstacle's outline and the mower's obstacle map.
-            Assert.Matches(@"polygon \[1\] pg\d+ 5 points [^>]*overlay \[1\] go\d+ 32x32 px \(\d+ not transparent\)", After(output, "map"));
+            Assert.Matches(@"polygon \[\d\] pg\d+ 5 points [^>]*overlay \[\d\] go\d+ 32x32 px \(\d+ not transparent\)", After(output, "map"));
             Assert.Contains("dialog alert \"Mower Faults\": \"Obstacle Detected\n  Bumper pressed, mower stopped\nDrive Stalled", output);
             Assert.Contains("\"1001: Busy (Planning Around)\"", output);
             // The plan from the history, sent after a confirm, goes on from where the mower left it, past the obstacle.
@@ -105,11 +107,14 @@ namespace FenroMex.Tests
         public void ARecordedOutlineIsToldByANotificationWhoseTapOpensThePlanOnTheMowPage()
         {
             string output = Run(Connect1001 + "; go //PlanPage; tap ButtonSelectPlan; wait 2; type searchbar soccer; row PlanListView 0; wait 1; longpress 44.6 -88.05; "
-                + "answer Re-record Perimeter; answer 1001; answer Continue; wait 17; tap ButtonSaveChanges; wait 1; answer OK; go //MowPage; notify tap 0; wait 1; map");
+                + "answer Re-record Perimeter; answer 1001; answer Continue; wait 17; tap ButtonSaveChanges; wait 1; answer OK; go //MowPage; notify tap 0; wait 1; map; "
+                + "tap ButtonSelectPlan; wait 1; type SearchBar North; row PlanListView 0; wait 1.5; page");
             Assert.Contains("notification 0: New Plan Recorded: Plan: 2 (plan 2)", output);
             Assert.Contains("label NotificationLabel: \"New Plan Recorded\\nPlan: 2\"", After(output, "go //MowPage"));
             Assert.Contains("== MowPage \"Mow: Soccer Pitch\"", After(output, "notify tap 0"));
             Assert.Matches(@"polygon \[0\] pg\d+ 16 points", After(output, "map"));
+            // A plan picked afterwards stays: coming back from Select Plan does not load the notification's plan again.
+            Assert.Contains("== MowPage \"Mow: North Field\"", After(output, "page"));
         }
     }
 }

@@ -32,8 +32,11 @@ namespace FenroMex.Views
 
         private INotificationManager notifications_;
 
-        public int select_mower { set { SelectMower((uint)value); } }
-        public int load_plan { set { LoadPlan(value); } }
+        // Shell applies a route's query again when the user comes back with "..", and 0 for a key that a
+        // later route lacks: a key acts only when the route being navigated to names it.
+        private string route_;
+        public int select_mower { set { if (route_?.Contains("select_mower=") != false) SelectMower((uint)value); } }
+        public int load_plan { set { if (route_?.Contains("load_plan=") != false) LoadPlan(value); } }
 
         private uint stuck_mower_ = 0;
 
@@ -192,6 +195,9 @@ namespace FenroMex.Views
             this.ButtonEdit.IsEnabled = false;
 
             DataStore = MowingPlanBackendDataStore.Instance();
+            // route_ stays null while the route that creates this page applies its query (only its own keys);
+            // a page pushed over this one applies none.
+            Shell.Current.Navigating += (sender, e) => { if (e.Source != ShellNavigationSource.Push) route_ = e.Target.Location.OriginalString; };
 
             notifications_ = DependencyService.Get<INotificationManager>();
             notifications_.NotificationSent += Notifications__NotificationSent;
