@@ -171,6 +171,9 @@ namespace FenroMex
         {
             if (CurrentUser == null || login_expiry_ <= DateTime.UtcNow)
             {
+                // Called from OnAppearing: Shell finishes showing the page first, else it marks the page
+                // appeared again after leaving it, and its OnAppearing never runs on the next visit.
+                await Task.Yield();
                 await Shell.Current.GoToAsync("//Login");
             }
         }

@@ -11,7 +11,8 @@ namespace FenroMex.Tests
         [Fact]
         public void LogInShowsTheUserOnHome()
         {
-            string output = Phone.Run(Phone.LogInAlice + "; page");
+            // Home, opened while nobody is signed in, sends the user to log in first.
+            string output = Phone.Run("go //HomePage; wait 1; " + Phone.LogInAlice + "; page");
             Assert.Contains("label welcome: \"Welcome Alice (Operator)\"", output);
             Assert.Contains("label companyName: \"Company: Greenfield Turf Care\"", output);
             Assert.Contains("label branchName: \"Branch: North\"", output);
