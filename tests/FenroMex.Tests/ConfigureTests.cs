@@ -66,7 +66,8 @@ namespace FenroMex.Tests
         [Fact]
         public void MountPointsComeFromTheNamedCasterAndAnOperatorPicksAnyConfig()
         {
-            string output = Run(Ben + Take1001 + "; tab 1; pick NTRIPPicker Add New Config; answer Alpha; tap ButtonEdit; type ServerEntry 127.0.0.1; type PortEntry 1; "
+            // A cancelled name leaves nothing selected, so "Add New Config" asks again.
+            string output = Run(Ben + Take1001 + "; tab 1; pick NTRIPPicker Add New Config; back; pick NTRIPPicker Add New Config; answer Alpha; tap ButtonEdit; type ServerEntry 127.0.0.1; type PortEntry 1; "
                 + "tap MountPointButton; wait 1; answer Dismiss; type PortEntry " + Caster + "; tap MountPointButton; wait 1; tap GRNFLD_N; tap SaveButton; "
                 + "pick NTRIPPicker Add New Config; answer Beta; pick NTRIPPicker Alpha; tap ButtonSave; wait 2; back; rowtap ItemsListView 0 Disconnect; answer Disconnect; wait 1",
                 Alice + Take1001 + "; tab 1; pick NTRIPPicker Beta");

@@ -29,7 +29,7 @@ namespace FenroMex.Views
 		/// <summary>
 		/// The last picker selection, restored when the user cancels adding a new config.
 		/// </summary>
-		int last_index_ = 0;
+		int last_index_ = -1;
 
 		string update_changelog_ = "";
 		string additional_version_info_ = "Unknown";
