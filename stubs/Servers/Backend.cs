@@ -287,7 +287,8 @@ namespace Servers
         {
             return data_.mowers.Where(m => m.BranchId == branch).Select(m => new
             {
-                m.MachineSerialNumber, m.BranchId, m.Latitude, m.Longitude, m.CurrentVersion, m.VehicleInfo, m.LastOnlineTime, m.TimePositionUpdated
+                m.MachineSerialNumber, m.BranchId, m.Latitude, m.Longitude, CurrentVersion = DataServer.InstalledVersion((uint)m.MachineSerialNumber) ?? m.CurrentVersion,
+                m.VehicleInfo, m.LastOnlineTime, m.TimePositionUpdated
             });
         }
 

@@ -88,6 +88,15 @@ namespace Servers
             Console.WriteLine("data server on 127.0.0.1:{0} and :{1}, {2} mowers online", port, testPort, mowers_.Count);
         }
 
+        /// <summary>
+        /// The version that a simulated mower runs (an update changes it); null for a mower not simulated.
+        /// </summary>
+        public static string InstalledVersion(uint serial)
+        {
+            lock (lock_)
+                return mowers_.Find(m => m.Serial == serial)?.InstalledVersion;
+        }
+
         static async Task Accept(TcpListener listener)
         {
             while (true)

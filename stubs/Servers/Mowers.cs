@@ -92,8 +92,13 @@ namespace Servers
                 hours_ = new JsonObject();
             }
             fuel_ = 60 + Serial % 40;
-            Log("State", "Powered on, software " + installed_.ToString("0.000", CultureInfo.InvariantCulture));
+            Log("State", "Powered on, software " + InstalledVersion);
         }
+
+        /// <summary>
+        /// The software version that the mower runs, written as in data.json.
+        /// </summary>
+        public string InstalledVersion => installed_.ToString("0.000", CultureInfo.InvariantCulture);
 
         /// <summary>
         /// A version such as "1.000"; none reads as 0.

@@ -36,11 +36,13 @@ namespace FenroMex.Tests
         {
             string gear = Gear.Replace(" 0 ", " 1 ");
             string output = Run(Alice + "flyout Machines; wait 2; tap Connect; answer 1357; wait 3; " + gear + "; tab 1; tap ServiceTabButton; tap ButtonUpdate; "
-                + "tap YesButton; " + gear + "; tab 1; tap ServiceTabButton; wait 2; wait 10");
+                + "tap YesButton; " + gear + "; tab 1; tap ServiceTabButton; wait 2; wait 10; back; refresh ItemsListView; wait 2; rowtap ItemsListView 1 icon_about.png");
             Assert.Contains("\"Current: 0.950 (stable)\" [tap]\n    label LatestVersion: \"Latest: 1.000 (stable)\"", output);
             Assert.Contains("label Changelog: \"Version 1.000, the newest", output);
             Assert.Contains("ButtonUpdate: \"Updating...\" (disabled)", After(output, "tap YesButton"));
             Assert.Contains("\"Current: 1.000 (stable)\"", After(output, "wait 10"));
+            // After a refresh, the backend lists the version that the mower now runs.
+            Assert.Contains("label CurrentVersion: \"Current Version: 1.000\"", After(output, "rowtap"));
         }
 
         [Fact]
