@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Security.Claims;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
@@ -67,7 +68,7 @@ namespace FenroMex
         public static bool EnableTechnicianModeCache { get; set; } = SettingsPage.TechnicianModeIsEnabled();
         public static bool ShowNotificationsAsToasts { get; set; } = true;
         public static AppVersion LatestVersion { get; set; }
-        public static readonly string BuildDate = File.GetLastWriteTime(typeof(App).Assembly.Location).ToString("yyyy-MM-dd");
+        public static readonly string BuildDate = typeof(App).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "BuildDate").Value;
 
         public App()
         {
@@ -80,7 +81,7 @@ namespace FenroMex
             connection_.StartThread();
 
             CrossFirebasePushNotification.Current.OnTokenRefresh += (sender, e) => connection_.SetPushNotificationToken(e.Token);
-            if (CrossFirebasePushNotification.Current.Token != null)
+            if (!string.IsNullOrEmpty(CrossFirebasePushNotification.Current.Token))
             {
                 connection_.SetPushNotificationToken(CrossFirebasePushNotification.Current.Token);
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Android;
 using Android.App;
 using Android.Content;
@@ -33,8 +34,9 @@ namespace FenroMex.Droid
             Xamarin.FormsMaps.Init(this, savedInstanceState);
             LoadApplication(new App());
 
-            if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
-                RequestPermissions(new[] { Manifest.Permission.PostNotifications }, 0);
+            // Location for the maps' user location and PlanPage's last known location; notifications from Android 13.
+            string[] location = { Manifest.Permission.AccessFineLocation, Manifest.Permission.AccessCoarseLocation };
+            RequestPermissions(Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu ? location.Append(Manifest.Permission.PostNotifications).ToArray() : location, 0);
             HandleNotificationIntent(Intent);
         }
 
