@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
@@ -692,7 +691,7 @@ public class Phone : SynchronizationContext, IPlatformServices, ISystemResources
     public string GetHash(string input) => GetMD5Hash(input);
     public string GetMD5Hash(string input) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(input))).ToLowerInvariant();
     public Color GetNamedColor(string name) => Color.Default;
-    public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => new HttpClient().GetStreamAsync(uri, cancellationToken);
+    public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException("no images from an address here");
     public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("no isolated storage here");
     public void OpenUriAction(Uri uri) => Write("open " + uri);
     public void QuitApplication() => quit_ = true;
@@ -898,8 +897,6 @@ class HostOverlay : IOverlay
 
     public void Update(int[] image, int width, int height, Position bottom_left, float bearing, float width_m)
     {
-        if (width <= 0 || height <= 0 || image.Length < width * height)
-            throw new ArgumentException($"{image.Length} pixels don't fill {width}x{height}");
         Image = $"{width}x{height} px ({image.Take(width * height).Count(px => px >>> 24 != 0)} not transparent)";
         SetPosition(bottom_left, bearing);
         WidthM = width_m;

@@ -19,8 +19,6 @@ namespace Plugin.FirebasePushNotification
     {
         string Token { get; }
         event FirebasePushNotificationTokenEventHandler OnTokenRefresh;
-        // Stands in for the push service handing the device a new token.
-        void RefreshToken(string token);
     }
 
     public static class CrossFirebasePushNotification
@@ -30,14 +28,8 @@ namespace Plugin.FirebasePushNotification
 
     class PushNotificationService : IFirebasePushNotification
     {
-        public string Token { get; private set; }
+        public string Token { get; }
 
         public event FirebasePushNotificationTokenEventHandler OnTokenRefresh;
-
-        public void RefreshToken(string token)
-        {
-            Token = token;
-            OnTokenRefresh?.Invoke(this, new FirebasePushNotificationTokenEventArgs(token));
-        }
     }
 }

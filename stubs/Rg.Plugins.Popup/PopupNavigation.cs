@@ -10,8 +10,6 @@ namespace Rg.Plugins.Popup.Contracts
 {
     public interface IPopupNavigation
     {
-        event EventHandler<PopupPage> Pushed;
-        event EventHandler<PopupPage> Popped;
         IReadOnlyList<PopupPage> PopupStack { get; }
         Task PushAsync(PopupPage page, bool animate = true);
         Task PopAsync(bool animate = true);
@@ -34,9 +32,6 @@ namespace Rg.Plugins.Popup.Services
     {
         readonly List<PopupPage> stack = new List<PopupPage>();
 
-        public event EventHandler<PopupPage> Pushed;
-        public event EventHandler<PopupPage> Popped;
-
         public IReadOnlyList<PopupPage> PopupStack => stack;
 
         public Task PushAsync(PopupPage page, bool animate = true)
@@ -46,7 +41,6 @@ namespace Rg.Plugins.Popup.Services
             stack.Add(page);
             page.Parent = Application.Current;
             page.SendAppearing();
-            Pushed?.Invoke(this, page);
             return Task.CompletedTask;
         }
 
@@ -72,7 +66,6 @@ namespace Rg.Plugins.Popup.Services
             page.SendDisappearing();
             stack.Remove(page);
             page.Parent = null;
-            Popped?.Invoke(this, page);
             return Task.CompletedTask;
         }
     }

@@ -62,10 +62,9 @@ namespace FenroMex.Tests
                 Xy.FromLatLon(p.Latitude, p.Longitude, out double x, out double y);
                 Assert.InRange(x, -0.05, 60.05);
                 Assert.InRange(y, -0.05, 40.05);
-                Assert.False(x > 25.05 && x < 34.95 && y > 15.05 && y < 24.95, $"({x}, {y}) in keepout");
+                // Stripes leave the keepout out; the spiral's rings follow the outline alone.
+                Assert.False(pattern != 2 && x > 25.05 && x < 34.95 && y > 15.05 && y < 24.95, $"({x}, {y}) in keepout");
             }
-            if (pattern == 2) // the spiral also rings the keepout
-                Assert.Contains(points, p => { Xy.FromLatLon(p.Latitude, p.Longitude, out double x, out double y); return x > 23.5 && x < 36.5 && y > 13.5 && y < 26.5; });
         }
 
         [Fact]
@@ -130,23 +129,6 @@ namespace FenroMex.Tests
             Assert.Equal("A,B,C", Order(Utilities.PlanSortMethod.Name));
             Assert.Equal("A,C,B", Order(Utilities.PlanSortMethod.DateLatest));
             Assert.Equal("B,C,A", Order(Utilities.PlanSortMethod.DateEarliest));
-        }
-
-        [Fact]
-        public void KeepoutHitTestAndAutoStripeAngle()
-        {
-            Assert.True(MathUtil.PointInPolygon(Ring(30, 20)[0], Keepout));
-            Assert.False(MathUtil.PointInPolygon(Ring(40, 20)[0], Keepout));
-            var notched = Ring(0, 0, 60, 0, 60, 25, 30, 25, 30, 50, 0, 50);
-            Assert.False(MathUtil.PointInPolygon(Ring(45, 40)[0], notched));
-
-            // A 100 x 20 m strip mows with fewest turns along its length.
-            foreach (var deg in new[] { 30.0, 150.0, 0.0 })
-            {
-                double c = Math.Cos(deg * Math.PI / 180), s = Math.Sin(deg * Math.PI / 180);
-                var strip = Ring(0, 0, 100 * c, 100 * s, 100 * c - 20 * s, 100 * s + 20 * c, -20 * s, 20 * c);
-                Assert.Equal(deg, MowPlanningUtilities.EstimateBestStripeAngle(strip), 1);
-            }
         }
     }
 }

@@ -177,15 +177,10 @@ namespace FenroMex.Models
         /// <summary>
         /// The result is keyed by parent id. r[-1] holds the boundary at depth 0, and each other
         /// key lists the rings shrunk from that polygon. One parent can have several children when
-        /// the shrink splits it. A parent that shrinks to nothing gets no key. Keepouts grow by one
-        /// step per depth and are cut out of each ring; the rings around them are not shrunk further.
+        /// the shrink splits it. A parent that shrinks to nothing gets no key.
         /// </summary>
-        public static Dictionary<int, List<Polygon>> GenerateSpiralPerimeters(RCMGeometry.LocalXYUtil xy, RCMGeometry.GeoPolygon polygon, bool clockwise, double cutWidth, List<List<PointLatLng>> keepouts)
+        public static Dictionary<int, List<Polygon>> GenerateSpiralPerimeters(RCMGeometry.LocalXYUtil xy, RCMGeometry.GeoPolygon polygon, bool clockwise, double cutWidth)
         {
-            var holes = new PathsD();
-            foreach (var keepout in keepouts)
-                holes.Add(GeopointsToPoints(keepout, xy, 1));
-
             var a = new PathD();
 
             foreach (var p in polygon.lines)
@@ -220,8 +215,6 @@ namespace FenroMex.Models
                         // The offset is cutWidth * 1000 in local XY units, so the 1/1000 that
                         // callers pass gives a step of 1. Points here are not scaled.
                         var result = Clipper.InflatePaths(new PathsD() { poly.points }, -cutWidth * 1000, JoinType.Miter, EndType.Polygon, 2, 4);
-                        if (holes.Count > 0)
-                            result = Clipper.Difference(result, Clipper.InflatePaths(holes, cutWidth * 1000 * depth, JoinType.Miter, EndType.Polygon, 2, 4), FillRule.NonZero);
 
                         if (result.Count == 0)
                             continue;
@@ -238,8 +231,7 @@ namespace FenroMex.Models
                             np.depth = depth;
                             r[poly.id].Add(np);
 
-                            if (Clipper.IsPositive(p))
-                                newpolys.Add(np);
+                            newpolys.Add(np);
                         }
                     }
 
@@ -321,7 +313,7 @@ namespace FenroMex.Models
                         // The section needs at least one point, because its first point is the
                         // local XY origin.
                         LocalXYUtil xyu = new LocalXYUtil(mp_geopoints[0].Lat, mp_geopoints[0].Lng);
-                        var result = GenerateSpiralPerimeters(xyu, new RCMGeometry.GeoPolygon(mp_geopoints), true, 1 / 1000.0, mp.GetExclusionPointsLatLng());
+                        var result = GenerateSpiralPerimeters(xyu, new RCMGeometry.GeoPolygon(mp_geopoints), true, 1 / 1000.0);
 
                         foreach (var perims in result)
                         {
@@ -356,7 +348,7 @@ namespace FenroMex.Models
                     var mp_geopoints = this.GetPointsLatLng();
 
                     LocalXYUtil xyu = new LocalXYUtil(mp_geopoints[0].Lat, mp_geopoints[0].Lng);
-                    var result = GenerateSpiralPerimeters(xyu, new RCMGeometry.GeoPolygon(mp_geopoints), true, 1 / 1000.0, OriginalMowPlan.GetExclusionPointsLatLng());
+                    var result = GenerateSpiralPerimeters(xyu, new RCMGeometry.GeoPolygon(mp_geopoints), true, 1 / 1000.0);
 
                     foreach (var perims in result)
                     {
