@@ -55,7 +55,7 @@ namespace FenroMex.Tests
             Assert.Contains("\"1001: Stuck On Obstacle (Obstacle)\" | \"(Long Tap For Faults)\"", output);
             Assert.Contains("frame StuckBar\n      label StuckAlert: \"Mower 1001 is stuck. Plan around obstacle?\"", output);
             // The obstacle's outline and the mower's obstacle map.
-            Assert.Matches(@"polygon \[\d\] pg\d+ 5 points [^>]*overlay \[\d\] go\d+ 32x32 px \(\d+ not transparent\)", After(output, "map"));
+            Assert.Matches(@"polygon \[1\] pg\d+ 5 points [^>]*overlay \[2\] go\d+ 32x32 px \(\d+ not transparent\)", After(output, "map"));
             Assert.Contains("dialog alert \"Mower Faults\": \"Obstacle Detected\n  Bumper pressed, mower stopped\nDrive Stalled", output);
             Assert.Contains("\"1001: Busy (Planning Around)\"", output);
             // The plan from the history, sent after a confirm, goes on from where the mower left it, past the obstacle.
