@@ -505,7 +505,11 @@ namespace FenroMex
                 writer.Write((uint)0);
                 writer.Write((uint)serial_number);
                 writer.Write((uint)plan_id);
-                ssl.Write(ms.GetBuffer());
+                // Sent by the connection thread, the only writer of the stream.
+                lock (messages_to_send_)
+                {
+                    messages_to_send_.Add(ms.GetBuffer());
+                }
 
 
                 if (PlanPage.active_page_ != null)
@@ -1383,7 +1387,7 @@ namespace FenroMex
                         sw.Restart();
                     }
                 }
-                    catch (Exception ae) when (ae is AggregateException || ae is ObjectDisposedException)
+                    catch (Exception ae) when (ae is AggregateException || ae is ObjectDisposedException || ae is System.IO.IOException)
                     {
                         var ie = ae.InnerException;
 
@@ -1528,9 +1532,10 @@ namespace FenroMex
                         connect_info
                     );
                 }
-                catch (SocketException)
+                catch (Exception e) when (e is SocketException || e is System.IO.IOException)
                 {
                     System.Console.WriteLine("Not connected to server.");
+                    s?.Close();
                     s = null;
                     is_connected_ = false;
 
