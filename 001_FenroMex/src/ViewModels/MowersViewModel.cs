@@ -98,12 +98,11 @@ namespace FenroMex.ViewModels
 
             bool update_items = false;
 
-            // Indexes mower_list_ by the position in Items, which matches only while no search
-            // filter is active.
-            for (int j = 0; j < Items.Count; j++)
+            // Walks the full list, so a search filter on Items does not shift the positions.
+            for (int j = 0; j < mower_list_.Count; j++)
             {
                 bool found_match = false;
-                Mower mower_item = Items[j];
+                Mower mower_item = mower_list_[j];
 
                 foreach (MowerData mower_info in online_mowers)
                 {
@@ -259,6 +258,7 @@ namespace FenroMex.ViewModels
             catch (Exception ex)
             {
                 Debug.WriteLine(ex);
+                LoadingFailed = true;
             }
             finally
             {

@@ -56,8 +56,8 @@ namespace FenroMex.Views
             {
                 try
                 {
-                    // A connection that is specified but invalid is still written under the same
-                    // key, so the stored "last valid" value then holds the invalid connection.
+                    // A connection that is specified but invalid is kept under a key of its own, so
+                    // the stored "last valid" value keeps the good connection.
                     if (App.IsMachinesConnectionSpecified() && !App.IsMachinesConnectionValid())
                     {
                         var invalidConnectionInfo = App.GetMachinesConnectionInfo();
@@ -65,7 +65,7 @@ namespace FenroMex.Views
                             invalidConnectionInfo,
                             AppJsonContext.Default.ConnectionInfo);
 
-                        Preferences.Set("LAST_VALID_MACHINES_CONNECTION", invlidBackedString);
+                        Preferences.Set("LAST_INVALID_MACHINES_CONNECTION", invlidBackedString);
                     }
 
                     if (App.IsMachinesConnectionValid())
