@@ -79,7 +79,8 @@ namespace FenroMex.ViewModels
                 Items.Clear();
 
                 IEnumerable<MowingPlan> mowing_plans;
-                if (sort_method_ == Utilities.PlanSortMethod.ArchivedPlans)
+                bool archived = sort_method_ == Utilities.PlanSortMethod.ArchivedPlans;
+                if (archived)
                     mowing_plans = await data_store_.GetArchivedItemsAsync(true);
                 else
                     mowing_plans = await data_store_.GetItemsAsync(true);
@@ -100,9 +101,9 @@ namespace FenroMex.ViewModels
                     list.Add(item);
                 }
 
-                // The result goes into whichever list the current sort method picks; if it changed
-                // during the await, the data lands in the other list.
-                if (sort_method_ == Utilities.PlanSortMethod.ArchivedPlans)
+                // The result goes into the list that was asked for, even if the sort method changed
+                // during the await.
+                if (archived)
                     archived_plans_ = list;
                 else
                     mowing_plans_ = list;
@@ -112,6 +113,7 @@ namespace FenroMex.ViewModels
             catch (Exception ex)
             {
                 Debug.WriteLine(ex);
+                LoadingFailed = true;
             }
             finally
             {

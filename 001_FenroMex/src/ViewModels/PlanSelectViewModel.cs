@@ -102,8 +102,7 @@ namespace FenroMex.ViewModels
         public Command<MowingPlan> ItemTapped { get; }
 
         /// <summary>
-        /// A null result from the store sets LoadingFailed; any thrown exception is swallowed and
-        /// only clears IsBusy.
+        /// A null result from the store or a thrown exception sets LoadingFailed.
         /// </summary>
         async Task ExecuteLoadItemsCommand()
         {
@@ -143,6 +142,7 @@ namespace FenroMex.ViewModels
             }
             catch (Exception)
             {
+                LoadingFailed = true;
             }
             finally
             {
@@ -603,7 +603,11 @@ namespace FenroMex.ViewModels
                 if (mower.details.mower_plan_history != historyData)
                 {
                     diffFound = true;
-                    mowed_plans_[mower.serial_number] = mower.details.mower_plan_history;
+                    // A mower without history has no entry, as RefreshHistoricalPlans leaves it.
+                    if (mower.details.mower_plan_history == null)
+                        mowed_plans_.Remove(mower.serial_number);
+                    else
+                        mowed_plans_[mower.serial_number] = mower.details.mower_plan_history;
                 }
             }
             if (diffFound)
