@@ -46,10 +46,11 @@ namespace FenroMex.Tests
         public void PropertiesRefuseSlowSpeedAndWideOverlapAndDoneRedraws()
         {
             string output = Phone.Run(Alice + North + "tap ButtonEditPlan; slide SpeedSlider 3; tap ButtonSave; answer OK; slide SpeedSlider 10; "
-                + "type OverlapWidth 51; tap ButtonSave; answer OK; type OverlapWidth 30; pick StripePicker Cross-hatch; "
+                + "type OverlapWidth 51; tap ButtonSave; answer OK; type OverlapWidth x; tap StripeAngleSlider; answer OK; type OverlapWidth 30; pick StripePicker Cross-hatch; "
                 + "check SleepWhenCompleteCB on; tap ButtonSave; wait 1; map; tap ButtonEditPlan");
             Assert.Contains("dialog alert \"Error\": \"Speed cannot be set to less than 20%.\"", output);
             Assert.Contains("dialog alert \"Error\": \"Overlap width must be at least 0 and less than 50.\"", output);
+            Assert.Contains("dialog alert \"Error\": \"System.FormatException", After(output, "tap StripeAngleSlider"));
             Assert.Contains("polyline [1]", Maps(output)[0]);
             Assert.Matches("\"50 %\"\n(.*\n)*.*\"30.0\"\n(.*\n)*  checkbox SleepWhenCompleteCB: on", After(output, "== PlanPropertiesPage"));
         }
@@ -91,6 +92,21 @@ namespace FenroMex.Tests
             Assert.Matches(@"polygon \[0\] pg\d+ 16 points from .* with 1 holes\n  polygon \[1\] pg\d+ 16 points", Maps(output)[0]);
             Assert.Contains("dialog sheet \"\": [Delete Keepout]", output);
             Assert.DoesNotContain("holes", Maps(output)[1]);
+        }
+
+        [Fact]
+        public void AKeepoutAfterAPerimeterThatNeverCameIsAKeepoutAndAPlanThatFailsToLoadLeavesNothingToSave()
+        {
+            // Servers of its own: they stop before the last plan is picked.
+            using var servers = new Servers();
+            string record = "longpress 44.59 -88.04; answer {0}; answer 1002; answer Continue; ";
+            string output = servers.Run(Alice + Connect + North + string.Format(record, "Re-record Perimeter") + "wait 1; flyout Machines; wait 1; "
+                + "rowtap ItemsListView 1 Disconnect; answer Disconnect; wait 2; tap Connect; answer 1357; wait 2; flyout Plan; "
+                + string.Format(record, "Record Keepout") + "wait 17; map; tap ButtonRenamePlan; answer West; tap ButtonSelectPlan; answer Discard; "
+                + "wait 2; wait 3; row PlanListView 0; wait 2; answer OK; tap ButtonSelectPlan", null, line => { if (line == "> wait 3") servers.Kill(); });
+            Assert.Matches(@"polygon \[0\] pg\d+ 4 points from .* with 2 holes", After(output, "> map"));
+            Assert.Contains("dialog alert \"ERROR\"", output);
+            Assert.DoesNotContain("unsaved changes", After(output, "tap ButtonSelectPlan"));
         }
 
         [Fact]

@@ -91,10 +91,9 @@ namespace FenroMex.Views
         {
             try
             {
-                // Checked on the raw slider value, so 3.6 is refused here even though it would
-                // round to 4 (20%).
-                if (MowSpeedSlider.Value < 4 || // Less than 20%
-                    TransportSpeedSlider.Value < 4) // Less than 20%
+                // Checked on the rounded step that the labels show, so 3.6 counts as 4 (20%).
+                if (Math.Round(MowSpeedSlider.Value) < 4 || // Less than 20%
+                    Math.Round(TransportSpeedSlider.Value) < 4) // Less than 20%
                 {
                     await DisplayAlert("Error", "Speed cannot be set to less than 20%.", "OK");
                 }

@@ -104,6 +104,8 @@ namespace FenroMex.Views
                     if (selected == options[0])
                     {
                         recording_keepout_ = true;
+                        // A perimeter recording that never came back must not take this keepout.
+                        recording_perimeter_ = false;
                     }
                     else if (selected == options[1])
                     {
@@ -344,6 +346,9 @@ namespace FenroMex.Views
         {
             PlanInfoLabel.Text = "Select A Plan";
             selected_plan_ = null;
+            // The changes went with the plan, so there is nothing left to save.
+            unsaved_changes_ = false;
+            UpdateButtons();
             UpdatePlanPreview(false);
         }
 

@@ -150,8 +150,8 @@ namespace FenroMex.Views
 
             try
             {
-                // A slider value below 4 is under 20%, since 4 × 5 = 20.
-                if (SpeedSlider.Value < 4)
+                // Rounded as the label shows it: a step below 4 is under 20%, since 4 × 5 = 20.
+                if (Math.Round(SpeedSlider.Value) < 4)
                 {
                     await DisplayAlert("Error", "Speed cannot be set to less than 20%.", "OK");
                     return;
@@ -216,8 +216,17 @@ namespace FenroMex.Views
 
         private async void StripeAngleSlider_Clicked(object sender, EventArgs e)
         {
+            try
+            {
+                AngleChangingProperties = GetCurrentProperties();
+            }
+            catch (FormatException ex)
+            {
+                // The overlap entry is not a number; the page stays open, as Save leaves it.
+                await DisplayAlert("Error", ex.ToString(), "OK");
+                return;
+            }
             AngleChanging = true;
-            AngleChangingProperties = GetCurrentProperties();
             await Shell.Current.GoToAsync("..");
         }
 
