@@ -15,9 +15,13 @@ namespace FenroMex.Tests
             // Auto with an entry of 0 is stored as -1, since -0 would not read back as auto.
             using var servers = new Servers();
             string output = servers.Run(LogInCarla + "; flyout Machines; wait 2; tap Connect; answer 9753; wait 2; flyout Settings; "
+                + "type OverlapWidth x; tap ButtonSave; answer OK; check AutoStripeAngle off; type StripeAngle ; check AutoStripeAngle on; "
+                + "type OverlapWidth 10; tap ButtonSave; answer OK; "
                 + "check AutoStripeAngle off; type StripeAngle 0; check AutoStripeAngle on; pick PatternPicker Spiral; "
                 + "type OverlapWidth 25; slide MowSpeedSlider 60; pick PerimeterPicker 2; tap ButtonSave; pick PatternPicker Stripe; "
                 + "tap ButtonDiscard; flyout Machines; rowtap ItemsListView 0 gear_white.png; tab Logs; tap ButtonUpdate; wait 2; row ItemsListView 3");
+            // Text that is not a number is refused, not stored.
+            Assert.Equal(3, output.Split("\n  dialog alert \"Error\": \"Stripe angle and overlap width must be numbers.\"").Length);
             Assert.Contains("picker PatternPicker: \"Cut Pattern\" = [2] Spiral", After(output, "tap ButtonDiscard"));
             Assert.Contains("dialog alert \"Preferences\": \"{\"defaultoverlap\":25,\"defaultcutpattern\":2,\"defaultstripeangle\":-1,"
                 + "\"defaultmowspeed\":60,\"defaultperimetermode\":2}\"", output);

@@ -101,6 +101,12 @@ namespace FenroMex.Views
 
         async void ButtonSave_Clicked(System.Object sender, System.EventArgs e)
         {
+            // GetUserPreferences parses both back, so text that is not a number is not stored.
+            if (!double.TryParse(StripeAngle.Text, out _) || !double.TryParse(OverlapWidth.Text, out _))
+            {
+                await DisplayAlert("Error", "Stripe angle and overlap width must be numbers.", "OK");
+                return;
+            }
 
             string stripeAngle = StripeAngle.Text;
             if (AutoStripeAngle.IsChecked)
