@@ -94,9 +94,11 @@ namespace FenroMex.Tests
         [Fact]
         public void MonitorFollowsTheSelectedMowerUntilADragShowsItsDetailsRecentresAndDeselectsOnAMapTap()
         {
-            string output = Run(Connect1001 + "; touch 200 120; longpress 44.6024 -88.0486; answer Go To Position; go //MonitorPage?view_mower=1001; wait 1.5; map; "
+            string output = Run(Connect1001 + "; go //MonitorPage?view_mower=1003; wait 1.5; go //MowPage; wait 1; touch 200 120; longpress 44.6024 -88.0486; answer Go To Position; go //MonitorPage?view_mower=1001; wait 1.5; map; "
                 + "tap ButtonMowerDetails; drag; wait 1.5; map; tap MowerOverviewLabel; map; maptap 44.6 -88.04; pintap 1002");
             Assert.True(Centred(output, "go //MonitorPage") && !Centred(output, "drag") && Centred(output, "tap MowerOverviewLabel"));
+            // An offline mower named in the route waits for its data.
+            Assert.Contains("label MowerOverviewLabel: \"Status Loading...\"", output.Remove(output.IndexOf("> touch")));
             Assert.Contains("1001 Status: Mowing 0%\\nOperated By: Alice", output);
             Assert.Contains("label MowerSpeedLabel: \"Speed: 6.71 mph\"\n      label MowerVoltageLabel: \"Voltage: 13.8 V\"", output);
             Assert.Contains("label MowerOverviewLabel: \"Tap A Mower For More Info\"", After(output, "maptap"));

@@ -247,10 +247,10 @@ namespace FenroMex.Views
         }
         private void UpdateMowerDetailLabels(MowerData mower)
         {
-            // With no selection the label is reset and nothing else is drawn. This also covers a
-            // null mower_selected_ when nothing is selected.
+            // With no selection, or before an update has brought the selected mower, the label is
+            // reset and nothing else is drawn.
             string status_string = selected_serial_number_ > 0 ? "Status Loading..." : mower_deselected_text_;
-            if(selected_serial_number_ == 0)
+            if(selected_serial_number_ == 0 || mower == null || mower.serial_number != selected_serial_number_)
             {
                 MowerOverviewLabel.Text = status_string;
                 return;

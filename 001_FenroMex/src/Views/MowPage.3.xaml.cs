@@ -567,11 +567,8 @@ namespace FenroMex.Views
                 ButtonCleanMap.IsVisible = true;
                 ButtonEdit.IsEnabled = true;
                 ButtonSplitPlan.IsEnabled = true;
-                // The load button is enabled only once a mower is selected.
-                if (selected_serial_number_ > 0)
-                {
-                    ButtonLoadPlan.IsEnabled = true;
-                }
+                // The load button needs a selected mower, and a section when the plan has several.
+                UpdateLoadPlanButton();
 
                 is_tracking_ = false;
             });
@@ -778,7 +775,8 @@ namespace FenroMex.Views
             plan_polygons_ = outline_polygons;
             // The span is the bounding box widened by 30% so edge points are not clipped; e.g. a
             // 0.01 degree height becomes 0.013.
-            map.MoveToRegion(new MapSpan(new Position((min_lat + max_lat) / 2, (min_long + max_long) / 2), Math.Abs(min_lat - max_lat) * 1.3, Math.Abs(min_long - max_long) * 1.3));
+            if (center)
+                map.MoveToRegion(new MapSpan(new Position((min_lat + max_lat) / 2, (min_long + max_long) / 2), Math.Abs(min_lat - max_lat) * 1.3, Math.Abs(min_long - max_long) * 1.3));
 
             //create and display plan's preview lines
             List<Polyline> preview_cut_lines = loaded_plan_.PreviewCut(properties);

@@ -44,6 +44,7 @@ namespace FenroMex.Views
 		void LoadFromMower(MowerData mower)
 		{
 			MowerConfigurationJsonProperties config = new MowerConfigurationJsonProperties();
+			loading_failed_ = false;
 			if (mower.details.configuration != null)
 			{
 				try
@@ -90,6 +91,8 @@ namespace FenroMex.Views
 			// Load other info
 			mower_serial_number_ = mower.serial_number;
 			UpdateVersionInfo(mower);
+			// Defaults loaded in place of the mower's configuration must not be saved over it.
+			ButtonSave.IsEnabled = !loading_failed_;
 		}
 
 		/// <summary>
