@@ -24,6 +24,10 @@ namespace FenroMex.Views
             await App.EnforceLogin();
             if (!checked_for_updates_)
             {
+                // Set before the check starts, so later appearances skip it. The background task
+                // clears the flag again when no version data came back, and the next appearance
+                // then retries.
+                checked_for_updates_ = true;
                 _ = System.Threading.Tasks.Task.Run(async () =>
                 {
                     App.LatestVersion = await UpdateDataStore.Instance().GetItemsAsync(false);
@@ -43,10 +47,6 @@ namespace FenroMex.Views
                         checked_for_updates_ = false;
                     }
                 });
-                // Set once the check is started, so later appearances skip it. The background task
-                // clears the flag again when no version data came back, and the next appearance
-                // then retries.
-                checked_for_updates_ = true;
             }
 
             Shell.Current.FlyoutBehavior = FlyoutBehavior.Flyout;

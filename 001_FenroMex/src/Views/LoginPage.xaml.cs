@@ -167,7 +167,11 @@ namespace FenroMex.Views
                     // quotes and any escapes to get the raw login value.
                     string login = JsonSerializer.Deserialize<string>(pinResult);
 
-                    await App.Login(login);
+                    if (!await App.Login(login))
+                    {
+                        await DisplayAlert("Error", "Login failed.", "Dismiss");
+                        return;
+                    }
 
                     // The text is saved as typed, formatting included. The constructor puts it
                     // back into the entry on the next launch.
