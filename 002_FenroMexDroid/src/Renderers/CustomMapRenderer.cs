@@ -30,12 +30,12 @@ namespace FenroMex.Droid.Renderers
             overlay_ = o;
             map_ = map;
         }
-        public static BitmapDescriptor GetImage(int width, int height, int[] image2)
+        public static BitmapDescriptor GetImage(int width, int height, int[] image)
         {
             // Create a bitmap
             Bitmap img = Bitmap.CreateBitmap(width, height, Bitmap.Config.Argb8888);
             // Fill with pixel colors
-            img.SetPixels(image2, 0, width /*stride*/, 0, 0, width, height);
+            img.SetPixels(image, 0, width /*stride*/, 0, 0, width, height);
             // Android image has different y interpretation from WSPR images
             // Need to flip y
             Matrix matrix = new Matrix();
@@ -143,13 +143,13 @@ namespace FenroMex.Droid.Renderers
             home_icons_[c] = BitmapDescriptorFactory.FromBitmap(bmp);
         }
         /// <summary>
-        /// Note the parameter order height, width here versus width, height in GetImage; image2
+        /// Note the parameter order height, width here versus width, height in GetImage; image
         /// holds width*height ARGB pixels, row by row.
         /// </summary>
-        public IOverlay AddOverlay(int[] image2, int height, int width, 
+        public IOverlay AddOverlay(int[] image, int height, int width, 
                                    Position bottom_left, float bearing, float width_m)
         {
-            BitmapDescriptor imageBitmap = MyOverlay.GetImage(width, height, image2);
+            BitmapDescriptor imageBitmap = MyOverlay.GetImage(width, height, image);
 
             var groundOverlayOptions = new GroundOverlayOptions().
                 Position(new LatLng(bottom_left.Latitude, bottom_left.Longitude), width_m).
@@ -173,9 +173,8 @@ namespace FenroMex.Droid.Renderers
                                   float anchor_x, 
                                   float anchor_y)
         {
-            string trimmed_name = image;
             // Drawable file name can't have the extension hence the replacement
-            trimmed_name = trimmed_name.Replace(".jpg", "").Replace(".png", "");
+            string trimmed_name = image.Replace(".jpg", "").Replace(".png", "");
             BitmapDescriptor imageBitmap = BitmapDescriptorFactory.FromResource(
                 // Convert the string into the resource value
                 (int)typeof(Resource.Drawable).GetField(trimmed_name).GetValue(null));
@@ -249,8 +248,7 @@ namespace FenroMex.Droid.Renderers
 
             if (e.NewElement != null)
             {
-                var customMap = (CustomMap)e.NewElement;
-                this.customMap = customMap;
+                customMap = (CustomMap)e.NewElement;
 
                 if (NativeMap != null && customMap != null)
                     customMap.OnMap(this);
