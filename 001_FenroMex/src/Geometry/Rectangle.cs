@@ -1,7 +1,7 @@
 namespace RCMGeometry
 {
     /// <summary>
-    /// Named only by a using alias (MowPage.4); nothing constructs or reads it.
+    /// Named only by a using alias (MowPage.MapMower.cs); nothing constructs or reads it.
     /// </summary>
     public class Rectangle
     {

@@ -183,7 +183,7 @@ namespace FenroMex.Views
             ItemsListView = new CollectionView
             {
                 SelectionMode = SelectionMode.None,
-                ItemTemplate = new DataTemplate(new du().LoadDataTemplate)
+                ItemTemplate = new DataTemplate(new MowerRowTemplate().LoadDataTemplate)
             };
             ItemsListView.SetAppThemeColor(VisualElement.BackgroundColorProperty, ResourceColor("Secondary"), ResourceColor("Accent"));
             ItemsListView.SetBinding(ItemsView.ItemsSourceProperty, new Binding("Items"));

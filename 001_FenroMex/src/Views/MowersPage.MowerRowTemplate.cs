@@ -5,7 +5,7 @@ namespace FenroMex.Views
 {
 	public partial class MowersPage
 	{
-		private sealed partial class du
+		private sealed partial class MowerRowTemplate
 		{
 			internal object LoadDataTemplate()
 			{
