@@ -65,11 +65,11 @@ namespace FenroMex.Services
 
             HttpClient client = App.GetBackendHTTPClient(App.AccessToken, Timeout);
 
-            string requestResq = "api/mowers/list";
+            string request = "api/mowers/list";
             // With a branch id of 7, the path becomes "api/mowers/list/7".
             if (App.SupportingBranchId.HasValue)
             {
-                requestResq = $"{requestResq}/{App.SupportingBranchId.Value}";
+                request = $"{request}/{App.SupportingBranchId.Value}";
             }
             try
             {
@@ -77,7 +77,7 @@ namespace FenroMex.Services
                 // that gives null.
                 HttpResponseMessage response = await Task.Run(() =>
                 {
-                    var asyncTask = client.GetAsync(requestResq);
+                    var asyncTask = client.GetAsync(request);
                     if (asyncTask.Wait(Timeout * 1000))
                     {
                         return asyncTask.Result;

@@ -36,7 +36,7 @@ namespace FenroMex.ViewModels
         /// </summary>
         async void OnItemSelected(LogItem obj)
         {
-            await (Shell.Current as Shell).DisplayAlert(obj.item_value, obj.item_description, "Ok");
+            await Shell.Current.DisplayAlert(obj.item_value, obj.item_description, "Ok");
         }
 
     }

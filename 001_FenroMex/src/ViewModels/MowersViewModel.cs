@@ -297,7 +297,7 @@ namespace FenroMex.ViewModels
         /// </summary>
         async void OnAnyMowerConnect()
         {
-            string pin = await (Shell.Current as Shell).DisplayPromptAsync("Enter Mower Pin", "The pin is shown on the LCD.", "OK", "Cancel", null, 6, Keyboard.Numeric);
+            string pin = await Shell.Current.DisplayPromptAsync("Enter Mower Pin", "The pin is shown on the LCD.", "OK", "Cancel", null, 6, Keyboard.Numeric);
 
             int pin_int;
             // Cancel returns null and non-numeric input fails to parse; in both cases nothing is
@@ -357,11 +357,11 @@ namespace FenroMex.ViewModels
 
             if (item.OtherUserConnected)
             {
-                await (Shell.Current as Shell).DisplayAlert("Notice", "Someone else is already controlling this mower.", "OK");
+                await Shell.Current.DisplayAlert("Notice", "Someone else is already controlling this mower.", "OK");
             } else if (item.Connected == false)
             {
 
-                string pin = await (Shell.Current as Shell).DisplayPromptAsync("Enter Mower Pin", "The pin is shown on the LCD.", "OK", "Cancel", null, 6, Keyboard.Numeric);
+                string pin = await Shell.Current.DisplayPromptAsync("Enter Mower Pin", "The pin is shown on the LCD.", "OK", "Cancel", null, 6, Keyboard.Numeric);
 
                 int pin_int;
                 if (int.TryParse(pin, out pin_int))
@@ -371,7 +371,7 @@ namespace FenroMex.ViewModels
 
             } else
             {
-                bool response = await (Shell.Current as Shell).DisplayAlert("Disconnect From Mower", "Are you sure? Any active plan will be canceled.", "Disconnect", "Cancel");
+                bool response = await Shell.Current.DisplayAlert("Disconnect From Mower", "Are you sure? Any active plan will be canceled.", "Disconnect", "Cancel");
                 if (response) {
                     App.connection_.DisconnectFromMower((uint)item.MachineSerialNumber);
                 }

@@ -260,7 +260,7 @@ namespace FenroMex.ViewModels
                 return;
             }
 
-            bool response = await (Shell.Current as Shell).DisplayAlert("Archive Plan", $"Are you sure?", "Yes", "Cancel");
+            bool response = await Shell.Current.DisplayAlert("Archive Plan", $"Are you sure?", "Yes", "Cancel");
             if (response)
             {
                 bool success = await data_store_.DeleteItemAsync(item.Id.ToString());

@@ -42,13 +42,13 @@ namespace FenroMex.ViewModels
         /// selectedMower may be omitted; then the map's center position is used instead of a mower
         /// position for sorting and the inside test.
         /// </summary>
-        public PlanSelectViewModel([Optional] MapMower selectedMower, Utilities.PlanSortMethod sortbyIndex)
+        public PlanSelectViewModel([Optional] MapMower selectedMower, Utilities.PlanSortMethod sortMethod)
         {
             Title = "Select a Plan";
             Items = new ObservableCollection<MowingPlan>();
             data_store_ = MowingPlanBackendDataStore.Instance();
             selected_mower_ = selectedMower;
-            sort_method_ = sortbyIndex;
+            sort_method_ = sortMethod;
             LoadItemsCommand = new Command(async () => await ExecuteLoadItemsCommand());
             ItemTapped = new Command<MowingPlan>(OnItemSelected);
         }
@@ -131,8 +131,7 @@ namespace FenroMex.ViewModels
                 foreach (MowingPlan item in items)
                 {
                     // Generate plan icon now in background on cold load.
-                    List<PointLatLng> points = item.GetPointsLatLng();
-                    GeneratePlanImage(item, points);
+                    GeneratePlanImage(item, item.GetPointsLatLng());
                     
                     new_plans.Add(item);
                 }
