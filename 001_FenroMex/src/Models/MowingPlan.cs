@@ -299,8 +299,8 @@ namespace FenroMex.Models
                 return x;
             }
 
-            // cutpattern 2 is the spiral, 1 is crosshatch, and anything else is plain stripes.
-            if (props.cutpattern == 2)
+            // Anything other than the spiral or crosshatch is plain stripes.
+            if (props.cutpattern == (int)CutPattern.Spiral)
             {
                 // Sections are used only when there are two or more; otherwise the single original
                 // boundary is used.
@@ -377,7 +377,7 @@ namespace FenroMex.Models
                 return x;
             }
 
-            bool crosshatch = (props.cutpattern == 1);
+            bool crosshatch = (props.cutpattern == (int)CutPattern.CrossHatch);
 
             if (MowSections != null && MowSections.Count > 1)
             {

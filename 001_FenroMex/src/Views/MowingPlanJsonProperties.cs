@@ -18,13 +18,13 @@ namespace FenroMex.Views
         {
             returntostart = true;
             stripeangle = 0;
-            cutpattern = 0;
+            cutpattern = (int)CutPattern.Stripe;
             overlapwidth = 20;
             percentspeed = 70;
             enablepto = true;
             remowperimeter = false;
             sleepwhencomplete = false;
-            perimetermode = 0;
+            perimetermode = (int)PerimeterMode.PerimeterFirst;
         }
 
         /// <summary>
@@ -54,14 +54,14 @@ namespace FenroMex.Views
 
         private void Validate()
         {
-            // Any value outside 0..2, such as 3 or -1, falls back to 0.
-            if(cutpattern < 0 || cutpattern > 2)
+            // Any value outside 0..Max, such as 3 or -1, falls back to the first.
+            if(cutpattern < 0 || cutpattern > (int)CutPattern.Max)
             {
-                cutpattern = 0;
+                cutpattern = (int)CutPattern.Stripe;
             }
-            if(perimetermode < 0 || perimetermode > 2)
+            if(perimetermode < 0 || perimetermode > (int)PerimeterMode.Max)
             {
-                perimetermode = 0;
+                perimetermode = (int)PerimeterMode.PerimeterFirst;
             }
         }
     }

@@ -369,8 +369,7 @@ namespace FenroMex.Views
             // picked.
             navPage.PageDisapearing += result =>
             {
-                var myInt = Convert.ToInt32(result);
-                tcs.SetResult(myInt);
+                tcs.SetResult(result);
             };
 
             await Application.Current.MainPage.Navigation.PushAsync(navPage);
@@ -401,8 +400,7 @@ namespace FenroMex.Views
 
             navPage.PageDisappearing += result =>
             {
-                var myString = Convert.ToString(result);
-                tcs.SetResult(myString);
+                tcs.SetResult(result);
             };
 
             await Application.Current.MainPage.Navigation.PushAsync(navPage);
@@ -621,8 +619,7 @@ namespace FenroMex.Views
             MowingPlanJsonProperties properties = new MowingPlanJsonProperties();
             // Only the cut pattern and the rounded angle are passed to the preview. Other
             // properties keep the defaults of a new MowingPlanJsonProperties.
-            int cutPattern = PlanPropertiesPage.AngleChangingProperties.cutpattern;
-            properties.cutpattern = cutPattern;
+            properties.cutpattern = PlanPropertiesPage.AngleChangingProperties.cutpattern;
             properties.stripeangle = roundedValue;
             List<Polyline> preview = PlanPropertiesPage.AngleChangingPlan.PreviewCut(properties);
             Device.BeginInvokeOnMainThread(() => 

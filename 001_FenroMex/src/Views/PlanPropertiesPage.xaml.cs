@@ -201,17 +201,16 @@ namespace FenroMex.Views
 
         private void StripePicker_SelectedIndexChanged(object sender, EventArgs e)
         {
-            // The angle row is shown only for patterns 0 and 1. Pattern 2 turns off perimeter
+            // The angle row is shown only for stripes and cross-hatch. The spiral turns off perimeter
             // selection.
-            StripeAngleLayout.IsVisible = (StripePicker.SelectedIndex == 1 || StripePicker.SelectedIndex == 0);
+            StripeAngleLayout.IsVisible = (StripePicker.SelectedIndex == (int)CutPattern.CrossHatch || StripePicker.SelectedIndex == (int)CutPattern.Stripe);
 
-            PerimeterPicker.IsEnabled = StripePicker.SelectedIndex != 2;
+            PerimeterPicker.IsEnabled = StripePicker.SelectedIndex != (int)CutPattern.Spiral;
         }
 
         private void SpeedSlider_ValueChanged(object sender, ValueChangedEventArgs e)
         {
-            double temp = Math.Round(SpeedSlider.Value) * 5;
-            SliderValueLabel.Text = temp.ToString() + " %";
+            SliderValueLabel.Text = (Math.Round(SpeedSlider.Value) * 5).ToString() + " %";
         }
 
         private async void StripeAngleSlider_Clicked(object sender, EventArgs e)
@@ -232,8 +231,8 @@ namespace FenroMex.Views
 
         private void PerimeterPicker_SelectedIndexChanged(object sender, EventArgs e)
         {
-            // Perimeter mode 2 makes the "mow perimeter" checkbox unavailable.
-            MowPerimeterCB.IsEnabled = PerimeterPicker.SelectedIndex != 2;
+            // Skip Perimeter makes the "mow perimeter" checkbox unavailable.
+            MowPerimeterCB.IsEnabled = PerimeterPicker.SelectedIndex != (int)PerimeterMode.SkipPerimeter;
         }
     }
 }

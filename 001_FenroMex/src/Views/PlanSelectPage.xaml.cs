@@ -139,9 +139,7 @@ namespace FenroMex.Views
 
             // SelectedItem is read after the view model's OnDisappearing, so it must still hold
             // the choice at that point; null is passed on when nothing was tapped.
-            MowingPlan temp = view_model_.SelectedItem == null ? null : view_model_.SelectedItem;
-
-            PageDisapearing?.Invoke(temp);
+            PageDisapearing?.Invoke(view_model_.SelectedItem);
 
             // Handlers are removed after one invocation so each subscriber receives the selected
             // plan once; a page reused later starts with no listeners.

@@ -89,8 +89,8 @@ namespace FenroMex.Views
 
         void PatternPicker_SelectedIndexChanged(System.Object sender, System.EventArgs e)
         {
-            // Stripe options apply only to pattern indexes 0 and 1.
-            StripeOptions.IsVisible = (PatternPicker.SelectedIndex == 0 || PatternPicker.SelectedIndex == 1);
+            // Stripe options apply only to stripes and cross-hatch.
+            StripeOptions.IsVisible = (PatternPicker.SelectedIndex == (int)CutPattern.Stripe || PatternPicker.SelectedIndex == (int)CutPattern.CrossHatch);
         }
 
         void ButtonDiscard_Clicked(System.Object sender, System.EventArgs e)

@@ -20,10 +20,10 @@ namespace FenroMex.Views
         public UserPreferencesJsonProperties()
         {
             this.defaultstripeangle = -1;
-            this.defaultcutpattern = 0;
+            this.defaultcutpattern = (int)CutPattern.Stripe;
             this.defaultoverlap = 10;
             this.defaultmowspeed = 80;
-            this.defaultperimetermode = 0;
+            this.defaultperimetermode = (int)PerimeterMode.PerimeterFirst;
         }
      
         public static UserPreferencesJsonProperties Deserialize(string str)
