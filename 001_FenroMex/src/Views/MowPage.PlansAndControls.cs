@@ -204,8 +204,7 @@ namespace FenroMex.Views
                             cell.left_column_width = progress;
                             cell.right_column_width = 100 - progress;
                         }
-                        bool selected = selected_serial_number_ == mower.data.serial_number;
-                        cell.is_selected = selected;
+                        cell.is_selected = selected_serial_number_ == mower.data.serial_number;
                         cell.opacity = mower.recently_tapped ? 0.5 : 1;
 
                         //handle signal image
@@ -492,8 +491,7 @@ namespace FenroMex.Views
             {
                 // The task finishes only when the page raises PageDisapearing; a null result means
                 // no plan was chosen and nothing is loaded.
-                MowingPlan temp_result = (MowingPlan)Convert.ChangeType(result, typeof(MowingPlan));
-                completion_tcs.SetResult(temp_result);
+                completion_tcs.SetResult(result);
             };
 
             await Application.Current.MainPage.Navigation.PushAsync(page);
@@ -815,9 +813,9 @@ namespace FenroMex.Views
                         // background alpha.
                         if (poly.ClickedId == loaded_plan_.SelectedPolygon)
                         {
-                            uint alpha = 0x881BA1E2;
+                            uint bg_color = 0x881BA1E2;
                             color &= 0x00ffffff;
-                            color = color | alpha;
+                            color = color | bg_color;
                             poly.FillColor = Color.FromHex("#" + color.ToString("X8"));
                             poly.StrokeColor = stroke_color;
                             loaded_plan_.SelectedPolygon = 0;
@@ -838,9 +836,9 @@ namespace FenroMex.Views
                     }
                     else
                     {
-                        uint bg_alpha = 0x881BA1E2;
+                        uint bg_color = 0x881BA1E2;
                         color &= 0x00ffffff;
-                        color = color | bg_alpha;
+                        color = color | bg_color;
                         poly.FillColor = Color.FromHex("#" + color.ToString("X8"));
                         poly.StrokeColor = stroke_color;
                     }
@@ -942,22 +940,22 @@ namespace FenroMex.Views
         {
             try
             {
-                MapMower temp = null;
+                MapMower selected_mower = null;
                 lock (mowers_)
                 {
                     foreach (var item in mowers_)
                     {
                         if (item.Value.data.serial_number == selected_serial_number_) 
                         {
-                            temp = new MapMower(item.Value.data);
+                            selected_mower = new MapMower(item.Value.data);
                         }
                     }
             }
-                // With no mower selected temp stays null, and the exception lands in the catch
+                // With no mower selected selected_mower stays null, and the exception lands in the catch
                 // below as the error alert.
-                await Application.Current.MainPage.Navigation.PushAsync(new ConfigureMowerTabPage(temp.data));
+                await Application.Current.MainPage.Navigation.PushAsync(new ConfigureMowerTabPage(selected_mower.data));
             }
-            catch (Exception i)
+            catch (Exception)
             {
                 await DisplayAlert("Error", "There was an issue in updating mower settings. If issue persists contact customer support.", "OK");
             }

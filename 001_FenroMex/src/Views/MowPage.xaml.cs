@@ -324,13 +324,10 @@ namespace FenroMex.Views
                 NotificationLabel.Text = e.Title + "\n" + e.Message;
                 NotificationLabel.IsVisible = true;
                 
-                Action<double> callback = v =>
-                {
-                };
                 // The animation runs from 0 to 1 with an empty callback, so it only acts as a 3500
                 // ms timer that hides the label. Both finish handlers hide it, so ending either
                 // way leaves it hidden.
-                var FadeAnimation = new Animation(callback, 0, 1, finished: () =>
+                var FadeAnimation = new Animation(v => { }, 0, 1, finished: () =>
                 {
                     NotificationLabel.IsVisible = false;
                 });
