@@ -60,13 +60,13 @@ namespace FenroMex
                 {
                     outer_positions.Add(new Position(point.Lat, point.Lng));
                 }
-                List<Position> new_outer_positions2 = MowingPlan.FilterPerimeter(outer_positions, false, 0);
-                List<PointLatLng> new_outer_points2 = new List<PointLatLng>();
-                foreach (Position point in new_outer_positions2)
+                List<Position> filtered_exclusion_positions = MowingPlan.FilterPerimeter(outer_positions, false, 0);
+                List<PointLatLng> filtered_exclusion_points = new List<PointLatLng>();
+                foreach (Position point in filtered_exclusion_positions)
                 {
-                    new_outer_points2.Add(new PointLatLng(point.Latitude, point.Longitude));
+                    filtered_exclusion_points.Add(new PointLatLng(point.Latitude, point.Longitude));
                 }
-                exclusion_geos.Add(new GeoPolygon(new_outer_points2));
+                exclusion_geos.Add(new GeoPolygon(filtered_exclusion_points));
             }
 
 
@@ -99,10 +99,10 @@ namespace FenroMex
             PathD first_order = new PathD();
             double center_offset = 0;
             int step = 0;
-            bool adding = false;
+            bool done = false;
             double target_area = 0;
             int curr_index = 0;
-            double sub_step = 1;
+            double area_ratio = 1;
             double adjustment = 0;
             // The perpendicular centre line is cut against the outline to measure the lawn's
             // actual span across the mowing direction. When it crosses at least two edges, that
@@ -119,11 +119,11 @@ namespace FenroMex
 
            
             // The loop runs a coarse search for a valid layout, then tunes each splitter in turn,
-            // and exits through `adding` or the step limits.
+            // and exits through `done` or the step limits.
             while (true)
             {
 
-                if (adding)
+                if (done)
                 {
                     break;
                 }
@@ -156,7 +156,7 @@ namespace FenroMex
                         curr_index += 1;
                         if (curr_index >= slice_splitters.Count)
                         {
-                            adding = true;
+                            done = true;
                             break;
                         }
                         else
@@ -171,14 +171,14 @@ namespace FenroMex
                     {
                         if (slicing_found)
                         {
-                            // sub_step keeps the last measured ratio, which steers the moves
+                            // area_ratio keeps the last measured ratio, which steers the moves
                             // below when the latest layout lost a piece.
-                            sub_step = (Areas[curr_index] / target_area);
+                            area_ratio = (Areas[curr_index] / target_area);
                             // The nudge is half the relative area error spread over one section's
                             // share of the span, capped at 35% of the span. Example: length 100,
                             // splits 4, area 1.2× target gives |0.5 × (120/4 − 100/4)| = 2.5; the
                             // cap would be 35.
-                            adjustment = Math.Min(Math.Abs(0.5 * ((sub_step * length) / splits - length / splits)), length * 0.35);
+                            adjustment = Math.Min(Math.Abs(0.5 * ((area_ratio * length) / splits - length / splits)), length * 0.35);
                         }
 
                         // For angles 0 and 180 the splitters lie along y. A section that is too
@@ -215,7 +215,7 @@ namespace FenroMex
 
                             }
 
-                            if (sub_step < 1)
+                            if (area_ratio < 1)
                             {
                                 double newval = slice_splitters[curr_index].y - adjustment;
                                 if (IsBetween(newval, upper, lower))
@@ -272,7 +272,7 @@ namespace FenroMex
 
                             }
 
-                            if (sub_step < 1)
+                            if (area_ratio < 1)
                             {
                                 var newval = slice_splitters[curr_index].x + adjustment;
                                 if (IsBetween(newval, lower, upper))
@@ -357,7 +357,7 @@ namespace FenroMex
                                 double slicer_b = area_new[0].y - slicer_slope * area_new[0].x;
                                 double newx = 0;
                                 double newy = 0;
-                                if (sub_step > 1)
+                                if (area_ratio > 1)
                                 {
                                     if (angle < 90)
                                     {
@@ -413,7 +413,7 @@ namespace FenroMex
                                 double slicer_b = area_new[0].y - slicer_slope * area_new[0].x;
                                 double newx;
                                 double newy;
-                                if (sub_step > 1)
+                                if (area_ratio > 1)
                                 {
 
                                     newx =  slice_splitters[curr_index].x - adjustment * Math.Sin(angle * Math.PI / 180);
@@ -489,7 +489,7 @@ namespace FenroMex
                     // on the next pass.
                     if (step > 10)
                     {
-                        adding = true;
+                        done = true;
                     }
 
                 }
@@ -504,8 +504,7 @@ namespace FenroMex
                     // Each splitter becomes a rectangle `width` wide and `maxdist` long along the
                     // mowing angle. Subtracting these rectangles leaves a gap of `width` between
                     // adjacent sections.
-                    PathD x = GetSliceRectangle(point, angle, maxdist, width);
-                        slice_rectangles.Add(x);
+                    slice_rectangles.Add(GetSliceRectangle(point, angle, maxdist, width));
                 }
                 slice_polygons = SplitPolygons(outer_perimeter, slice_rectangles);
 
@@ -522,8 +521,8 @@ namespace FenroMex
                         // taken to be already placed.
                         var ordered_list = Enumerable.Repeat(-1, slice_polygons.Count).ToArray();
                         PathsD ordered_poly = new PathsD();
-                        double ymin = Double.MinValue;
-                        int ymin_index = -1;
+                        double ymax = Double.MinValue;
+                        int ymax_index = -1;
 
                         for (int k = 0; k < slice_polygons.Count; k++)
                         {
@@ -531,21 +530,21 @@ namespace FenroMex
                             foreach (PathD a in slice_polygons)
                             {
                                 double y = GetPolyCenter(a).y;
-                                if (y > ymin)
+                                if (y > ymax)
                                 {
                                     if (!ordered_list.Contains(i))
                                     {
-                                        ymin = y;
-                                        ymin_index = i;
+                                        ymax = y;
+                                        ymax_index = i;
                                     }
 
                                 }
                                 i++;
                             }
-                            ordered_poly.Add(slice_polygons[ymin_index]);
-                            ordered_list[k] = ymin_index;
-                            ymin = Double.MinValue;
-                            ymin_index = -1;
+                            ordered_poly.Add(slice_polygons[ymax_index]);
+                            ordered_list[k] = ymax_index;
+                            ymax = Double.MinValue;
+                            ymax_index = -1;
                         }
                         if (ordered_poly.Count == slice_polygons.Count)
                         {
@@ -556,29 +555,29 @@ namespace FenroMex
                     {
                         var ordered_list = Enumerable.Repeat(-1, slice_polygons.Count).ToArray<int>();
                         PathsD ordered_poly = new PathsD();
-                        double ymin = Double.MaxValue;
-                        int ymin_index = -1;
+                        double xmin = Double.MaxValue;
+                        int xmin_index = -1;
                         for (int k = 0; k < slice_polygons.Count; k++)
                         {
                             int i = 0;
                             foreach (PathD a in slice_polygons)
                             {
                                 double x = GetPolyCenter(a).x;
-                                if (x < ymin)
+                                if (x < xmin)
                                 {
                                     if (!ordered_list.Contains(i))
                                     {
-                                        ymin = x;
-                                        ymin_index = i;
+                                        xmin = x;
+                                        xmin_index = i;
                                     }
 
                                 }
                                 i++;
                             }
-                            ordered_poly.Add(slice_polygons[ymin_index]);
-                            ordered_list[k] = ymin_index;
-                            ymin = Double.MaxValue;
-                            ymin_index = -1;
+                            ordered_poly.Add(slice_polygons[xmin_index]);
+                            ordered_list[k] = xmin_index;
+                            xmin = Double.MaxValue;
+                            xmin_index = -1;
                         }
                         if (ordered_poly.Count == slice_polygons.Count)
                         {
@@ -672,7 +671,7 @@ namespace FenroMex
                         curr_index += 1;
                         if (curr_index >= slice_splitters.Count)
                         {
-                            adding = true;
+                            done = true;
                             break;
                         }
                         else
@@ -686,7 +685,7 @@ namespace FenroMex
                     else
                     {
                        
-                        adding = true;
+                        done = true;
                         break;
                     }
                 
@@ -710,22 +709,22 @@ namespace FenroMex
             foreach (List<PointLatLng> points in polygons_latlng_buffer)
             {
 
-                List<List<PointLatLng>> exclusions2 = new List<List<PointLatLng>>();
+                List<List<PointLatLng>> section_exclusions = new List<List<PointLatLng>>();
 
-                foreach (List<PointLatLng> points2 in exclusions)
+                foreach (List<PointLatLng> exclusion in exclusions)
                 {
                     // An exclusion is considered only if at least one of its vertices lies inside
                     // the section. It is then clipped to the section, so one exclusion spanning
                     // several sections is split among them.
-                    if (PointInPolygon(points, points2))
+                    if (PointInPolygon(points, exclusion))
                     {
-                        foreach (List<PointLatLng> exclusion_filtered in ClipExclusion(points, points2))
+                        foreach (List<PointLatLng> exclusion_filtered in ClipExclusion(points, exclusion))
                         {
-                            exclusions2.Add(exclusion_filtered);
+                            section_exclusions.Add(exclusion_filtered);
                         }
                     }
                 }
-                plan.MowSections.Add(MowSection.FromPoints(points, exclusions2));
+                plan.MowSections.Add(MowSection.FromPoints(points, section_exclusions));
             }
             return true;
 
@@ -768,13 +767,11 @@ namespace FenroMex
                 return new List<List<PointLatLng>>() ;
             }
             LocalXYUtil lxy = new LocalXYUtil(outer_perimeter[0].Lat, outer_perimeter[0].Lng);
-            PathD outer_perimeter2 = GeopointsToPoints(outer_perimeter, lxy);
-            var outer_perimeter3 = new PathsD { outer_perimeter2 };
-            PathD exclusion2 = GeopointsToPoints(exclusion, lxy);
-            var exclusion3 = new PathsD { exclusion2 };
-            outer_perimeter3 = Clipper.ScalePaths(outer_perimeter3, 10000);
-            exclusion3 = Clipper.ScalePaths(exclusion3, 10000);
-            var output = Clipper.Intersect(outer_perimeter3, exclusion3, FillRule.NonZero);
+            var section_paths = new PathsD { GeopointsToPoints(outer_perimeter, lxy) };
+            var exclusion_paths = new PathsD { GeopointsToPoints(exclusion, lxy) };
+            section_paths = Clipper.ScalePaths(section_paths, 10000);
+            exclusion_paths = Clipper.ScalePaths(exclusion_paths, 10000);
+            var output = Clipper.Intersect(section_paths, exclusion_paths, FillRule.NonZero);
             // The tolerance is in scaled units. After the 0.0001 scale-back it equals 0.000005
             // local units, so only near-collinear vertices are dropped.
             output = Clipper.RamerDouglasPeucker(output, 0.05);
@@ -858,9 +855,9 @@ namespace FenroMex
             PathsD ordered_poly = new PathsD();
             if (mow_angle < 45 || mow_angle > 135)
             {
-                double ymin = Double.MinValue;
+                double ymax = Double.MinValue;
                 
-                int ymin_index = -1;
+                int ymax_index = -1;
 
                 for (int k = 0; k < outer_splits.Count; k++)
                 {
@@ -869,21 +866,21 @@ namespace FenroMex
                     {
 
                         double y = GetPolyCenter(a).y;
-                        if (y > ymin)
+                        if (y > ymax)
                         {
                             if (!ordered_list.Contains(i))
                             {
-                                ymin = y;
-                                ymin_index = i;
+                                ymax = y;
+                                ymax_index = i;
                             }
 
                         }
                         i++;
                     }
-                    ordered_poly.Add(outer_splits[ymin_index]);
-                    ordered_list[k] = ymin_index;
-                    ymin = Double.MinValue;
-                    ymin_index = -1;
+                    ordered_poly.Add(outer_splits[ymax_index]);
+                    ordered_list[k] = ymax_index;
+                    ymax = Double.MinValue;
+                    ymax_index = -1;
                 }
                 if (ordered_poly.Count == outer_splits.Count)
                 {
@@ -934,49 +931,48 @@ namespace FenroMex
         /// <summary>
         /// Returns the two extreme points of `line`. For angles up to 45 or above 135 the result is
         /// [smallest x, largest x]; otherwise [largest y, smallest y]. 45 (a mowing angle of 135)
-        /// goes with x, as the sections at 135 are ordered by x. Despite their names,
-        /// `xminval` holds the running maximum and `xmaxval` the running minimum.
+        /// goes with x, as the sections at 135 are ordered by x.
         /// </summary>
         public static PathD ReorderLine(PathD line, double angle)
         {
             
-            double xminval = double.MinValue;
-            double xmaxval = Double.MaxValue;
+            double maxval = double.MinValue;
+            double minval = Double.MaxValue;
             PointD xmin = new PointD();
             PointD xmax = new PointD();
             foreach (PointD pt in line)
             {
                 if (angle <= 45 || angle > 135)
                 {
-                    if (pt.x > xminval)
+                    if (pt.x > maxval)
                     {
                         xmax.x = pt.x;
                         xmax.y = pt.y;
-                        xminval = pt.x;
+                        maxval = pt.x;
 
                     }
-                    if (pt.x < xmaxval)
+                    if (pt.x < minval)
                     {
                         xmin.x = pt.x;
                         xmin.y = pt.y;
-                        xmaxval = pt.x;
+                        minval = pt.x;
 
                     }
                 }
                 else
                 {
-                    if (pt.y > xminval)
+                    if (pt.y > maxval)
                     {
                         xmin.x = pt.x;
                         xmin.y = pt.y;
-                        xminval = pt.y;
+                        maxval = pt.y;
 
                     }
-                    if (pt.y < xmaxval)
+                    if (pt.y < minval)
                     {
                         xmax.x = pt.x;
                         xmax.y = pt.y;
-                        xmaxval = pt.y;
+                        minval = pt.y;
 
                     }
                 }
@@ -1137,13 +1133,13 @@ namespace FenroMex
 
             foreach (var point in final_points)
             {
-                var y2 = point.y - center.y;
-                var x2 = point.x - center.x;
-                var r = Math.Sqrt(y2 * y2 + x2 * x2);
-                double angle = Math.Acos(x2 / r);
+                var dy = point.y - center.y;
+                var dx = point.x - center.x;
+                var r = Math.Sqrt(dy * dy + dx * dx);
+                double angle = Math.Acos(dx / r);
                 // acos gives [0, π]. Points below the centre are reflected to 2π − angle, so the
                 // corners sort by full polar angle into a non-crossing ring.
-                if (y2 < 0) angle += (2*(Math.PI - angle));
+                if (dy < 0) angle += (2*(Math.PI - angle));
                 min = angle < min ? angle : min;
                 angles.Add(angle);
             }
@@ -1360,13 +1356,13 @@ namespace FenroMex
             PathD outline = GeopointsToPoints(exterior, lxy);
             PathsD outer_perimeter = new PathsD();
             outer_perimeter.Add(outline);
-            PathsD exclusions_ = GeopointsToPoints(exclusions, lxy);
+            PathsD exclusion_paths = GeopointsToPoints(exclusions, lxy);
             outer_perimeter = Clipper.ScalePaths(outer_perimeter, 1000);
-            var exclusions2 = Clipper.ScalePaths(exclusions_, 1000);
+            var scaled_exclusions = Clipper.ScalePaths(exclusion_paths, 1000);
 
             PathsD output = outer_perimeter;
 
-            foreach(PathD p in exclusions2)
+            foreach(PathD p in scaled_exclusions)
             {
                 PathsD inputs = new PathsD() { p };
                 output = Clipper.Difference(output, inputs, FillRule.NonZero);
@@ -1398,10 +1394,10 @@ namespace FenroMex
         private static PathD GeopointsToPoints(List<PointLatLng> poly, LocalXYUtil xy, double scale)
         {
             PathD output = new PathD();
-            foreach (PointLatLng x in poly)
+            foreach (PointLatLng point in poly)
             {
-                xy.FromLatLon(x.Lat, x.Lng, out double _x, out double _y);
-                output.Add(new PointD(_x*scale, _y*scale));
+                xy.FromLatLon(point.Lat, point.Lng, out double x, out double y);
+                output.Add(new PointD(x*scale, y*scale));
             }
             return output;
         }
@@ -1409,10 +1405,10 @@ namespace FenroMex
         private static PathD GeopointsToPoints(List<PointLatLng> poly, LocalXYUtil xy)
         {
             PathD output = new PathD();
-            foreach (PointLatLng x in poly)
+            foreach (PointLatLng point in poly)
             {
-                xy.FromLatLon(x.Lat, x.Lng, out double _x, out double _y);
-                output.Add(new PointD(_x, _y));
+                xy.FromLatLon(point.Lat, point.Lng, out double x, out double y);
+                output.Add(new PointD(x, y));
             }
             return output;
         }
@@ -1421,10 +1417,10 @@ namespace FenroMex
         private static List<PointLatLng> PointsToGeopoints(PathD poly, LocalXYUtil xy)
         {
             List<PointLatLng> output = new List<PointLatLng>();
-            foreach (PointD x in poly)
+            foreach (PointD point in poly)
             {
-                xy.ToLatLon(x.x, x.y, out double _x, out double _y);
-                output.Add(new PointLatLng(_x, _y));
+                xy.ToLatLon(point.x, point.y, out double lat, out double lon);
+                output.Add(new PointLatLng(lat, lon));
             }
             return output;
         }
