@@ -99,8 +99,8 @@ namespace FenroMex.Models
         public double Area()
         {
             // The absolute value makes the result independent of the boundary's winding direction.
-            var area_m2 = Math.Abs(MowSection.ComputeSignedArea(this.OriginalMowPlan.GetPoints(), 6378137.0));
-            var area_acres = area_m2 * 2.296e-05;
+            var area_sqft = Math.Abs(MowSection.ComputeSignedArea(this.OriginalMowPlan.GetPoints(), MowSection.EARTH_RADIUS));
+            var area_acres = area_sqft * 2.296e-05;
             return area_acres;
         }
 
@@ -265,37 +265,37 @@ namespace FenroMex.Models
             // A recorded job is drawn from its stored points, and the cut pattern is ignored.
             if (this.MowedPlan != null)
             {
-                var mowed = new AdvancedPolyline();
-                mowed.StrokeWidth = 8;
-                mowed.StrokeColor = Color.DarkOrange;
-                mowed.ZIndex = 200;
-
                 var unmowed = new AdvancedPolyline();
                 unmowed.StrokeWidth = 8;
-                unmowed.StrokeColor = Color.Black;
+                unmowed.StrokeColor = Color.DarkOrange;
                 unmowed.ZIndex = 200;
 
-                var points = new BinaryReader(new MemoryStream(this.MowedPlan.plan_points));
+                var mowed = new AdvancedPolyline();
+                mowed.StrokeWidth = 8;
+                mowed.StrokeColor = Color.Black;
+                mowed.ZIndex = 200;
+
+                var reader = new BinaryReader(new MemoryStream(this.MowedPlan.plan_points));
                 for (int i = 0; i < this.MowedPlan.plan_points.Length / 16; ++i)
                 {
-                    double lat = points.ReadDouble();
-                    double lon = points.ReadDouble();
+                    double lat = reader.ReadDouble();
+                    double lon = reader.ReadDouble();
 
                     // The point at index progress goes into both lines so the black and orange
                     // parts meet. Points up to progress are black and points from progress on are
                     // orange.
                     if (i <= this.MowedPlan.progress)
                     {
-                        unmowed.Geopath.Add(new Position(lat, lon));
+                        mowed.Geopath.Add(new Position(lat, lon));
                     }
                     if (i >= this.MowedPlan.progress)
                     {
-                        mowed.Geopath.Add(new Position(lat, lon));
+                        unmowed.Geopath.Add(new Position(lat, lon));
                     }
                 }
 
-                x.Add(unmowed);
                 x.Add(mowed);
+                x.Add(unmowed);
                 return x;
             }
 
@@ -331,9 +331,9 @@ namespace FenroMex.Models
 
                                 foreach (var p in perim.points)
                                 {
-                                    double x1, y1;
-                                    xyu.ToLatLon(p.x, p.y, out x1, out y1);
-                                    polyline.Geopath.Add(new Position(x1, y1));
+                                    double lat, lon;
+                                    xyu.ToLatLon(p.x, p.y, out lat, out lon);
+                                    polyline.Geopath.Add(new Position(lat, lon));
                                 }
 
                                 // Repeating the first point closes the ring on the map.
@@ -364,9 +364,9 @@ namespace FenroMex.Models
 
                             foreach (var p in perim.points)
                             {
-                                double x1, y1;
-                                xyu.ToLatLon(p.x, p.y, out x1, out y1);
-                                polyline.Geopath.Add(new Position(x1, y1));
+                                double lat, lon;
+                                xyu.ToLatLon(p.x, p.y, out lat, out lon);
+                                polyline.Geopath.Add(new Position(lat, lon));
                             }
 
                             polyline.Geopath.Add(polyline.Geopath[0]);
@@ -445,49 +445,47 @@ namespace FenroMex.Models
             // We first find the extreme points of the polygon in lat & lon
             PointLatLng top = mow_plan_geopoints[0], bottom = mow_plan_geopoints[0], left = mow_plan_geopoints[0], right = mow_plan_geopoints[0];
 
-            // "left" keeps the largest longitude and "right" the smallest, so top_left below is
-            // the maximum-latitude, minimum-longitude corner.
             foreach (var gp in mow_plan_geopoints)
             {
                 if (gp.Lat > top.Lat)
                     top = gp;
                 if (gp.Lat < bottom.Lat)
                     bottom = gp;
-                if (gp.Lng > left.Lng)
-                    left = gp;
-                if (gp.Lng < right.Lng)
+                if (gp.Lng > right.Lng)
                     right = gp;
+                if (gp.Lng < left.Lng)
+                    left = gp;
             }
 
-            // top_width is the bounding-box diagonal, so no chord of the boundary is longer.
-            var top_left = new PointLatLng(top.Lat, right.Lng);
-            var top_right = new PointLatLng(top.Lat, left.Lng);
-            var bottom_left = new PointLatLng(bottom.Lat, right.Lng);
-            var bottom_right = new PointLatLng(bottom.Lat, left.Lng);
+            // diagonal_ft is the bounding-box diagonal, so no chord of the boundary is longer.
+            var top_left = new PointLatLng(top.Lat, left.Lng);
+            var top_right = new PointLatLng(top.Lat, right.Lng);
+            var bottom_left = new PointLatLng(bottom.Lat, left.Lng);
+            var bottom_right = new PointLatLng(bottom.Lat, right.Lng);
 
             // Generate our single-cut line we'll use to build our path
-            double top_width = MathUtil.GetDistance(bottom_left.Lat, bottom_left.Lng, top_right.Lat, top_right.Lng);
+            double diagonal_ft = MathUtil.GetDistance(bottom_left.Lat, bottom_left.Lng, top_right.Lat, top_right.Lng);
 
             double s = 90 - desired_cut_angle;
 
             // Dividing by 3280.8399 brings the diagonal into the same unit as cut_width, which the
             // sweep below compares it against. The first line runs from this corner both ways
             // along the stripe angle.
-            var cut_start = MathUtil.GetHaversineCoordinate(top_left, 180 + s, top_width / 3280.8399);
-            var cut_end = MathUtil.GetHaversineCoordinate(top_left, s, top_width / 3280.8399);
+            var cut_start = MathUtil.GetHaversineCoordinate(top_left, 180 + s, diagonal_ft / 3280.8399);
+            var cut_end = MathUtil.GetHaversineCoordinate(top_left, s, diagonal_ft / 3280.8399);
 
             // Above 90 degrees the line starts from the bottom corner instead, so the
             // perpendicular shift still moves it across the box.
             if (desired_cut_angle > 90)
             {
-                cut_start = MathUtil.GetHaversineCoordinate(bottom_left, 180 + s, top_width / 3280.8399);
-                cut_end = MathUtil.GetHaversineCoordinate(bottom_left, s, top_width / 3280.8399);
+                cut_start = MathUtil.GetHaversineCoordinate(bottom_left, 180 + s, diagonal_ft / 3280.8399);
+                cut_end = MathUtil.GetHaversineCoordinate(bottom_left, s, diagonal_ft / 3280.8399);
             }
 
             var cut_line = new Geoline(cut_start, cut_end);
 
             // use the width of the plan for limiting
-            double worst_case_cut_length = top_width / 3280.8399;
+            double worst_case_cut_length = diagonal_ft / 3280.8399;
             var paths = new List<(PointLatLng a, PointLatLng b)>();
             var xy_util = new LocalXYUtil(mow_plan_geopoints[0].Lat, mow_plan_geopoints[0].Lng);
 
@@ -524,25 +522,24 @@ namespace FenroMex.Models
                 cut_line_clipper.Add(cut_line.Start);
                 cut_line_clipper.Add(cut_line.End);
 
-                var mow_plan_xy = xy_util;
                 var clip = new ClipperD(roundingDecimalPrecision: 0);
-                clip.AddOpenSubject(GeopointsToPoints(cut_line_clipper, mow_plan_xy, 1000));
+                clip.AddOpenSubject(GeopointsToPoints(cut_line_clipper, xy_util, 1000));
                 clip.AddClip(mow_plan_clipper);
 
-                PathsD solution1 = new PathsD();
-                PathsD solution2 = new PathsD();
-                clip.Execute(ClipType.Intersection, FillRule.Positive, solution1, solution2);
+                PathsD closed_paths = new PathsD();
+                PathsD open_paths = new PathsD();
+                clip.Execute(ClipType.Intersection, FillRule.Positive, closed_paths, open_paths);
 
                 // Open-path results land in the second list. Each clipped piece of the two-point
                 // line is read by its first two points.
-                foreach (var line in solution2)
+                foreach (var line in open_paths)
                 {
                     // Every intersection should have a start/end point
 
                     for (int i = 0; i < 2; ++i)
                     {
                         var latlng = new PointLatLng();
-                        mow_plan_xy.ToLatLon(line[i].x / 1000.0, line[i].y / 1000.0, out latlng.Lat, out latlng.Lng);
+                        xy_util.ToLatLon(line[i].x / 1000.0, line[i].y / 1000.0, out latlng.Lat, out latlng.Lng);
                         double dist = MathUtil.GetDistance(latlng.Lat, latlng.Lng, cut_line.Start.Lat, cut_line.Start.Lng);
                         line_intersections.Add((dist, latlng));
                     }
@@ -612,7 +609,7 @@ namespace FenroMex.Models
                     }
                 }
 
-                (PointLatLng a, PointLatLng b) b = paths[idx];
+                (PointLatLng a, PointLatLng b) segment = paths[idx];
 
                 paths.RemoveAt(idx);
 
@@ -620,15 +617,15 @@ namespace FenroMex.Models
                 // search starts from b.
                 if (b_from_a)
                 {
-                    cur = b.b;
-                    testpath.Geopath.Add(new Position(b.a.Lat, b.a.Lng));
-                    testpath.Geopath.Add(new Position(b.b.Lat, b.b.Lng));
+                    cur = segment.b;
+                    testpath.Geopath.Add(new Position(segment.a.Lat, segment.a.Lng));
+                    testpath.Geopath.Add(new Position(segment.b.Lat, segment.b.Lng));
                 }
                 else
                 {
-                    cur = b.a;
-                    testpath.Geopath.Add(new Position(b.b.Lat, b.b.Lng));
-                    testpath.Geopath.Add(new Position(b.a.Lat, b.a.Lng));
+                    cur = segment.a;
+                    testpath.Geopath.Add(new Position(segment.b.Lat, segment.b.Lng));
+                    testpath.Geopath.Add(new Position(segment.a.Lat, segment.a.Lng));
                 }
             } while (paths.Count > 0);
 
@@ -719,8 +716,8 @@ namespace FenroMex.Models
                 // Section fill colours cycle blue, green, red: 0xFF, 0xFF00, 0xFF0000. The next
                 // shift overflows int to a negative value, which resets the cycle. For example,
                 // the first section gets "#880000FF" (0x88 alpha).
-                int i = 0xFF;
-                int j = 1;
+                int fill_rgb = 0xFF;
+                int next_clicked_id = 1;
                 foreach (var mp in MowSections)
                 {
                     var poly = new AdvancedPolygon
@@ -739,13 +736,13 @@ namespace FenroMex.Models
                     }
 
                     poly.IsClickable = true;
-                    poly.FillColor = Color.FromHex("#88" + i.ToString("X6"));
+                    poly.FillColor = Color.FromHex("#88" + fill_rgb.ToString("X6"));
                     // ClickedId numbers sections from 1, in list order.
-                    poly.ClickedId = j++;
+                    poly.ClickedId = next_clicked_id++;
 
-                    i <<= 8;
-                    if (i > 0xFF0000 || i < 0)
-                        i = 0xFF;
+                    fill_rgb <<= 8;
+                    if (fill_rgb > 0xFF0000 || fill_rgb < 0)
+                        fill_rgb = 0xFF;
 
                     var holes = mp.GetExclusionPoints();
 
