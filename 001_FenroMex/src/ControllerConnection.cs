@@ -127,7 +127,7 @@ namespace FenroMex
 
         void SendNotificationToken(SslStream sslStream, string phone_token)
         {
-            var ms = new MemoryStream(20 + (int)phone_token.Length);
+            var ms = new MemoryStream(20 + phone_token.Length);
             BinaryWriter writer = new BinaryWriter(ms);
             writer.Write((uint)ms.Capacity);
             writer.Write((ushort)ControllerMessageType.PhoneInfo);
@@ -238,7 +238,7 @@ namespace FenroMex
                     return false;
                 }
                 int mower_count = reader.ReadInt32();
-                int expected_size = (int)((mower_count) * 58 + 4);
+                int expected_size = (mower_count) * 58 + 4;
                 
                 String new_string = "";
                 List<MowerData> new_mower_data = new List<MowerData>();
@@ -381,19 +381,19 @@ namespace FenroMex
                     return false;
                 }
 
-                int[] data2 = new int[w * h];
+                int[] pixels = new int[w * h];
 
                 const int ARGB_RED = unchecked((int)0xffff0000);
 
                 for (int i = 0; i < (w * h); i++)
                 {
-                    data2[i] = (data[i] > 0) ? ARGB_RED : 0;
+                    pixels[i] = (data[i] > 0) ? ARGB_RED : 0;
                 }
 
                 ObstacleMap map = new ObstacleMap();
                 map.w = w;
                 map.h = h;
-                map.data = data2;
+                map.data = pixels;
                 map.bottom_left = new Position(lat, lon);
                 map.bearing = bearing;
                 map.width_m = width_m;
@@ -408,8 +408,6 @@ namespace FenroMex
             }
             else if (message_type == ControllerMessageType.ControllingUserChange)
             {
-                UInt32 serial_number_ = serial_number;
-
                 UInt32 id = reader.ReadUInt32();
                 string username = Encoding.Default.GetString(reader.ReadBytes(reader.ReadInt32()));
 
@@ -418,53 +416,41 @@ namespace FenroMex
                 controller.id = id;
                 controller.name = username;
 
-                GetMowerDetailStruct(serial_number_).controller = controller;
+                GetMowerDetailStruct(serial_number).controller = controller;
             }
             else if (message_type == ControllerMessageType.MowerVehicleInfo)
             {
-                UInt32 serial_number_ = serial_number;
-
                 string json = Encoding.Default.GetString(reader.ReadBytes(reader.ReadInt32()));
 
-                GetMowerDetailStruct(serial_number_).mower_vehicle_info = json;
+                GetMowerDetailStruct(serial_number).mower_vehicle_info = json;
             }
             else if (message_type == ControllerMessageType.MowerDiagnostics)
             {
-                UInt32 serial_number_ = serial_number;
-
                 string json = Encoding.Default.GetString(reader.ReadBytes(reader.ReadInt32()));
 
-                GetMowerDetailStruct(serial_number_).mower_diagnostics = json;
+                GetMowerDetailStruct(serial_number).mower_diagnostics = json;
             }
             else if (message_type == ControllerMessageType.MowerConfiguration)
             {
-                UInt32 serial_number_ = serial_number;
-
                 string json = Encoding.Default.GetString(reader.ReadBytes(reader.ReadInt32()));
 
-                GetMowerDetailStruct(serial_number_).configuration = json;
+                GetMowerDetailStruct(serial_number).configuration = json;
             }
             else if (message_type == ControllerMessageType.MowerLogResponse)
             {
-                UInt32 serial_number_ = serial_number;
-
                 string json = Encoding.Default.GetString(reader.ReadBytes(reader.ReadInt32()));
 
-                GetMowerDetailStruct(serial_number_).mower_fault_log = json;
+                GetMowerDetailStruct(serial_number).mower_fault_log = json;
             }
             else if (message_type == ControllerMessageType.MowerRuntimeSettings)
             {
-                UInt32 serial_number_ = serial_number;
-
                 string json = Encoding.Default.GetString(reader.ReadBytes(reader.ReadInt32()));
 
-                GetMowerDetailStruct(serial_number_).runtime_settings = json;
+                GetMowerDetailStruct(serial_number).runtime_settings = json;
             }
             else if (message_type == ControllerMessageType.EStopStatus)
             {
-                UInt32 serial_number_ = serial_number;
-
-                MowerDetails details = GetMowerDetailStruct(serial_number_);
+                MowerDetails details = GetMowerDetailStruct(serial_number);
                 
                 EStopInfo info = new EStopInfo();
 
@@ -578,19 +564,15 @@ namespace FenroMex
             }
             else if (message_type == ControllerMessageType.MowerHomePosition)
             {
-                uint mower_serial = serial_number;
-
                 double lat = reader.ReadDouble();
                 double lon = reader.ReadDouble();
 
                 Position pos = new Position(lat, lon);
 
-                GetMowerDetailStruct(mower_serial).home_position = pos;
+                GetMowerDetailStruct(serial_number).home_position = pos;
             }
             else if (message_type == ControllerMessageType.CurrentPlan)
             {
-                UInt32 serial_number_ = serial_number;
-
                 UInt32 point_count = reader.ReadUInt32();
 
                 List<Position> points = new List<Position>();
@@ -603,13 +585,11 @@ namespace FenroMex
                     points.Add(new Position(lat, lon));
                 }
 
-                GetMowerDetailStruct(serial_number_).current_plan_is_new = true;
-                GetMowerDetailStruct(serial_number_).current_plan = points;
+                GetMowerDetailStruct(serial_number).current_plan_is_new = true;
+                GetMowerDetailStruct(serial_number).current_plan = points;
             }
             else if (message_type == ControllerMessageType.CurrentBounds)
             {
-                UInt32 serial_number_ = serial_number;
-
                 UInt32 point_count = reader.ReadUInt32();
 
                 List<Position> points = new List<Position>();
@@ -647,12 +627,10 @@ namespace FenroMex
                 plan.exterior_bounds = points;
                 plan.exclusion_zones = exclusion_zones;
 
-                GetMowerDetailStruct(serial_number_).recorded_plan = plan;
+                GetMowerDetailStruct(serial_number).recorded_plan = plan;
             }
             else if (message_type == ControllerMessageType.MowerVersionInfo)
             {
-                UInt32 serial_number_ = serial_number;
-
                 
 
                 double management_version = reader.ReadDouble();
@@ -676,7 +654,7 @@ namespace FenroMex
                     additional_version_info = Encoding.ASCII.GetString(reader.ReadBytes(reader.ReadInt32()));
                 }
 
-                MowerDetails details = GetMowerDetailStruct(serial_number_);
+                MowerDetails details = GetMowerDetailStruct(serial_number);
 
                 details.latest_version = available_version; // get part of data struct
                 details.current_version = installed_version; // get part of data struct
@@ -692,8 +670,6 @@ namespace FenroMex
             }
             else if (message_type == ControllerMessageType.ObstacleBounds)
             {
-                UInt32 serial_number_ = serial_number;
-
                 UInt32 object_count = reader.ReadUInt32();
 
                 List<Object> objects = new List<Object>();
@@ -717,7 +693,7 @@ namespace FenroMex
                     objects.Add(obj);
                 }
 
-                GetMowerDetailStruct(serial_number_).objects = objects;
+                GetMowerDetailStruct(serial_number).objects = objects;
             }
             else if (message_type == ControllerMessageType.KickReason)
             {
@@ -732,7 +708,7 @@ namespace FenroMex
 
                 Device.BeginInvokeOnMainThread(new System.Action(() =>
                 {
-                    ((Page)Shell.Current).DisplayAlert("Kicked From Server", reason, "OK");
+                    Shell.Current.DisplayAlert("Kicked From Server", reason, "OK");
                 }));
                 return true;
             }
@@ -744,15 +720,13 @@ namespace FenroMex
                 {
                     Device.BeginInvokeOnMainThread(new System.Action(() =>
                     {
-                        ((Page)Shell.Current).DisplayAlert("Protocol Mismatch", "Please Update Your App To Continue", "OK");
+                        Shell.Current.DisplayAlert("Protocol Mismatch", "Please Update Your App To Continue", "OK");
                     }));
                     return true;
                 }
             }
             else if (message_type == ControllerMessageType.CurrentFaults)
             {
-                uint serial = serial_number;
-
                 uint declaration_count = reader.ReadUInt32();
 
                 if (declaration_count > (str.Length - str.Position) / 4)
@@ -768,14 +742,12 @@ namespace FenroMex
                     faults[i] = fault;
                 }
                 
-                GetMowerDetailStruct(serial).faults = faults;
+                GetMowerDetailStruct(serial_number).faults = faults;
             }else if (message_type == ControllerMessageType.PlanHistoryResponse)
             {
-                UInt32 serial_number_ = serial_number;
-                
                 string json = Encoding.ASCII.GetString(reader.ReadBytes(reader.ReadInt32()));
 
-                GetMowerDetailStruct(serial_number_).mower_plan_history = json;
+                GetMowerDetailStruct(serial_number).mower_plan_history = json;
             }
 
             return false;
@@ -826,7 +798,7 @@ namespace FenroMex
                     }
 
                     // memmove the remaining data
-                    for (int i = (int)message_size; i < connection_info.buffer_size; i++)
+                    for (int i = message_size; i < connection_info.buffer_size; i++)
                     {
                         connection_info.buffer[i - message_size] = connection_info.buffer[i];
                     }

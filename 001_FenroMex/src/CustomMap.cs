@@ -18,11 +18,11 @@ namespace FenroMex
         }
 
         /// <summary>
-        /// Stores the overlay handler that is later used as renderer_.
+        /// Stores the renderer that adds overlays as renderer_.
         /// </summary>
-        public void OnMap(AddOverlay overlay)
+        public void OnMap(AddOverlay renderer)
         {
-            renderer_ = overlay;
+            renderer_ = renderer;
         }
 
         public event EventHandler<int> OnMapDrag;
@@ -30,9 +30,9 @@ namespace FenroMex
         /// The Call* methods let platform renderers raise these events; each one is a no-op when
         /// there are no subscribers.
         /// </summary>
-        public void CallOnDrag(int i)
+        public void CallOnDrag(int reason)
         {
-            OnMapDrag?.Invoke(this, i);
+            OnMapDrag?.Invoke(this, reason);
         }
         public event EventHandler<string> OnPolyClick;
         public event EventHandler<IOverlay> OnOverlayClick;
@@ -48,9 +48,9 @@ namespace FenroMex
         }
 
         public event EventHandler<Position> OnLongTap;
-        public void CallOnLongTap(Position i)
+        public void CallOnLongTap(Position position)
         {
-            OnLongTap?.Invoke(this, i);
+            OnLongTap?.Invoke(this, position);
         }
     }
 }
