@@ -72,16 +72,16 @@ namespace FenroMex.Views
 
                     using (var stream = tcp.GetStream())
                     {
-                        var requestBoundary = new StringBuilder();
-                        requestBoundary.Append("GET / HTTP/1.1\r\n");
-                        requestBoundary.Append("Host:" + server_ + ":" + port_ + "\r\n");
+                        var requestBuilder = new StringBuilder();
+                        requestBuilder.Append("GET / HTTP/1.1\r\n");
+                        requestBuilder.Append("Host:" + server_ + ":" + port_ + "\r\n");
                         // "Connection: close" makes the server end the stream after the response,
                         // which is what lets CopyToAsync below return.
-                        requestBoundary.Append("Connection: close\r\n");
-                        requestBoundary.Append("\r\n");
+                        requestBuilder.Append("Connection: close\r\n");
+                        requestBuilder.Append("\r\n");
 
 
-                        byte[] request = System.Text.Encoding.ASCII.GetBytes(requestBoundary.ToString());
+                        byte[] request = System.Text.Encoding.ASCII.GetBytes(requestBuilder.ToString());
 
                         await stream.WriteAsync(request, 0, request.Length);
 
@@ -107,7 +107,7 @@ namespace FenroMex.Views
                             if (header.IndexOf("Content-Encoding: gzip") > 0)
                             {
                                 // GZipStream reads the memory stream from its current position,
-                                // which line 96 set to the start of the body.
+                                // which was set to the start of the body above.
                                 using (var decompress = new System.IO.Compression.GZipStream(memory, System.IO.Compression.CompressionMode.Decompress))
                                 {
                                     using (var decompressedMemory = new MemoryStream())
@@ -166,8 +166,7 @@ namespace FenroMex.Views
         {
             // SelectedItem stays null when the popup is closed with Cancel or after an error, so
             // subscribers receive null.
-            var item = SelectedItem ?? null;
-            PageDisapearing?.Invoke(item);
+            PageDisapearing?.Invoke(SelectedItem);
             if (PageDisapearing != null)
             {
                 // All handlers are removed after one invocation, so each subscriber is notified at
@@ -181,9 +180,9 @@ namespace FenroMex.Views
             base.OnDisappearing();
         }
 
-        private async void OnItemSelected(MountPoint name)
+        private async void OnItemSelected(MountPoint mountPoint)
         {
-            SelectedItem = name;
+            SelectedItem = mountPoint;
             await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync();
         }
 

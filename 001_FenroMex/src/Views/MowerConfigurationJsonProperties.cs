@@ -34,42 +34,41 @@ namespace FenroMex.Views
         // magically deserialize from a string
         public static MowerConfigurationJsonProperties Deserialize(string str)
         {
-            MowerConfigurationJsonProperties foo = JsonSerializer.Deserialize<MowerConfigurationJsonProperties>(str);
+            MowerConfigurationJsonProperties config = JsonSerializer.Deserialize<MowerConfigurationJsonProperties>(str);
 
             // ntrip_logins stores pairs (url, username), so the login count is half the list
             // length; e.g. 6 entries give 3 logins, valid indices 0..2.
-            int count = foo.ntrip_logins.Count / 2;
-            if (foo.selected_ntrip_login >= count)
+            int count = config.ntrip_logins.Count / 2;
+            if (config.selected_ntrip_login >= count)
             {
-                foo.selected_ntrip_login = count - 1;
+                config.selected_ntrip_login = count - 1;
             }
             // Runs after the upper clamp because an empty list makes count 0 and sets the index to
             // -1; this brings it back to 0.
-            if (foo.selected_ntrip_login < 0)
+            if (config.selected_ntrip_login < 0)
             {
-                foo.selected_ntrip_login = 0;
+                config.selected_ntrip_login = 0;
             }
 
             // Clamps to the three known sources, 0 to 2.
-            if (foo.corrections_source < 0)
+            if (config.corrections_source < 0)
             {
-                foo.corrections_source = 0;
+                config.corrections_source = 0;
             }
-            else if (foo.corrections_source > 2)
+            else if (config.corrections_source > 2)
             {
-                foo.corrections_source = 2;
+                config.corrections_source = 2;
             }
 
-            foo.display_contrast = Math.Max(0, Math.Min(1, foo.display_contrast));
+            config.display_contrast = Math.Max(0, Math.Min(1, config.display_contrast));
 
-            return foo;
+            return config;
         }
 
         // magically serialize to a string
         public string Serialize()
         {
-            string str = JsonSerializer.Serialize<MowerConfigurationJsonProperties>(this);
-            return str;
+            return JsonSerializer.Serialize<MowerConfigurationJsonProperties>(this);
         }
     }
 }

@@ -35,8 +35,8 @@ namespace FenroMex.Views {
                     Dictionary<string, double> hours = JsonSerializer.Deserialize<Dictionary<string, double>>(hours_str);
                     StringBuilder builder = new StringBuilder();
                     builder.Append("Hours:\n");
-                    foreach (var item_ in hours)
-                        builder.AppendFormat("  {0}: {1:0.0} hr\n", item_.Key.Replace('_', ' '), item_.Value.ToString("0.0"));
+                    foreach (var hour_entry in hours)
+                        builder.AppendFormat("  {0}: {1:0.0} hr\n", hour_entry.Key.Replace('_', ' '), hour_entry.Value.ToString("0.0"));
                     Hours.Text = builder.ToString();
                 } else {
                     Hours.Text = "Hours: Failed to load";

@@ -25,9 +25,9 @@ namespace FenroMex.Views
             await App.EnforceLogin();
             base.OnAppearing();
             var mowers = App.connection_.GetMowers();
-            UpdateMowerDiagnostics(mowers);
+            UpdateMowerLog(mowers);
             // Unsubscribed in OnDisappearing so a hidden page no longer handles updates.
-            App.connection_.MowerDataUpdate += UpdateMowerDiagnostics;
+            App.connection_.MowerDataUpdate += UpdateMowerLog;
             appeared_ = true;
             // The timer stops on the first tick after OnDisappearing sets appeared_ false, because
             // the callback's return value decides whether it repeats.
@@ -41,11 +41,11 @@ namespace FenroMex.Views
         protected override void OnDisappearing()
         {
             appeared_ = false;
-            App.connection_.MowerDataUpdate -= UpdateMowerDiagnostics;
+            App.connection_.MowerDataUpdate -= UpdateMowerLog;
             base.OnDisappearing();
         }
 
-        private void UpdateMowerDiagnostics(List<MowerData> obj)
+        private void UpdateMowerLog(List<MowerData> obj)
         {
             Device.BeginInvokeOnMainThread(() =>
             {

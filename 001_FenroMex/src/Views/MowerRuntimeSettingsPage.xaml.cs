@@ -23,13 +23,13 @@ namespace FenroMex.Views
 
             this.Title = "Mow Settings";
 
-            SettingsJsonProperties settingsJson = new SettingsJsonProperties();
+            SettingsJsonProperties settings = new SettingsJsonProperties();
 
             if (mower.details.runtime_settings != null)
             {
                 try
                 {
-                    settingsJson = SettingsJsonProperties.Deserialize(mower.details.runtime_settings);
+                    settings = SettingsJsonProperties.Deserialize(mower.details.runtime_settings);
                 }
                 catch (JsonException)
                 {
@@ -41,7 +41,7 @@ namespace FenroMex.Views
 
             // Zero, negative or absent values (including after a failed parse) fall back to the
             // 70% default.
-            if (settingsJson.mow_speed_percent <= 0)
+            if (settings.mow_speed_percent <= 0)
             {
                 MowSpeedSlider.Value = 14; // 70%
             }
@@ -49,25 +49,25 @@ namespace FenroMex.Views
             {
                 // Slider steps are units of 5%: a stored 70% becomes 14, and the XAML range 0..20
                 // covers 0-100%. A stored value over 100 lands past the slider's Maximum.
-                MowSpeedSlider.Value = settingsJson.mow_speed_percent / (double)5;
+                MowSpeedSlider.Value = settings.mow_speed_percent / (double)5;
             }
 
             // Called by hand so the label shows the loaded value even when setting Value raised no
             // ValueChanged; the handler ignores its arguments, so nulls are accepted.
             MowSpeedSlider_ValueChanged(null, null);
 
-            if (settingsJson.transport_speed_percent <= 0)
+            if (settings.transport_speed_percent <= 0)
             {
                 TransportSpeedSlider.Value = 14; // 70%
             }
             else
             {
-                TransportSpeedSlider.Value = settingsJson.transport_speed_percent / (double)5;
+                TransportSpeedSlider.Value = settings.transport_speed_percent / (double)5;
             }
 
             TransportSpeedSlider_ValueChanged(null, null);
 
-            EnablePTOCB.IsChecked = settingsJson.enable_pto;
+            EnablePTOCB.IsChecked = settings.enable_pto;
         }
 
         protected async override void OnAppearing()

@@ -58,7 +58,7 @@ namespace FenroMex.Views
         /// Only the first entry whose serial matches is used. Each fault-log string must hold at
         /// least three '~'-separated parts, and the first must be UTC ticks.
         /// </summary>
-        void UpdateMowerDiagnostics(List<MowerData> obj)
+        void UpdateMowerLog(List<MowerData> obj)
         {
             Device.BeginInvokeOnMainThread(() => {
                 var lst = MowerLogViewModel.ItemsGlobal;
@@ -77,11 +77,11 @@ namespace FenroMex.Views
                         var strings = System.Text.Json.JsonSerializer.Deserialize<List<string>>(m.details.mower_fault_log);
                         foreach (var str in strings)
                         {
-                            var asplit = str.Split('~');
+                            var parts = str.Split('~');
                             LogItem item = new LogItem();
-                            item.item_time = new DateTime(long.Parse(asplit[0]), DateTimeKind.Utc).ToLocalTime().ToString("T");
-                            item.item_value = asplit[1];
-                            item.item_description = asplit[2];
+                            item.item_time = new DateTime(long.Parse(parts[0]), DateTimeKind.Utc).ToLocalTime().ToString("T");
+                            item.item_value = parts[1];
+                            item.item_description = parts[2];
 
 
                             lst.Add(item);
@@ -92,13 +92,13 @@ namespace FenroMex.Views
                         // shows as blank.
                         if (strings.Count == 0)
                         {
-                            LogItem i = new LogItem();
+                            LogItem placeholder = new LogItem();
 
-                            i.item_time = "Nothing In Log";
-                            i.item_value = "";
-                            i.item_description = "";
+                            placeholder.item_time = "Nothing In Log";
+                            placeholder.item_value = "";
+                            placeholder.item_description = "";
 
-                            lst.Add(i);
+                            lst.Add(placeholder);
                         }
 
                         break;

@@ -25,8 +25,7 @@ namespace FenroMex.Views
         /// <returns></returns>
         public static bool UseTestServer()
         {
-            var retVal = Preferences.Get("useTestServer", false);
-            return retVal;
+            return Preferences.Get("useTestServer", false);
         }
 
         private void LoadSettings()
@@ -41,8 +40,8 @@ namespace FenroMex.Views
 
             EnableTechnicianBox.IsChecked = Preferences.Get("technicianMode", true);
             PerimeterPicker.SelectedIndex = settings.defaultperimetermode;
-            // Auto mode is recovered from the sign of the stored angle; line 37 shows its
-            // magnitude in the entry field.
+            // Auto mode is recovered from the sign of the stored angle; the entry above shows its
+            // magnitude.
             AutoStripeAngle.IsChecked = settings.defaultstripeangle < 0;
 
             UseTestServerBox.IsChecked = UseTestServer();
@@ -75,7 +74,7 @@ namespace FenroMex.Views
 
         public static UserPreferencesJsonProperties GetUserPreferences()
         {
-            UserPreferencesJsonProperties retVal = new UserPreferencesJsonProperties()
+            return new UserPreferencesJsonProperties()
             {
                 defaultcutpattern = Preferences.Get("cutPattern", 0),
                 defaultstripeangle = double.Parse(Preferences.Get("stripeAngle", "-90")),
@@ -83,8 +82,6 @@ namespace FenroMex.Views
                 defaultmowspeed = double.Parse(Preferences.Get("mowSpeed", "80")),
                 defaultperimetermode = Preferences.Get("perimeterMode", 0)
             };
-
-            return retVal;
         }
 
         void PatternPicker_SelectedIndexChanged(System.Object sender, System.EventArgs e)
@@ -127,8 +124,8 @@ namespace FenroMex.Views
 
             Preferences.Set("perimeterMode", PerimeterPicker.SelectedIndex);
             Preferences.Set("technicianMode", EnableTechnicianBox.IsChecked);
-            // This must be read before line 115 overwrites it, or a server change cannot be
-            // detected.
+            // This must be read before the Preferences.Set below overwrites it, or a server change
+            // cannot be detected.
             var oldUseTestSever = UseTestServer();
             Preferences.Set("useTestServer", UseTestServerBox.IsChecked);
             // This runs after the preferences are stored, because GetUserPreferences reads them

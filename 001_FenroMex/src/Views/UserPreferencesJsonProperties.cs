@@ -49,8 +49,7 @@ namespace FenroMex.Views
         public String Serialize()
         {
          
-            var jsonString = JsonSerializer.Serialize(this);
-            return (jsonString);
+            return JsonSerializer.Serialize(this);
         }
     }
 }
