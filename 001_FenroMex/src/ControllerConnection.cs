@@ -238,7 +238,7 @@ namespace FenroMex
                     return false;
                 }
                 int mower_count = reader.ReadInt32();
-                int expected_size = (mower_count) * 58 + 4;
+                int expected_size = mower_count * 58 + 4;
                 
                 String new_string = "";
                 List<MowerData> new_mower_data = new List<MowerData>();
